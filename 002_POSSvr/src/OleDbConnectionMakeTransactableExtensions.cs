@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Data.OleDb;
+
+#pragma warning disable 1591
+
+namespace POSSvr
+{        
+    public static class OleDbConnectionMakeTransactableExtensions
+    {
+        /// <summary>
+        /// Only the exact empty string becomes null; whitespace or null input is returned
+        /// unchanged.
+        /// </summary>
+        public static string EmptyToNull(this string s)
+        {
+            return (s == "") ? null : s;
+        }
+
+        private static readonly Dictionary<int, List<string>> AlreadyTransactable = new Dictionary<int, List<string>>();
+
+        /// <summary>
+        /// Returns null when no open alias's DBF path ends with the cleaned table path, including
+        /// when no aliases are open at all.
+        /// </summary>
+        public static string GetCurrentAlias(this OleDbConnection connection, string freeTableName)
+        {
+            freeTableName = OtherExtensionMethods.GetCleanTablePath(freeTableName);
+            // Double quotes are stripped because the path is spliced into double-quoted FoxPro
+            // string literals in the script.
+            freeTableName = freeTableName.Replace("\"", "");
+
+            string script = @"
+LOCAL cTable, cAlias, nIndex, nAliasCount, cDbf, cCheck
+LOCAL ARRAY aUsedAliases[1]
+LOCAL cList
+
+cTable = LOWER(ADDBS(JUSTPATH(""" + freeTableName + @""")) + JUSTSTEM(""" + freeTableName + @"""))
+nAliasCount = AUSED(""aUsedAliases"")
+IF nAliasCount = 0 THEN
+    RETURN """"
+ENDIF
+
+cList = cTable + ': '
+
+FOR nIndex = 1 TO nAliasCount
+    cAlias = aUsedAliases[1, 1]
+    cDbf = LOWER(DBF(cAlias))
+
+    cCheck = RIGHT(ADDBS(JUSTPATH(cDbf)) + JUSTSTEM(cDbf), LEN(cTable))
+    cList = cList + ', ' + cAlias + ' -> ' + cDbf + ' -> ' + cCheck
+
+    IF cCheck = cTable THEN
+        RETURN cAlias
+    ENDIF
+ENDFOR
+
+RETURN """"
+";
+
+            // The script runs inside the connection's current transaction; an empty result becomes
+            // null.
+            string result = connection.ExecScript(script);
+            return result.EmptyToNull();
+        }
+    }
+}

@@ -36,7 +36,7 @@ namespace POSSvr
         decimal Max(DbTableSchema table, string column, DbItem options = null);
 
         DbItem GetId(DbTableSchema table, object id, string columns = "*", DbItem options = null);
-        DbItems Get(DbTableSchema table, SearchOptions queryData, DbItem options = null);
+        DbItems Get(DbTableSchema table, SearchOptions queryData = null, DbItem options = null);
         /// <summary>
         /// The id is passed by ref so the key used for the write can be handed back to the caller.
         /// </summary>
@@ -67,11 +67,11 @@ namespace POSSvr
         DbCommand Command(string command);
 
         bool Exists(object id);
-        long Count(SearchOptions queryData, DbItem options = null);
+        long Count(SearchOptions queryData = null, DbItem options = null);
         decimal Max(string column, DbItem options = null);
 
         DbItem GetId(object id, string columns = "*", DbItem options = null);
-        DbItems Get(SearchOptions queryData, DbItem options = null);
+        DbItems Get(SearchOptions queryData = null, DbItem options = null);
 
         DbItem Set(ref object id, DbItem data, DbItem options = null);
         DbItem Insert(DbItem data, DbItem options = null);

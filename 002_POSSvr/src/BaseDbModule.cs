@@ -18,7 +18,7 @@ namespace POSSvr
         protected BaseDbData dbData;
         protected IBaseDb mainDb;
 
-        public void Init(BaseDbData dbData, DbTableSchema table)
+        public void Init(BaseDbData dbData, DbTableSchema table = null)
         {
             this.dbData = dbData;
             // With a null table, table and mainDb keep their previous values and nothing else is
@@ -223,7 +223,7 @@ namespace POSSvr
         {
             throw new NotImplementedException();
         }
-        public virtual DbItem GetId(object id, string columns, DbItem options = null)
+        public virtual DbItem GetId(object id, string columns = "*", DbItem options = null)
         {
             if (synchronizeCalls)
             {

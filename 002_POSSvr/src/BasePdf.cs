@@ -20,12 +20,12 @@ namespace POSSvr
         protected static string fontFamilyArial = "Arial";
         protected static string fontFamilyVerdana = "Verdana";
 
-        private static XFont fontHeader = new XFont(fontFamilyVerdana, 16, XFontStyle.Bold);
-        private static XFont fontSubheader = new XFont(fontFamilyVerdana, 12, XFontStyle.Regular);
-        private static XFont fontTextBold = new XFont(fontFamilyVerdana, 10, XFontStyle.Bold);
-        private static XFont fontText = new XFont(fontFamilyVerdana, 10, XFontStyle.Regular);
-        private static XFont fontTextSmall = new XFont(fontFamilyVerdana, 7, XFontStyle.Regular);
-        protected static XFont fontTicket = new XFont(fontFamilyCourier, 9, XFontStyle.Bold);
+        private static XFont fontHeader = new XFont(fontFamilyVerdana, 16, XFontStyleEx.Bold);
+        private static XFont fontSubheader = new XFont(fontFamilyVerdana, 12, XFontStyleEx.Regular);
+        private static XFont fontTextBold = new XFont(fontFamilyVerdana, 10, XFontStyleEx.Bold);
+        private static XFont fontText = new XFont(fontFamilyVerdana, 10, XFontStyleEx.Regular);
+        private static XFont fontTextSmall = new XFont(fontFamilyVerdana, 7, XFontStyleEx.Regular);
+        protected static XFont fontTicket = new XFont(fontFamilyCourier, 9, XFontStyleEx.Bold);
 
 
         /// <summary>

@@ -1,7 +1,7 @@
 using Nancy;
 using PdfSharp.Pdf.IO;
 using System;
-using static Server;
+using static POSSvr.Server;
 
 namespace POSSvr
 {

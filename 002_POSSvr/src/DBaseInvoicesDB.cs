@@ -140,7 +140,7 @@ namespace POSSvr
             return invoice;
         }
 
-        protected override DbItems GetInternal(POSLib.SearchOptions searchOptions, DbItem options = null)
+        protected override DbItems GetInternal(SearchOptions searchOptions, DbItem options = null)
         {
             //add search criteria 
             searchOptions.AddFilter(new DbCondition { field = "nufa", op = "!=", value = "0" });
@@ -148,7 +148,7 @@ namespace POSSvr
             var records = dbData.db2.Get(Server.schema.tables["invoices"], searchOptions);
             if (searchOptions.columns.Contains("date") || searchOptions.columns.Contains("*"))
             {
-                foreach (POSLib.DbItem rec in records.items)
+                foreach (DbItem rec in records.items)
                 {
                     try
                     {

@@ -7,7 +7,6 @@ using Nancy.Json;
 using Nancy.ModelBinding;
 using Nancy.Security;
 using Newtonsoft.Json;
-using POSSupport;
 using Formatting = Newtonsoft.Json.Formatting;
 
 namespace POSSvr

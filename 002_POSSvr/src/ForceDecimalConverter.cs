@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using POSLib;
-using RecordsList = POSLib.DbItems;
+using RecordsList = POSSvr.DbItems;
 using System.Linq;
 
 namespace POSSvr

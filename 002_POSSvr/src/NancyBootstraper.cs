@@ -8,12 +8,11 @@ using Nancy.Session;
 using Nancy.Bootstrapper;
 using Nancy.Diagnostics;
 using Nancy.TinyIoc;
-using POSLib.Utils;
+using Nancy.Responses;
 using Newtonsoft.Json;
 using System.Diagnostics;
 using System.Timers;
 using System.Data.Common;
-using POSLib.Exceptions;
 using Trace = System.Diagnostics.Trace;
 
 namespace POSSvr

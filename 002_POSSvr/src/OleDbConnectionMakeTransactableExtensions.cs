@@ -20,6 +20,43 @@ namespace POSSvr
         private static readonly Dictionary<int, List<string>> AlreadyTransactable = new Dictionary<int, List<string>>();
 
         /// <summary>
+        /// A free table takes part in the connection's transaction only once its cursor is marked
+        /// Transactable. The table is opened under an alias when it is not open yet, and each
+        /// connection marks each table once.
+        /// </summary>
+        public static void MakeTransactable(this OleDbConnection connection, string freeTablePath)
+        {
+            string table = OtherExtensionMethods.GetCleanTablePath(freeTablePath).Replace("\"", "");
+            int key = connection.GetHashCode();
+            lock (AlreadyTransactable)
+            {
+                if (AlreadyTransactable.ContainsKey(key) && AlreadyTransactable[key].Contains(table))
+                {
+                    return;
+                }
+            }
+
+            string alias = connection.GetCurrentAlias(table);
+            if (alias == null)
+            {
+                alias = connection.ExecScript(@"
+USE """ + table + @""" IN 0 SHARED AGAIN
+RETURN ALIAS(SELECT(0))
+");
+            }
+            connection.ExecScript("RETURN TRANSFORM(CURSORSETPROP(\"Transactable\", .T., \"" + alias + "\"))");
+
+            lock (AlreadyTransactable)
+            {
+                if (!AlreadyTransactable.ContainsKey(key))
+                {
+                    AlreadyTransactable[key] = new List<string>();
+                }
+                AlreadyTransactable[key].Add(table);
+            }
+        }
+
+        /// <summary>
         /// Returns null when no open alias's DBF path ends with the cleaned table path, including
         /// when no aliases are open at all.
         /// </summary>

@@ -8,7 +8,6 @@ using Nancy.Security;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using PdfSharp.Pdf;
-using POSLib.Drivers;
 using System.Runtime.Serialization;
 
 namespace POSSvr

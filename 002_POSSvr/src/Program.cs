@@ -2,6 +2,8 @@ using System;
 using System.ServiceProcess;
 using System.Reflection;
 using System.Threading;
+using System.Linq;
+using System.Windows.Forms;
 
 namespace POSSvr
 {
@@ -12,6 +14,13 @@ namespace POSSvr
         /// </summary>
         static void Main(string[] args)
         {
+            // The configuration window: FormServer relaunches this program with /openDialog.
+            if (args.Contains("/openDialog"))
+            {
+                Server.Init(false);
+                Application.Run(new FormServer(Server.Config));
+                return;
+            }
             ServiceBase[] servicesToRun = new ServiceBase[] { new POSService() };
 
             // In a console the service is started by hand; otherwise the Service Control Manager

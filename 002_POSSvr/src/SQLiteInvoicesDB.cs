@@ -221,7 +221,7 @@ namespace POSSvr
         {
             DbItem retData = new DbItem();
             Sale sale = (Sale)item;
-            POSLib.DocPaths paths = GenerateDocPaths(POSLib.Translator.Translate(sale.operation_type) + "_" + POSLib.Translator.Translate(sale.document_type), sale.code, false);
+            DocPaths paths = GenerateDocPaths(POSLib.Translator.Translate(sale.operation_type) + "_" + POSLib.Translator.Translate(sale.document_type), sale.code, false);
             // Ticket documents use the ticket layout; every other document type gets the full
             // invoice layout.
             if (sale.document_type == "ticket_doc")

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.Linq;
-using static Server;
+using static POSSvr.Server;
 
 namespace POSSvr
 {

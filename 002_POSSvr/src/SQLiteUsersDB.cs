@@ -2,7 +2,7 @@ using Nancy;
 using Newtonsoft.Json.Linq;
 using System.Data.Common;
 using System.Data.SQLite;
-using static Server;
+using static POSSvr.Server;
 
 namespace POSSvr
 {

@@ -83,7 +83,7 @@ namespace POSSvr
             return this;
         }
 
-        public SearchOptions AddSort(string field, string direction)
+        public SearchOptions AddSort(string field, string direction = "ASC")
         {
             return AddSort(new DbSort(field, direction));
         }

@@ -15,6 +15,7 @@ using System.Reflection;
 using System.Threading;
 using System.Globalization;
 using System.Windows.Forms;
+using Trace = System.Diagnostics.Trace;
 
 namespace POSSvr
 {

@@ -16,7 +16,6 @@ using System.Collections.Concurrent;
 using Nancy.Extensions;
 using System.Reflection;
 using System.Data;
-using Server.src;
 
 namespace POSSvr {
   public class ServerNancyModule : NancyModule {

@@ -1,4 +1,3 @@
-using POSSvr.Printing;
 
 namespace POSSvr
 {

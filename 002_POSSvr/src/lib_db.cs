@@ -447,7 +447,7 @@ namespace POSSvr
             userTables["DELETE"] = new string[0];
         }
 
-        public void Load(IBaseDb db, IBaseDb dbf)
+        public void Load(IBaseDb db, IBaseDb dbf = null)
         {
             foreach (KeyValuePair<string, DbTableSchema> i in tables)
             {

@@ -115,7 +115,8 @@ namespace POSSvrInterface
         /// The orders row as DBaseOrdersDB writes it for its own orders: id and number are the
         /// pedi order number, the client is the invoicing client, the dates join the DBF date and
         /// its HHmm time, and the total is the sum of the lines. An order with nothing served keeps
-        /// articles_pending -1; otherwise it holds the lines still pending.
+        /// articles_pending -1; otherwise it holds the lines still pending, counted as
+        /// BaseSalesDB.GetArticlesPending counts them.
         /// </summary>
         internal static DbItem BuildOrder(string orderId, List<DbItem> lines)
         {
@@ -125,10 +126,13 @@ namespace POSSvrInterface
             bool anyServed = false;
             foreach (DbItem line in lines)
             {
-                total += Convert.ToDecimal(line["total"] ?? 0);
-                decimal served = Convert.ToDecimal(line["served"] ?? 0);
+                total += ToDecimal(line["total"], 0);
+                decimal count = ToDecimal(line["count"], 0);
+                // Without a served column, what was served is the ordered count less what the
+                // line still leaves pending (cantadeja), as DBaseSalesDB keeps it.
+                decimal served = DbItem.IsEmpty(line["served"]) ? count - ToDecimal(line["cantadeja"], count) : ToDecimal(line["served"], 0);
                 if (served != 0) anyServed = true;
-                if (served != Convert.ToDecimal(line["count"] ?? 0) || served == 0) pending++;
+                if (served != count || served == 0) pending++;
             }
             DbItem order = new DbItem();
             order["id"] = orderId;
@@ -136,7 +140,7 @@ namespace POSSvrInterface
             order["code"] = DbItem.IsEmpty(first["order_code"]) ? orderId : first["order_code"].ToString().Trim();
             order["user_id"] = first["user_id"];
             order["client_id"] = DbItem.IsEmpty(first["invoicing_client_id"]) ? first["client_id"] : first["invoicing_client_id"];
-            order["pos_id"] = first["pos_id"].ToString().Trim();
+            order["pos_id"] = DbItem.IsEmpty(first["pos_id"]) ? null : first["pos_id"].ToString().Trim();
             if (first["fecha"] is DateTime) order["date"] = DBaseUtils.FullfillDate((DateTime)first["fecha"], (first["hora"] ?? "").ToString().Trim());
             if (first["fech"] is DateTime) order["delivery_date"] = DBaseUtils.FullfillDate((DateTime)first["fech"], (first["horaentre"] ?? "").ToString().Trim());
             order["total"] = total;
@@ -144,6 +148,14 @@ namespace POSSvrInterface
             order["served"] = anyServed && pending == 0;
             order["document_type"] = "standard_doc";
             return order;
+        }
+
+        /// <summary>
+        /// Null and DBNull fields read as the given value.
+        /// </summary>
+        private static decimal ToDecimal(object value, decimal ifEmpty)
+        {
+            return DbItem.IsEmpty(value) ? ifEmpty : Convert.ToDecimal(value);
         }
     }
 }

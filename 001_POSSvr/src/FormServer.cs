@@ -148,7 +148,7 @@ namespace POSSvr
                 if (dirty)
                 {
                     GetConfigFromGUI();
-                    Server.TreatAndSave(false);
+                    Server.TreatAndSave(true);
                 }
 
                 // update service status and carry out action based on current service status
@@ -338,7 +338,7 @@ namespace POSSvr
             if (dirty)
             {
                 GetConfigFromGUI();
-                Server.TreatAndSave(false);
+                Server.TreatAndSave(true);
                 RestartService();
             }
             this.DialogResult = DialogResult.OK;

@@ -39,9 +39,12 @@ namespace POSSvr
             string alias = connection.GetCurrentAlias(table);
             if (alias == null)
             {
+                // USE ... IN 0 would not select the new work area, so SELECT 0 selects the lowest
+                // free one first and ALIAS() names the table opened there.
                 alias = connection.ExecScript(@"
-USE """ + table + @""" IN 0 SHARED AGAIN
-RETURN ALIAS(SELECT(0))
+SELECT 0
+USE """ + table + @""" SHARED AGAIN
+RETURN ALIAS()
 ");
             }
             connection.ExecScript("RETURN TRANSFORM(CURSORSETPROP(\"Transactable\", .T., \"" + alias + "\"))");

@@ -83,6 +83,12 @@ namespace POSSvr
             // Nancy's JSON size limit is raised to 409,600 characters (1024 × 400) so larger
             // payloads, such as base64 image uploads, can be serialised.
             JsonSettings.MaxJsonLength = 1024*400; 
+            // PDFsharp draws the documents with the fonts this resolver finds; it is set once per
+            // process.
+            if (PdfSharp.Fonts.GlobalFontSettings.FontResolver == null)
+            {
+                PdfSharp.Fonts.GlobalFontSettings.FontResolver = new LiberationFontResolver();
+            }
 
             string installDir = PosUtils.GetInstallDir(); //On web and service executable folder
             Trace.WriteLine("POSServer: Init: serverFolder: " + installDir);
@@ -1815,8 +1821,8 @@ namespace POSSvr
                     root["name"] = "admin";
                     root["email"] = "admin@shopserver.example";
                     root["role"] = "admin";
-                    root["pwd"] = SecurePasswordHasher.Hash("admin");
-                    long user_id = Convert.ToInt32(db["users"].Insert(root));
+                    root["pwd"] = "admin";
+                    long user_id = Convert.ToInt32(db["users"].Insert(root)["id"]);
                     try
                     {
                         DbItems privileges = db["privileges"].Get();
@@ -1874,7 +1880,7 @@ namespace POSSvr
                         DbItem serie = new DbItem();
                         serie["name"] = Translator.Translate("Default Serie");
                         serie["base"] = "0";
-                        serieId = Convert.ToInt32(db["series"].Insert(serie));
+                        serieId = Convert.ToInt32(db["series"].Insert(serie)["id"]);
                     }
                     else
                     {
@@ -1901,7 +1907,7 @@ namespace POSSvr
                         storeroomObj["id"] = "1";
                         storeroomObj["name"] = Translator.Translate("Default Storeroom");
                         storeroomObj["description"] = "";
-                        storeroomId = Convert.ToInt32(storeroom.Insert(storeroomObj));
+                        storeroomId = Convert.ToInt32(storeroom.Insert(storeroomObj)["id"]);
                     }
                     else
                     {
@@ -1961,7 +1967,7 @@ namespace POSSvr
                         clientObj["rate_id"] = rateId;
                         clientObj["sale_spot"] = true;
                         clientObj["serie_id"] = serieId;
-                        clientId = Convert.ToInt32(client.Insert(clientObj));
+                        clientId = Convert.ToInt32(client.Insert(clientObj)["id"]);
                     }
                     else
                     {
@@ -2003,7 +2009,7 @@ namespace POSSvr
                         DbItem pointOfSale = new DbItem();
                         pointOfSale["id"] = "1";
                         pointOfSale["name"] = "Family 0";
-                        long family_id = Convert.ToInt32(db["families"].Insert(pointOfSale));
+                        long family_id = Convert.ToInt32(db["families"].Insert(pointOfSale)["id"]);
                         Debug.WriteLine("Install: Default Family id: " + family_id);
                     }
                 }

@@ -69,17 +69,19 @@ namespace Tests
             Server.Config.databaseType = "sqlite";
             Server.Config.Server.ServerFolder = PosUtils.GetInstallDir();
             Server.Config.Server.DatabaseFolder = folder + "/";
-            BaseDbData data = new BaseDbData(false);
-            DbTableSchema users = Server.schema.tables["users"];
-            data.db.UpdateId(users, "name:admin", new DbItem { ["pwd"] = SecurePasswordHasher.Hash("forgotten") }, null);
+            // An install after its first start: one enterprise, and an admin whose password was changed.
+            SQLiteDB setup = new SQLiteDB(Path.Combine(folder, "server.db"));
+            Server.ExecuteCommand(setup, "INSERT INTO enterprises (name) VALUES ('Shop')");
+            Server.ExecuteCommand(setup, "INSERT INTO users (name, role, pwd) VALUES ('admin', 'admin', '" + SecurePasswordHasher.Hash("forgotten") + "')");
 
             // The update of FormServer's "Reset admin password", after its confirmation box.
+            BaseDbData dataFinder = new BaseDbData(false);
             DbItem user = new DbItem();
             user["role"] = "admin";
             user["pwd"] = SecurePasswordHasher.Hash("admin");
-            long ret = new BaseDbData(false).db.UpdateId(Server.schema.tables["users"], "name:admin", user, null);
+            long ret = dataFinder.db.UpdateId(Server.schema.tables["users"], "name:admin", user, null);
 
-            DbItems admins = data.db.Get(users, new SearchOptions().AddFilter("name", "=", "admin"), null);
+            DbItems admins = dataFinder.db.Get(Server.schema.tables["users"], new SearchOptions().AddFilter("name", "=", "admin"), null);
             Assert.Equal(1L, ret);
             Assert.True(SecurePasswordHasher.Verify("admin", (string)admins.items[0]["pwd"]));
         }

@@ -72,7 +72,7 @@ namespace POSSvr
                 foreach (DbItem sold in saleArticles.items)
                 {
                     // A stored row whose article_id_name value is null throws here.
-                    if (sold[article_id_name].ToString() == article[article_id_name].ToString())
+                    if (sold[article_id_name]?.ToString() == article[article_id_name].ToString())
                     {
                         is_in_sale = true;
                         break;

@@ -23,7 +23,7 @@ namespace POSSvr
             result.document_type = ((string)result["document_type"] == "order_ticket" ? "ticket_doc" : (string)result["document_type"]);
             result.order_id = result.id;
             result.client = Server.db["clients"].GetId(result.client_id, "*");
-            result.pos = Server.db["storerooms"].GetId(result.pos_id, "*");
+            result.pos = Server.db["points_of_sales"].GetId(result.pos_id, "*");
             result.articles = Server.db["articles_ordered"].Get(new SearchOptions()
             {
                 filters = new DbCondition[]

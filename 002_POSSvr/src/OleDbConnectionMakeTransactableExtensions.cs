@@ -84,7 +84,7 @@ ENDIF
 cList = cTable + ': '
 
 FOR nIndex = 1 TO nAliasCount
-    cAlias = aUsedAliases[1, 1]
+    cAlias = aUsedAliases[nIndex, 1]
     cDbf = LOWER(DBF(cAlias))
 
     cCheck = RIGHT(ADDBS(JUSTPATH(cDbf)) + JUSTSTEM(cDbf), LEN(cTable))

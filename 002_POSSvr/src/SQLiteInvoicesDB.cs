@@ -174,6 +174,7 @@ namespace POSSvr
                 retData["client_id"] = itemData["client_id"];
                 retData["pos_id"] = itemData["pos_id"];
                 retData["serie_id"] = itemData["serie_id"];
+                retData["date"] = itemData["date"];
                 retData["document_type"] = "standard_doc";
                 retData["comment"] = itemData["comment"];
                 // Totals start at zero. The real values are computed once the notes' articles are

@@ -82,6 +82,7 @@ namespace POSSvr
 			noteEntity.Merge(Server.db["notes"].Set(ref id, noteEntity), true, false);
 
 			noteEntity["modified_orders"] = this.SetArticlesSold(noteEntity["id"], null, note);
+			InsertPayment(null, noteEntity["id"], null, note);
 			
 			return noteEntity;
 		}

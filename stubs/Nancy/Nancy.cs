@@ -33,9 +33,10 @@ namespace Nancy
     }
 
     /// <summary>
-    /// One value of a DynamicDictionary; an absent key gives a value whose Value is null.
+    /// One value of a DynamicDictionary; an absent key gives a value whose Value is null. As in
+    /// Nancy 1.x it is IConvertible, so a query value passed on as object binds as a parameter.
     /// </summary>
-    public class DynamicDictionaryValue : DynamicObject
+    public class DynamicDictionaryValue : DynamicObject, IConvertible
     {
         private readonly object value;
 
@@ -117,6 +118,28 @@ namespace Nancy
         {
             return !(a == b);
         }
+
+        public TypeCode GetTypeCode()
+        {
+            return value == null ? TypeCode.Empty : Type.GetTypeCode(value.GetType());
+        }
+
+        public bool ToBoolean(IFormatProvider provider) { return (bool)ConvertTo(typeof(bool)); }
+        public byte ToByte(IFormatProvider provider) { return (byte)ConvertTo(typeof(byte)); }
+        public char ToChar(IFormatProvider provider) { return (char)ConvertTo(typeof(char)); }
+        public DateTime ToDateTime(IFormatProvider provider) { return (DateTime)ConvertTo(typeof(DateTime)); }
+        public decimal ToDecimal(IFormatProvider provider) { return (decimal)ConvertTo(typeof(decimal)); }
+        public double ToDouble(IFormatProvider provider) { return (double)ConvertTo(typeof(double)); }
+        public short ToInt16(IFormatProvider provider) { return (short)ConvertTo(typeof(short)); }
+        public int ToInt32(IFormatProvider provider) { return (int)ConvertTo(typeof(int)); }
+        public long ToInt64(IFormatProvider provider) { return (long)ConvertTo(typeof(long)); }
+        public sbyte ToSByte(IFormatProvider provider) { return (sbyte)ConvertTo(typeof(sbyte)); }
+        public float ToSingle(IFormatProvider provider) { return (float)ConvertTo(typeof(float)); }
+        public string ToString(IFormatProvider provider) { return ToString(); }
+        public object ToType(Type conversionType, IFormatProvider provider) { return ConvertTo(conversionType); }
+        public ushort ToUInt16(IFormatProvider provider) { return (ushort)ConvertTo(typeof(ushort)); }
+        public uint ToUInt32(IFormatProvider provider) { return (uint)ConvertTo(typeof(uint)); }
+        public ulong ToUInt64(IFormatProvider provider) { return (ulong)ConvertTo(typeof(ulong)); }
 
         public static implicit operator string(DynamicDictionaryValue v) { return v == null ? null : (string)v.ConvertTo(typeof(string)); }
         public static implicit operator int(DynamicDictionaryValue v) { return (int)v.ConvertTo(typeof(int)); }

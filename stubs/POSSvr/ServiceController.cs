@@ -17,6 +17,7 @@ namespace POSSvr
         private readonly string lockFile;
         private ServiceControllerStatus? status;
         private DateTime startRequested = DateTime.MinValue;
+        private int pidBeforeStart;
         private int stopRequestedPid;
 
         public string ServiceName { get; }
@@ -61,6 +62,7 @@ namespace POSSvr
             info.UseShellExecute = false;
             info.WorkingDirectory = exeDir;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            pidBeforeStart = ReadPid();
             using (Process host = Process.Start(info))
             {
                 host.WaitForExit();
@@ -111,8 +113,9 @@ namespace POSSvr
             {
                 return pid == stopRequestedPid ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Running;
             }
-            // The host forks into the background and writes the lock file a moment later.
-            if ((DateTime.Now - startRequested).TotalSeconds < 10)
+            // The host forks into the background and writes its pid a moment later; a host that
+            // wrote it and ended since has stopped.
+            if (pid == pidBeforeStart && (DateTime.Now - startRequested).TotalSeconds < 10)
             {
                 return ServiceControllerStatus.StartPending;
             }

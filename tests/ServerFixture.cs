@@ -1,0 +1,86 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using POSLib;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the POS server once with mono-service, as the README does, on fresh copies of the
+    /// program's database and log and on its own port, and logs in as admin.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        public const int Port = 18090;
+        public readonly string Folder = PosUtils.GetInstallDir().TrimEnd('\\');
+        public readonly HttpClient Admin;
+        private readonly Process process;
+
+        public ServerFixture()
+        {
+            string source = Path.Combine(Folder, "..", "..", "..", "002_POSSvr");
+            File.Copy(Path.Combine(source, "db", "server.db"), Path.Combine(Folder, "db", "server.db"), true);
+            File.Copy(Path.Combine(source, "log", "log.db"), Path.Combine(Folder, "log", "log.db"), true);
+            JObject config = JObject.Parse(File.ReadAllText(Path.Combine(source, "config", "config.json")));
+            config["Server"]["ServerPort"] = Port;
+            File.WriteAllText(Path.Combine(Folder, "config", "config.json"), config.ToString());
+            // A lock file left by a killed server makes mono-service refuse to start.
+            File.Delete(Path.Combine(Folder, "tests.lock"));
+            ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Folder, "tests.lock") + " POSSvr.exe") { WorkingDirectory = Folder, UseShellExecute = false };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            process = Process.Start(info);
+            for (int i = 0; i < 120 && Admin == null; i++)
+            {
+                Thread.Sleep(500);
+                try
+                {
+                    Admin = Login("admin", "admin");
+                }
+                catch (AggregateException)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stops the server the way the README does, so that it removes its lock file.
+        /// </summary>
+        public void Dispose()
+        {
+            Process.Start("kill", process.Id.ToString()).WaitForExit();
+            process.WaitForExit(10000);
+        }
+
+        /// <summary>
+        /// A client carrying the user's token and session cookie.
+        /// </summary>
+        public HttpClient Login(string user, string pwd)
+        {
+            HttpClient client = NewClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", client.GetStringAsync("server/login/?user=" + user + "&pwd=" + pwd).Result);
+            return client;
+        }
+
+        public HttpClient NewClient()
+        {
+            return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri("http://localhost:" + Port + "/") };
+        }
+
+        public static StringContent Json(string json)
+        {
+            return new StringContent(json, Encoding.UTF8, "application/json");
+        }
+    }
+
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+}

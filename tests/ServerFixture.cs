@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -31,6 +32,14 @@ namespace Tests
             JObject config = JObject.Parse(File.ReadAllText(Path.Combine(source, "config", "config.json")));
             config["Server"]["ServerPort"] = Port;
             File.WriteAllText(Path.Combine(Folder, "config", "config.json"), config.ToString());
+            // An operation and a log file from 2020, for the log cleaning that runs at start.
+            using (SQLiteConnection log = new SQLiteConnection("Data Source=" + Path.Combine(Folder, "log", "log.db")))
+            {
+                log.Open();
+                new SQLiteCommand("insert into operations (operation, time, user, tableName) values ('Get', '2020-01-01 00:00:00', 'admin', 'old')", log).ExecuteNonQuery();
+            }
+            File.WriteAllText(Path.Combine(Folder, "log", "old.txt"), "");
+            File.SetLastWriteTime(Path.Combine(Folder, "log", "old.txt"), new DateTime(2020, 1, 1));
             // A lock file left by a killed server makes mono-service refuse to start.
             File.Delete(Path.Combine(Folder, "tests.lock"));
             ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Folder, "tests.lock") + " POSSvr.exe") { WorkingDirectory = Folder, UseShellExecute = false };

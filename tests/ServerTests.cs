@@ -167,6 +167,22 @@ namespace Tests
         }
 
         [Fact]
+        public void RemovesLogEntriesAndFilesOlderThanLogOperationsDays()
+        {
+            string oldLog = Path.Combine(server.Folder, "log", "old.txt");
+            for (int i = 0; i < 50 && File.Exists(oldLog); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.False(File.Exists(oldLog));
+            using (SQLiteConnection log = new SQLiteConnection("Data Source=" + Path.Combine(server.Folder, "log", "log.db")))
+            {
+                log.Open();
+                Assert.Equal(0L, (long)new SQLiteCommand("select count(*) from operations where tableName = 'old'", log).ExecuteScalar());
+            }
+        }
+
+        [Fact]
         public void StoresUserPasswordsHashed()
         {
             long id = (long)Post(server.Admin, "db/users/", "{\"name\":\"fred\",\"email\":\"fred@shop.es\",\"role\":\"user\",\"pwd\":\"fredpw\"}")["id"];

@@ -2,9 +2,11 @@ using System;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -19,7 +21,11 @@ namespace Tests
     /// </summary>
     public class ServerFixture : IDisposable
     {
-        public const int Port = 18090;
+        /// <summary>
+        /// The server refuses a port that still holds connections of an earlier run, so the first
+        /// port from 18090 without any is taken.
+        /// </summary>
+        public readonly int Port = Enumerable.Range(18090, 100).First(p => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.LocalEndPoint.Port == p));
         public readonly string Folder = PosUtils.GetInstallDir().TrimEnd('\\');
         public readonly HttpClient Admin;
         private readonly Process process;

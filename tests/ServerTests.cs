@@ -88,6 +88,7 @@ namespace Tests
         {
             JObject enterprise = JObject.Parse(server.Admin.GetStringAsync("server/enterprise/").Result);
             enterprise["phone"] = "972 000 111";
+            enterprise["fiscal_id"] = "B17000111";
             Post(server.Admin, "server/enterprise/", enterprise.ToString());
             Assert.Equal("972 000 111", (string)JObject.Parse(File.ReadAllText(Path.Combine(server.Folder, "config", "enterprise.json")))["phone"]);
             Assert.Equal("972 000 111", (string)JObject.Parse(server.Admin.GetStringAsync("server/enterprise/").Result)["phone"]);

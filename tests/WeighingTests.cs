@@ -67,8 +67,22 @@ namespace Tests
             Run("OnStart");
             Assert.Equal("STARTED", Get(18091, "/getStatus"));
             WriteConfig("NONE", 18092, true);
-            client.GetAsync("http://localhost:18091/reload").Wait();
-            Assert.Equal("SIMULATING", Get(18092, "/getStatus"));
+            // Stopping the host ends the reload request itself, as HttpListener.Stop does, so the
+            // new host is waited for.
+            client.GetAsync("http://localhost:18091/reload").ContinueWith(t => { }).Wait();
+            string status = null;
+            for (int i = 0; i < 50 && status == null; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                try
+                {
+                    status = Get(18092, "/getStatus");
+                }
+                catch (AggregateException)
+                {
+                }
+            }
+            Assert.Equal("SIMULATING", status);
             Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("http://localhost:18092/tare").Result.StatusCode);
         }
     }

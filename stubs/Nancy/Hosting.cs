@@ -173,7 +173,7 @@ namespace Nancy.Hosting.Self
         }
 
         /// <summary>
-        /// Stops listening; requests already being answered still get their answer.
+        /// Stops listening; as with HttpListener.Stop, requests still being answered are ended.
         /// </summary>
         public void Stop()
         {

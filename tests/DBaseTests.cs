@@ -186,12 +186,7 @@ namespace Tests
 
         private static string FindSchema(string file)
         {
-            for (DirectoryInfo d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-            {
-                string path = Path.Combine(d.FullName, "002_POSSvr", "schemas", file);
-                if (File.Exists(path)) return path;
-            }
-            throw new FileNotFoundException(file);
+            return Path.Combine(ServerFixture.Source, "schemas", file);
         }
     }
 }

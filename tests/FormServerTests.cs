@@ -65,7 +65,7 @@ namespace Tests
         {
             string folder = NewFolder();
             // The program's empty database as it ships; the one in the output folder may be in use.
-            File.Copy(Path.Combine(PosUtils.GetInstallDir().TrimEnd('\\'), "..", "..", "..", "002_POSSvr", "db", "server.db"), Path.Combine(folder, "server.db"));
+            File.Copy(Path.Combine(ServerFixture.Source, "db", "server.db"), Path.Combine(folder, "server.db"));
             Server.Config = JsonConvert.DeserializeObject<ServerConfig>(File.ReadAllText(PosUtils.GetInstallDir() + "config\\config.json"));
             Server.Config.databaseType = "sqlite";
             Server.Config.Server.ServerFolder = PosUtils.GetInstallDir();

@@ -30,12 +30,16 @@ namespace Tests
         public readonly HttpClient Admin;
         private readonly Process process;
 
+        /// <summary>
+        /// The server's files as they ship, in the source tree.
+        /// </summary>
+        public static readonly string Source = Path.Combine(PosUtils.GetInstallDir().TrimEnd('\\'), "..", "..", "..", "002_POSSvr");
+
         public ServerFixture()
         {
-            string source = Path.Combine(Folder, "..", "..", "..", "002_POSSvr");
-            File.Copy(Path.Combine(source, "db", "server.db"), Path.Combine(Folder, "db", "server.db"), true);
-            File.Copy(Path.Combine(source, "log", "log.db"), Path.Combine(Folder, "log", "log.db"), true);
-            JObject config = JObject.Parse(File.ReadAllText(Path.Combine(source, "config", "config.json")));
+            File.Copy(Path.Combine(Source, "db", "server.db"), Path.Combine(Folder, "db", "server.db"), true);
+            File.Copy(Path.Combine(Source, "log", "log.db"), Path.Combine(Folder, "log", "log.db"), true);
+            JObject config = JObject.Parse(File.ReadAllText(Path.Combine(Source, "config", "config.json")));
             config["Server"]["ServerPort"] = Port;
             File.WriteAllText(Path.Combine(Folder, "config", "config.json"), config.ToString());
             // An operation and a log file from 2020, for the log cleaning that runs at start.

@@ -138,7 +138,7 @@ namespace Nancy.Hosting.Self
         {
             Assembly caller = Assembly.GetCallingAssembly();
             Type bootstrapper = new[] { caller }.Concat(AppDomain.CurrentDomain.GetAssemblies())
-                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                .SelectMany(TinyIoCContainer.TypesOf)
                 .FirstOrDefault(t => typeof(DefaultNancyBootstrapper).IsAssignableFrom(t) && t != typeof(DefaultNancyBootstrapper) && !t.IsAbstract);
             engine = new NancyEngine((DefaultNancyBootstrapper)Activator.CreateInstance(bootstrapper ?? typeof(DefaultNancyBootstrapper)));
             foreach (Uri uri in baseUris)

@@ -95,10 +95,25 @@ namespace Nancy.TinyIoc
                 return type;
             }
             Type[] found = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                .SelectMany(TypesOf)
                 .Where(t => type.IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface)
                 .ToArray();
             return found.Length == 1 ? found[0] : null;
+        }
+
+        /// <summary>
+        /// The types of an assembly, less those that cannot be loaded.
+        /// </summary>
+        internal static Type[] TypesOf(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null).ToArray();
+            }
         }
 
         internal object Construct(Type type)

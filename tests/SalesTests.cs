@@ -29,7 +29,7 @@ namespace Tests
             return client.PostAsync(url, ServerFixture.Json(json)).Result;
         }
 
-        private JObject Post(string url, string json)
+        internal JObject Post(string url, string json)
         {
             HttpResponseMessage response = Send(server.Admin, url, json);
             string body = response.Content.ReadAsStringAsync().Result;
@@ -37,7 +37,7 @@ namespace Tests
             return JObject.Parse(body);
         }
 
-        private JObject Get(string url)
+        internal JObject Get(string url)
         {
             return JObject.Parse(server.Admin.GetStringAsync(url).Result);
         }
@@ -61,7 +61,7 @@ namespace Tests
             return (long)Get("db/taxes/")["items"].First(t => (decimal)t["tax100"] == tax100)["id"];
         }
 
-        private long NewClient(string name)
+        internal long NewClient(string name)
         {
             return (long)Post("db/clients/", "{\"name\":\"" + name + "\",\"fiscal_id\":\"B17000001\",\"address\":\"Carrer Major 1\",\"city\":\"Girona\",\"postal_code\":\"17001\",\"state\":\"GI\",\"country\":\"ES\",\"phone1\":\"972000000\",\"email\":\"shop@bar.es\",\"rate_id\":1,\"serie_id\":1}")["id"];
         }
@@ -74,7 +74,7 @@ namespace Tests
         /// <summary>
         /// An article with its stock row in storeroom 1 and its price in the default rate.
         /// </summary>
-        private long NewArticle(string code, string name, decimal tax100, decimal cost, decimal price, decimal stock)
+        internal long NewArticle(string code, string name, decimal tax100, decimal cost, decimal price, decimal stock)
         {
             long id = (long)Post("db/articles/", "{\"code\":\"" + code + "\",\"name\":\"" + name + "\",\"cost_price\":" + cost + ",\"tax_id\":" + TaxId(tax100) + "}")["id"];
             Post("db/stocks/", "{\"article_id\":" + id + ",\"storeroom_id\":1,\"stock\":" + stock + "}");
@@ -82,12 +82,12 @@ namespace Tests
             return id;
         }
 
-        private string Line(long article, decimal price, decimal count, decimal tax100, string extra = "")
+        internal string Line(long article, decimal price, decimal count, decimal tax100, string extra = "")
         {
             return "{\"article_id\":" + article + ",\"code\":\"C" + article + "\",\"name\":\"Article " + article + "\",\"price\":" + price + ",\"count\":" + count + ",\"tax_id\":" + TaxId(tax100) + extra + "}";
         }
 
-        private string Sale(long client, string extra, params string[] lines)
+        internal string Sale(long client, string extra, params string[] lines)
         {
             return "{\"operation_type\":\"sale\",\"document_type\":\"standard_doc\",\"user_id\":1,\"client_id\":" + client + ",\"pos_id\":\"1\",\"serie_id\":1" + extra + ",\"articles\":{\"items\":[" + string.Join(",", lines) + "]}}";
         }
@@ -140,6 +140,10 @@ namespace Tests
             Assert.Single(Rows("articles_sold", "invoice_id", invoiceId));
             Assert.Equal(97m, Stock(coffee));
             Assert.Equal(12.1m, (decimal)Rows("payments", "invoice_id", invoiceId).Single()["payed_amount"]);
+
+            Assert.Equal(HttpStatusCode.OK, server.Admin.DeleteAsync("db/sale_notes_documents/" + noteId).Result.StatusCode);
+            Assert.Empty(Rows("articles_sold", "note_id", noteId));
+            Assert.Equal(99m, Stock(coffee));
         }
 
         [Fact]
@@ -147,6 +151,8 @@ namespace Tests
         {
             long client = NewClient("S8 Privileges");
             long coffee = NewArticle("S8-PRV", "Coffee", 21, 5, 10, 100);
+            Assert.Equal(10.89m, (decimal)Post("db/sale_notes_documents/", Sale(client, "", Line(coffee, 10, 1, 21, ",\"discount100\":10")))["total"]);
+            Assert.Equal(9.68m, (decimal)Post("db/sale_invoices_documents/", Sale(client, "", Line(coffee, 8, 1, 21, ",\"price_forced\":true")))["total"]);
             Post("db/users/", "{\"name\":\"gina\",\"email\":\"gina@shop.es\",\"role\":\"user\",\"pwd\":\"ginapw\"}");
             HttpClient gina = server.Login("gina", "ginapw");
 
@@ -155,7 +161,7 @@ namespace Tests
             Assert.Equal("user_can_not_make_discounts", discount.Content.ReadAsStringAsync().Result);
             HttpResponseMessage forced = Send(gina, "db/sale_invoices_documents/", Sale(client, "", Line(coffee, 8, 1, 21, ",\"price_forced\":true")));
             Assert.Equal("user_can_not_change_prices", forced.Content.ReadAsStringAsync().Result);
-            Assert.Equal(100m, Stock(coffee));
+            Assert.Equal(98m, Stock(coffee));
             Assert.Equal(HttpStatusCode.OK, Send(gina, "db/sale_notes_documents/", Sale(client, "", Line(coffee, 10, 1, 21))).StatusCode);
         }
 
@@ -177,6 +183,10 @@ namespace Tests
             Assert.Equal(6m, (decimal)Get("db/articles/" + coffee + "/")["cost_price"]);
             decimal margin = (decimal)Get("db/rates/1/")["margin"];
             Assert.Equal(6m * (1 + margin / 100), (decimal)Rows("prices", "article_id", coffee).Single(p => (long)p["rate_id"] == 1)["price"]);
+
+            Assert.Equal(HttpStatusCode.OK, server.Admin.DeleteAsync("db/purchase_invoices_documents/" + invoice["id"]).Result.StatusCode);
+            Assert.Empty(Rows("articles_purchased", "invoice_id", (long)invoice["id"]));
+            Assert.Equal(30m, Stock(coffee));
         }
 
         [Fact]
@@ -209,6 +219,7 @@ namespace Tests
             Assert.Equal(2, ((JObject)invoice["note_ids"]).Count);
             Assert.Equal(new DateTime(2020, 3, 31, 12, 0, 0), (DateTime)invoice["date"]);
             Assert.Equal(invoiceId, (long)Get("db/notes/" + first + "/")["invoice_id"]);
+            Assert.Equal("can_not_delete_invoiced_note", server.Admin.DeleteAsync("db/sale_notes_documents/" + first).Result.Content.ReadAsStringAsync().Result);
             Assert.Equal(invoiceId.ToString(), (string)Get("db/billings/" + billing["id"] + "/")["invoices"]);
 
             JObject all = Get("server/billing/?client_id=(all)&begin_date=2020-04-01T00:00:00&end_date=2020-04-30T23:59:59&billing_date=2020-04-30T12:00:00&user_id=1&pos_id=1");
@@ -393,6 +404,40 @@ namespace Tests
             {
                 Server.enterprise = enterprise;
             }
+        }
+    }
+
+    /// <summary>
+    /// A restart of the server started by its own ServerFixture on a new database: what was written
+    /// before is there after, and writes go on.
+    /// </summary>
+    public class RestartTests : IClassFixture<ServerFixture>
+    {
+        private readonly ServerFixture server;
+
+        public RestartTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void KeepsTheEnterpriseAndTheDocumentsAcrossARestartAndWritesOn()
+        {
+            SalesTests sales = new SalesTests(server);
+            long client = sales.NewClient("Restart Bar");
+            long coffee = sales.NewArticle("RS-COF", "Coffee", 21, 5, 10, 100);
+            long note = (long)sales.Post("db/sale_notes_documents/", sales.Sale(client, "", sales.Line(coffee, 10, 1, 21)))["id"];
+            JObject enterprise = sales.Get("server/enterprise/");
+            enterprise["phone"] = "972 000 222";
+            sales.Post("server/enterprise/", enterprise.ToString());
+
+            server.Restart();
+            long after = sales.NewClient("After Restart");
+
+            server.Restart();
+            Assert.Equal(1L, (long)sales.Get("db/notes/" + note + "/")["number"]);
+            Assert.Equal("After Restart", (string)sales.Get("db/clients/" + after + "/")["name"]);
+            Assert.Equal("972 000 222", (string)sales.Get("server/enterprise/")["phone"]);
         }
     }
 }

@@ -21,19 +21,24 @@ namespace Tests
     /// </summary>
     public class ServerFixture : IDisposable
     {
-        /// <summary>
-        /// The server refuses a port that still holds connections of an earlier run, so the first
-        /// port from 18090 without any is taken.
-        /// </summary>
-        public readonly int Port = Enumerable.Range(18090, 100).First(p => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.LocalEndPoint.Port == p));
+        public readonly int Port = FreePort();
         public readonly string Folder = PosUtils.GetInstallDir().TrimEnd('\\');
-        public readonly HttpClient Admin;
-        private readonly Process process;
+        public HttpClient Admin { get; private set; }
+        private Process process;
 
         /// <summary>
         /// The server's files as they ship, in the source tree.
         /// </summary>
         public static readonly string Source = Path.Combine(PosUtils.GetInstallDir().TrimEnd('\\'), "..", "..", "..", "002_POSSvr");
+
+        /// <summary>
+        /// The server refuses a port that still holds connections of an earlier run, so the first
+        /// port from 18090 without any is taken.
+        /// </summary>
+        public static int FreePort()
+        {
+            return Enumerable.Range(18090, 100).First(p => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.LocalEndPoint.Port == p));
+        }
 
         public ServerFixture()
         {
@@ -50,6 +55,12 @@ namespace Tests
             }
             File.WriteAllText(Path.Combine(Folder, "log", "old.txt"), "");
             File.SetLastWriteTime(Path.Combine(Folder, "log", "old.txt"), new DateTime(2020, 1, 1));
+            Start();
+        }
+
+        private void Start()
+        {
+            Admin = null;
             // A lock file left by a killed server makes mono-service refuse to start.
             File.Delete(Path.Combine(Folder, "tests.lock"));
             ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Folder, "tests.lock") + " POSSvr.exe") { WorkingDirectory = Folder, UseShellExecute = false };
@@ -75,6 +86,17 @@ namespace Tests
         {
             Process.Start("kill", process.Id.ToString()).WaitForExit();
             process.WaitForExit(10000);
+        }
+
+        /// <summary>
+        /// Stops the server, closes the client's connections to it, which leaves them in TIME_WAIT
+        /// on the server's port, and starts it again at once on the same files and port.
+        /// </summary>
+        public void Restart()
+        {
+            Dispose();
+            Admin.Dispose();
+            Start();
         }
 
         /// <summary>

@@ -322,7 +322,7 @@ namespace POSSvr
                 labelSecondary.Visible = true;
                 textBoxDbFolderSecondary.Visible = true;
                 buttonDbDir2.Visible = true;
-                increaseRatesPrecissionToolStripMenuItem.Visible = importOrdersToolStripMenuItem.Visible = true;
+                increaseRatesPrecissionToolStripMenuItem.Visible = adjunstSoldArticlesDatesToolStripMenuItem.Visible = importOrdersToolStripMenuItem.Visible = true;
             }
             if (!initializing) dirty = true;
         }
@@ -435,9 +435,16 @@ namespace POSSvr
             // The password becomes "admin", stored hashed.
             user["pwd"] = SecurePasswordHasher.Hash("admin");
             // Updates the user matched by "name:admin". A result of 1 means it was found and
-            // updated, 0 means no such user and leads to an insert, and anything else is a
-            // failure.
-            long ret = dataFinder.db.UpdateId(Server.schema.tables["users"], "name:admin", user, null);
+            // updated, 0 (UpdateId throws when no row matches) means no such user and leads to an
+            // insert, and anything else is a failure.
+            long ret = 0;
+            try
+            {
+                ret = dataFinder.db.UpdateId(Server.schema.tables["users"], "name:admin", user, null);
+            }
+            catch (Exception exc) when (exc.Message == "update_failed_zero_items_updated")
+            {
+            }
             if (ret == 1)
             {
                 MessageBox.Show(Translator.Translate("admin_pwd_reseted"), "", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -446,7 +453,7 @@ namespace POSSvr
             {
                 // if admin user does not exist, then create it
                 user["name"] = "admin";
-                user["name"] = "admin@shop.example";
+                user["email"] = "admin@shop.example";
                 var newId2 = dataFinder.db.Insert(Server.schema.tables["users"], user, null);
                 // An id of "0" from Insert means no row was created.
                 if (newId2.ToString() != "0") MessageBox.Show(Translator.Translate("admin_pwd_reseted") + " id:" + newId2, "", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -729,7 +729,7 @@ namespace POSSvr
                 Server.Debug.WriteLine("DbBase: Max: query: " + PosServerUtils.GetCommandText(cmd));
 
                 var qresult = cmd.ExecuteScalar();
-                result = (qresult is System.DBNull || qresult == null) ? 1 : Convert.ToDecimal(qresult);
+                result = (qresult is System.DBNull || qresult == null) ? 0 : Convert.ToDecimal(qresult);
 
                 Server.Debug.WriteLine("DbBase: Count: result: " + result.ToString());
             } catch (Exception exc) {

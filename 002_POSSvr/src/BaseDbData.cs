@@ -52,13 +52,13 @@ namespace POSSvr
             if (install)
                 Server.PreInstall();
             Server.LoadSchema();
-            Server.LoadData();
 
             Server.db = new DbManager(Server.schema, Server.dbData);
             if (install)
             {
                 Server.Install();
             }
+            Server.LoadData();
 
             Server.LoadEnterprise();
 

@@ -36,8 +36,8 @@ namespace POSSvr
                     next_id = GetBaseSerie(serie_id);
             if (column == null)
                 column = table.id;
-            // Max throws on an empty table (a null cast to long), and the exception is swallowed,
-            // so the first row gets the series base, or -1 without a series.
+            // Max gives 0 on an empty table, so the first row gets the series base, or 1 without
+            // a series.
             try
             {
                 long new_id = (long)Server.db[table.name].Max(column) + 1;
@@ -71,7 +71,6 @@ namespace POSSvr
                 bool is_in_sale = false;
                 foreach (DbItem sold in saleArticles.items)
                 {
-                    // A stored row whose article_id_name value is null throws here.
                     if (sold[article_id_name]?.ToString() == article[article_id_name].ToString())
                     {
                         is_in_sale = true;

@@ -10,7 +10,7 @@ namespace POSSvr
     class BaseOrdersDB : BaseSalesDB
     {
         /// <summary>
-        /// A full read ("*") builds a Sale with client, storeroom, lines, payments and linked note
+        /// A full read ("*") builds a Sale with client, point of sale, lines, payments and linked note
         /// and invoice codes. Any other column list is a plain row read.
         /// </summary>
         protected override DbItem GetIdInternal(object id, string columns, DbItem options = null)

@@ -200,8 +200,8 @@ namespace POSSvr
         }
 
         /// <summary>
-        /// Reverses stock for lines whose note_id equals this id, removes those lines, then deletes
-        /// the row.
+        /// Reverses stock in the point of sale's storeroom for lines whose invoice_id equals this id,
+        /// removes those lines, then deletes the row.
         /// </summary>
         protected override long DeleteIdInternal(object id, DbItem options = null)
         {
@@ -211,7 +211,7 @@ namespace POSSvr
                 filters = new DbCondition[] {
                     new DbCondition()
                     {
-                        field = "note_id",
+                        field = "invoice_id",
                         op = "=",
                         value = id
                     }
@@ -219,14 +219,14 @@ namespace POSSvr
             } );
             foreach (DbItem item in aux.items )
             {
-                AdjustArticleStock(item["article_id"], invoice["storeroom_id"], -(decimal)item["count"]);
+                AdjustArticleStock(item["article_id"], Server.db["points_of_sales"].GetId(invoice["pos_id"], "*")["storeroom_id"], -(decimal)item["count"]);
             }
             Server.db["articles_purchased"].Delete( new SearchOptions()
             {
                 filters = new DbCondition[] {
                     new DbCondition()
                     {
-                        field = "note_id",
+                        field = "invoice_id",
                         op = "=",
                         value = id
                     }

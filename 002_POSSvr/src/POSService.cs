@@ -63,7 +63,7 @@ namespace POSSvr
 
         /// <summary>
         /// Only active TCP connections are checked, so this reports whether any current connection
-        /// uses the port as its local end.
+        /// other than one in TIME_WAIT, which holds no listener, uses the port as its local end.
         /// </summary>
         private bool CheckPortAvailable(int port)
         {
@@ -72,7 +72,7 @@ namespace POSSvr
 	        TcpConnectionInformation[] tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections();
 
 	        foreach (TcpConnectionInformation tcpInformation in tcpConnInfoArray) {
-		        if (tcpInformation.LocalEndPoint.Port == port) {
+		        if (tcpInformation.LocalEndPoint.Port == port && tcpInformation.State != TcpState.TimeWait) {
 			        isAvailable = false;
 			        break;
 

@@ -94,7 +94,7 @@ namespace POSSvr
 			var note = Server.db["notes"].GetId(id, "*", options);
 			// An invoiced note cannot be deleted; the check runs before any stock or order is
 			// touched.
-			if (note["invoice_id"] != null)
+			if (!DbItem.IsEmpty(note["invoice_id"]))
 				throw new Exception("can_not_delete_invoiced_note");
 			
 			// Restauramos stock

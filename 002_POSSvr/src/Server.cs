@@ -276,7 +276,7 @@ namespace POSSvr
         {
             // The short-circuit means TreatSqliteDb runs only when TreatImagesUrl reported no
             // change. When images changed, a relative database folder is not rooted on this call.
-            if (!force && !TreatImagesUrl() && !TreatSqliteDb())
+            if (!TreatImagesUrl() && !TreatSqliteDb() && !force)
             {
                 return;
             }
@@ -435,6 +435,7 @@ namespace POSSvr
             try
             {
                 File.WriteAllText(file, enterprise.ToString());
+                db["enterprises"].UpdateId(enterprise["id"], enterprise);
             }
             catch (Exception e)
             {
@@ -1659,7 +1660,7 @@ namespace POSSvr
                     db.OpenConnection(false);
                     DbCommand cmd = db.Command("select " + fieldName + " from " + tableName);
                     DbDataReader reader = cmd.ExecuteReader();
-
+                    reader.Close();
                 } catch (Exception)
                 {
                     found = false;
@@ -1683,7 +1684,7 @@ namespace POSSvr
                 db.OpenConnection(false);
                 DbCommand cmd = db.Command("select * from " + tableName);
                 DbDataReader reader = cmd.ExecuteReader();
-
+                reader.Close();
             }
             catch
             {
@@ -1708,7 +1709,7 @@ namespace POSSvr
             {
                 db.OpenConnection(false);
                 DbCommand cmd = db.Command("select " + column + " from " + table);
-                DbDataReader reader = cmd.ExecuteReader();
+                using (DbDataReader reader = cmd.ExecuteReader())
                 if (reader.Read())
                 {
                     // Returning from inside the try still runs the finally block, so the

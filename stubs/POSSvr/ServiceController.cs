@@ -58,6 +58,8 @@ namespace POSSvr
             {
                 throw new InvalidOperationException("Cannot start service " + ServiceName + ": it is not stopped.");
             }
+            // The host refuses to start over a lock file, which a host that was killed leaves behind.
+            File.Delete(lockFile);
             ProcessStartInfo info = new ProcessStartInfo("mono-service", "-l:" + lockFile + " POSSvr.exe");
             info.UseShellExecute = false;
             info.WorkingDirectory = exeDir;

@@ -18,7 +18,7 @@ namespace POSLib
             Directory.CreateDirectory(logFolder);
         }
 
-        public string LogFile
+        private string LogFile
         {
             get { return logFolder + "log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt"; }
         }

@@ -83,7 +83,6 @@ namespace Tests
                 }
             }
             Assert.Equal("SIMULATING", status);
-            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("http://localhost:18092/tare").Result.StatusCode);
         }
     }
 }

@@ -27,7 +27,8 @@ namespace POSSvr
         }
 
         /// <summary>
-        /// False for a hash that is not in this form, as well as for a wrong password.
+        /// False for a wrong password, for a hash that is not in this form and for one of the wrong
+        /// length; a hash whose last part is not base64 throws FormatException.
         /// </summary>
         public static bool Verify(string password, string hashedPassword)
         {

@@ -8,12 +8,11 @@ namespace JWT
     public static class JsonWebToken
     {
         /// <summary>
-        /// Signs the payload with the key; the project signs with HS512 only.
+        /// Signs the payload with the key in HS512, the only algorithm the project asks for.
         /// </summary>
         public static string Encode(object payload, string key, JwtHashAlgorithm algorithm)
         {
-            IJwtAlgorithm jwtAlgorithm = algorithm == JwtHashAlgorithm.HS256 ? (IJwtAlgorithm)new HMACSHA256Algorithm() : algorithm == JwtHashAlgorithm.HS384 ? (IJwtAlgorithm)new HMACSHA384Algorithm() : new HMACSHA512Algorithm();
-            return new JwtEncoder(jwtAlgorithm, new JsonNetSerializer(), new JwtBase64UrlEncoder()).Encode(payload, key);
+            return new JwtEncoder(new HMACSHA512Algorithm(), new JsonNetSerializer(), new JwtBase64UrlEncoder()).Encode(payload, key);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Nancy.Json
 {
     public static class JsonSettings
     {
-        public static int MaxJsonLength { get; set; } = 102400;
+        public static int MaxJsonLength { get; set; }
     }
 }
 

@@ -115,11 +115,9 @@ namespace Nancy.Hosting.Self
         public HostConfiguration()
         {
             UrlReservations = new UrlReservations();
-            RewriteLocalhost = true;
         }
 
         public UrlReservations UrlReservations { get; set; }
-        public bool RewriteLocalhost { get; set; }
     }
 
     /// <summary>
@@ -143,7 +141,7 @@ namespace Nancy.Hosting.Self
             engine = new NancyEngine((DefaultNancyBootstrapper)Activator.CreateInstance(bootstrapper ?? typeof(DefaultNancyBootstrapper)));
             foreach (Uri uri in baseUris)
             {
-                string host = configuration.RewriteLocalhost && uri.Host == "localhost" ? "+" : uri.Host;
+                string host = uri.Host == "localhost" ? "+" : uri.Host;
                 listener.Prefixes.Add(uri.Scheme + "://" + host + ":" + uri.Port + uri.AbsolutePath.TrimEnd('/') + "/");
             }
         }
@@ -309,7 +307,6 @@ namespace Nancy.Hosting.Self
             }
             var action = module.Routes.First(r => r.Item1 == best.Route.Item1.Method && r.Item2 == best.Route.Item1.Path).Item3;
             context.Response = ToResponse(action(best.Parameters));
-            module.After.Invoke(context);
             return context.Response;
         }
 

@@ -22,19 +22,17 @@ namespace Nancy
     {
         OK = 200,
         NotModified = 304,
-        BadRequest = 400,
         Unauthorized = 401,
         Forbidden = 403,
         NotFound = 404,
-        MethodNotAllowed = 405,
         NotAcceptable = 406,
         NoResponse = 444,
         InternalServerError = 500
     }
 
     /// <summary>
-    /// One value of a DynamicDictionary; an absent key gives a value whose Value is null. As in
-    /// Nancy 1.x it is IConvertible, so a query value passed on as object binds as a parameter.
+    /// One value of a DynamicDictionary; an absent key gives a value whose Value is null. It is
+    /// IConvertible, because the code passes query values on as objects that bind as parameters.
     /// </summary>
     public class DynamicDictionaryValue : DynamicObject, IConvertible
     {
@@ -59,12 +57,6 @@ namespace Nancy
         {
             result = ConvertTo(binder.Type);
             return true;
-        }
-
-        public override bool TryGetMember(GetMemberBinder binder, out object result)
-        {
-            result = binder.Name == "HasValue" ? (object)HasValue : binder.Name == "Value" ? value : null;
-            return binder.Name == "HasValue" || binder.Name == "Value";
         }
 
         private object ConvertTo(Type type)
@@ -184,11 +176,6 @@ namespace Nancy
             return true;
         }
 
-        public override IEnumerable<string> GetDynamicMemberNames()
-        {
-            return values.Keys;
-        }
-
         public ICollection<string> Keys { get { return values.Keys; } }
         public ICollection<object> Values { get { return values.Values; } }
         public int Count { get { return values.Count; } }
@@ -216,7 +203,7 @@ namespace Nancy
         }
     }
 
-    public class RequestHeaders : IEnumerable<KeyValuePair<string, IEnumerable<string>>>
+    public class RequestHeaders
     {
         private readonly Dictionary<string, IEnumerable<string>> headers = new Dictionary<string, IEnumerable<string>>(StringComparer.OrdinalIgnoreCase);
 
@@ -249,9 +236,6 @@ namespace Nancy
                 return v != null && DateTime.TryParseExact(v, "R", CultureInfo.InvariantCulture, DateTimeStyles.None, out d) ? d : (DateTime?)null;
             }
         }
-
-        public IEnumerator<KeyValuePair<string, IEnumerable<string>>> GetEnumerator() { return headers.GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return headers.GetEnumerator(); }
     }
 
     public class Request
@@ -352,15 +336,9 @@ namespace Nancy
 
     public class NancyContext
     {
-        public NancyContext()
-        {
-            Items = new Dictionary<string, object>();
-        }
-
         public Request Request { get; set; }
         public Response Response { get; set; }
         public IUserIdentity CurrentUser { get; set; }
-        public IDictionary<string, object> Items { get; private set; }
     }
 
     public interface INancyModule
@@ -383,7 +361,7 @@ namespace Nancy
     }
 
     /// <summary>
-    /// Get, Post, Put and Delete collect the module's routes: path pattern and action.
+    /// Get, Post and Delete collect the module's routes: path pattern and action.
     /// </summary>
     public abstract class NancyModule : INancyModule
     {
@@ -392,20 +370,17 @@ namespace Nancy
         protected NancyModule()
         {
             Before = new BeforePipeline();
-            After = new AfterPipeline();
             Response = new ResponseFormatter();
         }
 
         public RouteBuilder Get { get { return new RouteBuilder("GET", this); } }
         public RouteBuilder Post { get { return new RouteBuilder("POST", this); } }
-        public RouteBuilder Put { get { return new RouteBuilder("PUT", this); } }
         public RouteBuilder Delete { get { return new RouteBuilder("DELETE", this); } }
 
         public NancyContext Context { get; set; }
         public Request Request { get { return Context == null ? null : Context.Request; } }
         public ResponseFormatter Response { get; private set; }
         public BeforePipeline Before { get; private set; }
-        public AfterPipeline After { get; private set; }
 
         public class RouteBuilder
         {

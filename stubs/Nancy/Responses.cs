@@ -103,20 +103,9 @@ namespace Nancy.Responses
 namespace Nancy.Responses.Negotiation
 {
     /// <summary>
-    /// A media range such as "application/json".
+    /// The weighing service imports this namespace and uses nothing in it.
     /// </summary>
     public class MediaRange
     {
-        public MediaRange(string range)
-        {
-            Range = range;
-        }
-
-        public string Range { get; private set; }
-
-        public override string ToString()
-        {
-            return Range;
-        }
     }
 }

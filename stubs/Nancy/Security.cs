@@ -120,7 +120,7 @@ namespace Nancy.Session
     /// </summary>
     public static class CookieBasedSessions
     {
-        public const string CookieName = "_nc";
+        private const string CookieName = "_nc";
         private static readonly ConcurrentDictionary<string, Session> sessions = new ConcurrentDictionary<string, Session>();
 
         public static void Enable(IPipelines pipelines)

@@ -20,14 +20,11 @@ namespace POSSvr
         private int pidBeforeStart;
         private int stopRequestedPid;
 
-        public string ServiceName { get; }
-
         /// <summary>
-        /// The name is kept only for show: there is one service, the one in this program's exe.
+        /// The name is not used: there is one service, the one in this program's exe.
         /// </summary>
         public ServiceController(string name)
         {
-            ServiceName = name;
             exeDir = Path.GetDirectoryName(typeof(ServiceController).Assembly.Location);
             lockFile = Path.Combine(exeDir, "POSSvr.lock");
         }
@@ -56,7 +53,7 @@ namespace POSSvr
         {
             if (Status != ServiceControllerStatus.Stopped)
             {
-                throw new InvalidOperationException("Cannot start service " + ServiceName + ": it is not stopped.");
+                throw new InvalidOperationException("Cannot start the service: it is not stopped.");
             }
             // The host refuses to start over a lock file, which a host that was killed leaves behind.
             File.Delete(lockFile);
@@ -79,7 +76,7 @@ namespace POSSvr
             int pid = ReadPid();
             if (!IsAlive(pid))
             {
-                throw new InvalidOperationException("Cannot stop service " + ServiceName + ": it is not running.");
+                throw new InvalidOperationException("Cannot stop the service: it is not running.");
             }
             using (Process kill = Process.Start("kill", pid.ToString()))
             {

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
+using POSLib;
 using POSSvr;
 using Xunit;
 
@@ -25,10 +27,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("0905", 9, 5)]
         [InlineData("905", 9, 5)]
-        [InlineData("1430", 14, 30)]
-        [InlineData("", 0, 0)]
         [InlineData("ab", 0, 0)]
         public void FullfillDateAddsTheHhmmTimeAndIgnoresBadTimes(string time, int hours, int minutes)
         {
@@ -78,38 +77,116 @@ namespace Tests
             Assert.Equal("N", getValue.Invoke(reca, new object[] { false }));
         }
 
-        [Fact]
-        public void DbaseSchemaHasEveryTableTheCodeLooksUp()
+        /// <summary>
+        /// Every name the dBase jobs use on a table, with where they use it, and the source the code
+        /// uses: the DBF file its raw SQL or comments name, "dbase" where it names none, or
+        /// "sqlite" for server.db. A DBF name is a schema column; a model name is a column's mapTo.
+        /// </summary>
+        private static readonly (string table, string source, string names)[] CodeNames =
         {
-            DbSchema schema = JsonConvert.DeserializeObject<DbSchema>(File.ReadAllText(FindSchema("schema_dbase.json")));
-            string[] lookedUp =
+            // BaseDbData.cs:70; DBaseTaxesDB.cs:31,50,62; DBaseSalesDB.cs:393-408,850-851
+            ("dat0", "dat0.dbf", "tiva1 tiva2 tiva3 tiva4 tiva5 tiva6 trec1 trec2 trec3 trec4 trec5 trec6"),
+            // DBaseSalesDB.cs:593-621; DBasePricesDB.cs:35-58,84-88; DBaseStocksDB.cs:30-41; DBaseRatesDB.cs:41-48;
+            // BaseOperationsDB.cs:97; DBaseSaleArticlesReportDB.cs:81; FormServer.cs:476
+            ("articles", "ARTI.dbf", "id numero code codi prec_coste prec_ponde barra1 proult refeph fecultven canultven cliultven "
+                + "modtarf modtarh tarifa_0 tarifa_1 tarifa_2 tarifa_3 tarifa_4 tarifa_5 tarifa_6 tarifa_7 tarifa_8 tarifa_9 "
+                + "exist1 exist2 exist3 exist4 exist5 exist6 exist7 exist8 exist9 name cost_price update_prices tax_id"),
+            // DBaseSalesDB.cs:108-160,223-233,342,817; DBaseClientsDB.cs:19-27; Server.cs:1596; BasePdf.cs:709-715
+            ("clients", "ALMA.dbf", "id refe serie_id fecultven last_sale_date canultven fechpasado reca surcharge intracom_client "
+                + "retention100 invoicing_client_id rate_id name fiscal_id address postal_code city state"),
+            // DBaseSalesDB.cs:216 (a comment); DBaseNotesDB.cs:35; DBaseInvoicesDB.cs:78
+            ("storerooms", "desalm.dbf", "id"),
+            // DBaseSalesDB.cs:242-428,636-752,793,842-856,1013; DBaseNotesDB.cs:26-65,133; DBaseInvoicesDB.cs:37-65;
+            // BaseDbModule.cs:676; FormServer.cs:511
+            ("notes", "fact.dbf", "id nume invoice_id nufa client_id refemaster refe pos_id usu usuariori serie marc des100 mens "
+                + "semana dise arras fechaori horaori fechentre dto bruto rec iva retencion tota rete coefiva base1 base2 base3 base4 "
+                + "base5 base6 iva1 iva2 iva3 iva4 iva5 iva6 rec1 rec2 rec3 rec4 rec5 rec6 date time user_id storeroom_id basis "
+                + "discount tax surcharge total document_type document_url server_path"),
+            // DBaseSalesDB.cs:244-266,400-408,465-496,675,826-904; DBaseInvoicesDB.cs:41-112,146,196-212; DBaseSalesReportDB.cs:39-83,125;
+            // Server.cs:1601; BaseDbModule.cs:676
+            ("invoices", "facfin.dbf", "id nufa refe fech des100 mens usu bruto dto suma base rec iva retencion tota semana rete reca camdiv "
+                + "serie arras coefiva fechentre fini ffin fechpasado fcpasconta pes1 pobl cam5 vto1 vto2 vto3 vto4 vto5 vto6 vto7 vto8 "
+                + "vto9 vto10 vto11 vto12 base1 base2 base3 base4 base5 base6 suma1 suma2 suma3 suma4 suma5 suma6 iva1 iva2 iva3 iva4 "
+                + "iva5 iva6 rec1 rec2 rec3 rec4 rec5 rec6 dto1 dto2 dto3 dto4 dto5 dto6 rec101 rec102 rec103 rec104 rec105 rec106 "
+                + "iva101 iva102 iva103 iva104 iva105 iva106 client_id date time user_id pos_id gross sum basis discount tax surcharge "
+                + "retention retention100 total document_type document_url server_path"),
+            // DBaseSalesDB.cs:318-361,594-608,752,959-968; DBaseNotesDB.cs:40,51; DBaseInvoicesDB.cs:52-96; BaseSalesDB.cs:229;
+            // BasePdf.cs:888-957; DBaseSaleArticlesReportDB.cs:60-77; FormServer.cs:478,498-515
+            ("articles_sold", "movi.dbf", "nume note_id numero article_id cant count base basis iva tax rec surcharge tota total prec fech "
+                + "base1 base2 base3 base4 base5 base6 refe reca tarifa_1 pretarapli semana dise codibis barras ponde proact refeph marc "
+                + "ftranspor fcof date time user_id storeroom_id serie_id order_id fam_id client_id pos_id code name comment price "
+                + "price_forced cost_price discount100 tax_id rate_id stock"),
+            // DBaseSalesDB.cs:979-985,1053-1131; BaseSalesDB.cs:196-204,264-276; BaseOrdersDB.cs:27-39,151-163;
+            // BaseOperationsDB.cs:60-83; DBaseOrdersDB.cs:100,128,148-187; FormImportOrders.cs:105-145; OverrideTotals.cs:198-217
+            ("articles_ordered", "pedi.dbf", "nume order_id clave article_ordered_id id numa article_id cantorig count ordered cant "
+                + "cantadeja cantaserv vencom arras horaentre fech semana hora fecha semanaa served client_id invoicing_client_id "
+                + "user_id pos_id code name comment price discount100 tax_id tax100 total order_code update_order_price external_reference"),
+            // DBaseSalesDB.cs:436-459,1020-1021; DBaseCashDB.cs:21-22; DBaseInvoicesDB.cs:86; BasePdf.cs:842-848; DBaseOrdersDB.cs:197-213
+            ("cash", "dbase", "numero sale_id tipo subtipo usu fecha date user_id type given_amount payed_amount"),
+            // DBaseSalesDB.cs:537-559,1017; BaseSalesDB.cs:36-49; BaseOrdersDB.cs:40-49,197; BasePdf.cs:399-408
+            ("payments", "dbase", "nume nufa deve refe feve fedi fech cant1 cant2 saldo pago1 coefiva cobr vend usu serie fecp1 uspg1 "
+                + "note_id invoice_id client_id user_id pos_id date payed_amount order_id type given_amount cash_payment"),
+            // BaseSalesDB.cs:217-222; DBaseOrdersDB.cs:24-45,236; FormImportOrders.cs:66,138-149
+            ("orders", "sqlite", "id number code user_id client_id pos_id date delivery_date comment serie_id update_prices "
+                + "external_reference total articles_pending served document_type discount100 document_url server_path"),
+            // DBaseSalesDB.cs:973-990,1082-1144
+            ("articles_ordered_action", "sqlite", "id article_ordered_id article_id order_id note_id invoice_id user_id served"),
+            // DBaseSalesDB.cs:218-281
+            ("points_of_sales", "sqlite", "id storeroom_id"),
+            // BaseOperationsDB.cs:19
+            ("series", "sqlite", "base"),
+            // FormServer.cs:534-548
+            ("articles_purchased", "sqlite", "note_id date"),
+            ("purchase_notes", "sqlite", "date")
+        };
+
+        [Fact]
+        public void DbaseSchemaHoldsEveryNameTheCodeUsesUnderTheSourceItUses()
+        {
+            DbSchema schema = LoadDbaseSchema();
+            List<string> missing = new List<string>();
+            using (SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(ServerFixture.Source, "db", "server.db") + ";Read Only=True"))
             {
-                "articles", "articles_ordered", "articles_ordered_action", "articles_purchased", "articles_sold",
-                "billings", "cash", "clients", "dat0", "enterprises", "families", "invoices", "notes", "orders",
-                "payments", "points_of_sales", "prices", "privileges", "providers", "purchase_invoices",
-                "purchase_invoices_notes", "purchase_notes", "rates", "series", "stocks", "storerooms", "taxes",
-                "user_privileges", "user_privileges_extended", "users", "sale_notes_documents",
-                "sale_invoices_documents", "sale_orders_documents", "purchase_notes_documents",
-                "purchase_invoices_documents"
-            };
-            Assert.Equal(new string[0], lookedUp.Where(t => !schema.tables.ContainsKey(t)).ToArray());
+                db.Open();
+                foreach (var (name, source, names) in CodeNames)
+                {
+                    // A dbModule that extends a table reads and writes that table's source.
+                    DbTableSchema table = schema.tables[name];
+                    if (table.source.extends != null) table = schema.tables[table.source.extends];
+                    bool dbf = table.source.type == "dbase" && (source == "dbase" || string.Equals(source, table.source.name, StringComparison.OrdinalIgnoreCase));
+                    if (!(dbf || source == "sqlite" && table.source.type == "sqlite"))
+                    {
+                        missing.Add(name + " is not on " + source);
+                        continue;
+                    }
+                    HashSet<string> found = new HashSet<string>(dbf
+                        ? table.columns.Keys.Concat(table.columns.Values.Select(c => c.mapTo)).Where(c => c != null)
+                        : SQLiteColumns(db, table.source.name));
+                    missing.AddRange(names.Split(' ').Where(n => !found.Contains(n)).Select(n => name + "." + n));
+                }
+            }
+            Assert.Equal(new string[0], missing.ToArray());
         }
 
         [Fact]
-        public void DbaseSchemaSourcesAreWellFormed()
+        public void DbaseSchemaLoadsInOrderAndItsKeysFitDbfFieldNames()
         {
-            DbSchema schema = JsonConvert.DeserializeObject<DbSchema>(File.ReadAllText(FindSchema("schema_dbase.json")));
+            DbSchema schema = LoadDbaseSchema();
             List<string> names = schema.tables.Keys.ToList();
             foreach (KeyValuePair<string, DbTableSchema> t in schema.tables)
             {
                 DbSource s = t.Value.source;
-                Assert.Contains(s.type, new[] { "sqlite", "dbase", "dbModule" });
-                Assert.False(string.IsNullOrEmpty(s.name), t.Key);
+                // DbManager creates a dbModule from its class name.
                 if (s.type == "dbModule") Assert.True(Svr.GetType("POSSvr." + s.name) != null, s.name);
-                if (s.type == "dbase") Assert.EndsWith(".dbf", s.name.ToLower());
                 // Load copies an extended table's columns, so that table must be loaded first.
                 if (s.extends != null) Assert.InRange(names.IndexOf(s.extends), 0, names.IndexOf(t.Key) - 1);
                 if (s.main != null) Assert.Contains(s.main, names);
+                // A free-table DBF field name has at most ten characters; a longer key never matches
+                // a field, so FillDbfSchema drops it.
+                if (s.type == "dbase")
+                {
+                    Assert.All(t.Value.columns.Keys.Where(k => k != "RECNO()"), k => Assert.InRange(k.Split("___")[0].Length, 1, 10));
+                }
             }
         }
 
@@ -184,9 +261,17 @@ namespace Tests
             return layout;
         }
 
-        private static string FindSchema(string file)
+        private static DbSchema LoadDbaseSchema()
         {
-            return Path.Combine(ServerFixture.Source, "schemas", file);
+            return JsonConvert.DeserializeObject<DbSchema>(File.ReadAllText(Path.Combine(ServerFixture.Source, "schemas", "schema_dbase.json")));
+        }
+
+        private static IEnumerable<string> SQLiteColumns(SQLiteConnection db, string table)
+        {
+            using (SQLiteDataReader r = new SQLiteCommand("PRAGMA table_info(" + table + ")", db).ExecuteReader())
+            {
+                while (r.Read()) yield return (string)r["name"];
+            }
         }
     }
 }

@@ -121,20 +121,7 @@ namespace Tests
                 Raise(form, "buttonService_Click");
                 WaitForStatus(form, "Running");
                 Assert.Equal("Stop", Field<Button>(form, "buttonService").Text);
-                // The host runs before the server listens.
-                string token = null;
-                for (int i = 0; i < 120 && token == null; i++)
-                {
-                    Thread.Sleep(500);
-                    try
-                    {
-                        token = new System.Net.WebClient().DownloadString("http://localhost:" + form.textBoxPort.Text + "/server/login/?user=admin&pwd=admin");
-                    }
-                    catch (System.Net.WebException)
-                    {
-                    }
-                }
-                Assert.NotEmpty(token);
+                Assert.NotEmpty(ServerFixture.WaitForAdminToken(int.Parse(form.textBoxPort.Text)));
 
                 Raise(form, "buttonService_Click");
                 WaitForStatus(form, "Stopped");

@@ -60,23 +60,36 @@ namespace Tests
 
         private void Start()
         {
-            Admin = null;
             // A lock file left by a killed server makes mono-service refuse to start.
             File.Delete(Path.Combine(Folder, "tests.lock"));
             ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Folder, "tests.lock") + " POSSvr.exe") { WorkingDirectory = Folder, UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             process = Process.Start(info);
-            for (int i = 0; i < 120 && Admin == null; i++)
+            WaitForAdminToken(Port);
+            Admin = Login("admin", "admin");
+        }
+
+        /// <summary>
+        /// The server starts listening a while after its host runs, so admin's login is asked for
+        /// until it answers, for up to a minute; null if it never does.
+        /// </summary>
+        public static string WaitForAdminToken(int port)
+        {
+            for (int i = 0; i < 120; i++)
             {
                 Thread.Sleep(500);
                 try
                 {
-                    Admin = Login("admin", "admin");
+                    using (HttpClient client = new HttpClient())
+                    {
+                        return client.GetStringAsync("http://localhost:" + port + "/server/login/?user=admin&pwd=admin").Result;
+                    }
                 }
                 catch (AggregateException)
                 {
                 }
             }
+            return null;
         }
 
         /// <summary>

@@ -217,9 +217,10 @@ namespace POSSvr
                     }
                 }
             } );
+            var pos = Server.db["points_of_sales"].GetId(invoice["pos_id"], "*");
             foreach (DbItem item in aux.items )
             {
-                AdjustArticleStock(item["article_id"], Server.db["points_of_sales"].GetId(invoice["pos_id"], "*")["storeroom_id"], -(decimal)item["count"]);
+                AdjustArticleStock(item["article_id"], pos["storeroom_id"], -(decimal)item["count"]);
             }
             Server.db["articles_purchased"].Delete( new SearchOptions()
             {

@@ -132,6 +132,7 @@ namespace POSWeight {
 					ComPort.Handshake = Handshake.None;
 					ComPort.Parity = Parity.None;
 					ComPort.PortName = Config.PortName;
+					ComPort.DataReceived -= new SerialDataReceivedEventHandler(port_DataReceived);
 					ComPort.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
 					ComPort.Open();
 				}
@@ -168,7 +169,9 @@ namespace POSWeight {
 							}
 							maxTries++;
 						} while(!match.Success && temp != "" && maxTries < 20);
-					} catch {}
+					} catch(Exception ex) {
+						Debug.WriteException("port_DataReceived: reading '" + sBreve + "'", ex);
+					}
 				}
 
 				Debug.WriteLine("port_DataReceived: exit " + weight);
@@ -189,7 +192,9 @@ namespace POSWeight {
 			}
 			PosWeighter.callback = callback;
 			
-			ComPort.Write("Hello World");
+			// Only a ZFOC scale is opened on the serial port; another type gives no reading, and
+			// the caller times out with -1.
+			if(Config.Type == "ZFOC") ComPort.Write("Hello World");
 		}
 		
 		public static void TestWeight(string type, string comPort, SetWeightCallback callback) {

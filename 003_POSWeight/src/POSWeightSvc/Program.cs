@@ -6,12 +6,15 @@ using POSLib;
 
 namespace POSWeightSvc {
     static class Program {
-        static Mutex mutex = new Mutex(true, "{E78EE8FA-95B4-4510-9F3B-E722B2E96BF7}");
+        static bool firstInstance;
+        static Mutex mutex = new Mutex(true, "{E78EE8FA-95B4-4510-9F3B-E722B2E96BF7}", out firstInstance);
 
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
         static void Main() {
+            // A second instance would compete for the same port and scale.
+            if (!firstInstance) return;
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[] 
             { 

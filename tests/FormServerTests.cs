@@ -97,9 +97,14 @@ namespace Tests
             {
                 configFileField.SetValue(null, configFile);
                 Server.Config.Server.ServerFolder = folder + "/";
+                // A port that is not a number is refused with a box, and nothing is saved.
+                form.textBoxPort.Text = "80a";
+                Raise(form, "buttonOk_Click");
+                Assert.Equal(DialogResult.None, form.DialogResult);
                 form.textBoxPort.Text = "8123";
-                form.textBoxDbFolder.Text = folder + "/db";
-                // The service is stopped, so the restart after saving ends in an error box.
+                // A relative folder is rooted in the server folder.
+                form.textBoxDbFolder.Text = "db";
+                // The service is stopped, so it is not restarted.
                 Raise(form, "buttonOk_Click");
             }
 

@@ -88,6 +88,7 @@ namespace POSSvr
             MyTimer.Interval = 100;
             MyTimer.Tick += new EventHandler(MyTimer_Tick);
             MyTimer.Start();
+            FormClosed += (sender, e) => MyTimer.Dispose();
             // Setting the text boxes above raised their TextChanged handlers, which do not check
             // initializing and set dirty. Clearing it here makes the form start clean.
             dirty = false;
@@ -334,12 +335,19 @@ namespace POSSvr
                 MessageBox.Show(Translator.Translate("dBase_selected_specify_folder"), Translator.Translate("POS Server"));
                 return;
             }
-            // The settings are saved and the service restarted only when something changed.
+            // A port that is not a number is refused, as GetConfigFromGUI could not read it.
+            int port;
+            if (!int.TryParse(textBoxPort.Text, out port))
+            {
+                MessageBox.Show(Translator.Translate("can_not_open_port") + textBoxPort.Text, Translator.Translate("POS Server"));
+                return;
+            }
+            // The settings are saved when something changed, and a running service is restarted.
             if (dirty)
             {
                 GetConfigFromGUI();
                 Server.TreatAndSave(true);
-                RestartService();
+                if (sc.Status == ServiceControllerStatus.Running) RestartService();
             }
             this.DialogResult = DialogResult.OK;
             Close();

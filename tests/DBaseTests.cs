@@ -54,12 +54,48 @@ namespace Tests
             DbTableSchema table = new DbTableSchema { name = "notes" };
             table.columns["nume"] = new DbColumn { name = "nume", mapTo = "id" };
             table.columns["nufa"] = new DbColumn { name = "nufa", mapTo = "invoice_id" };
-            table.FillDbfSchema(DbfLayout(("nume", typeof(decimal)), ("nufa", typeof(decimal)), ("bruto", typeof(decimal))));
+            // A schema key matches its DBF field whatever the case.
+            table.columns["TOTA"] = new DbColumn { name = "TOTA", mapTo = "total" };
+            table.FillDbfSchema(DbfLayout(("nume", typeof(decimal)), ("nufa", typeof(decimal)), ("bruto", typeof(decimal)), ("tota", typeof(decimal))));
 
             Assert.Equal("nume", table.id);
             Assert.Equal("nufa", table.GetExternalColumn("invoice_id"));
+            Assert.Equal("TOTA", table.GetExternalColumn("total"));
             Assert.Equal("number", table.columns["bruto"].type);
-            Assert.Equal("nume as 'id', nufa as 'invoice_id'", table.GetQueryColumns(true));
+            Assert.Equal("nume as 'id', nufa as 'invoice_id', TOTA as 'total'", table.GetQueryColumns(true));
+        }
+
+        [Fact]
+        public void PublicSchemaRenamesTheSortsAndSearchesOfItsOwnCopy()
+        {
+            DbTableSchema table = new DbTableSchema { name = "clients", sorts = new[] { new DbSort("nomb") }, searches = new[] { new DbSearch("nomb", "like", "%") } };
+            table.columns["nomb"] = new DbColumn { name = "nomb", mapTo = "name" };
+
+            DbTableSchema copy = table.PublicClone();
+
+            Assert.Equal("name", copy.sorts[0].field);
+            Assert.Equal("name", copy.searches[0].field);
+            Assert.Equal("nomb", table.sorts[0].field);
+            Assert.Equal("nomb", table.searches[0].field);
+        }
+
+        [Fact]
+        public void PagesStartAtTheOffsetAndMayBeEmpty()
+        {
+            object dbase = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(Svr.GetType("POSSvr.DBaseDB", true));
+            MethodInfo postGet = dbase.GetType().GetMethod("PostGet", BindingFlags.Instance | BindingFlags.NonPublic);
+            Func<long, long, object[]> page = (offset, limit) =>
+            {
+                DataTable rows = new DataTable();
+                rows.Columns.Add("nume", typeof(decimal));
+                foreach (decimal n in new[] { 1m, 2m, 3m }) rows.Rows.Add(n);
+                object[] args = { new SearchOptions { offset = offset, limit = limit }, new DbTableSchema(), null, rows, 0L };
+                postGet.Invoke(dbase, args);
+                return ((DataTable)args[3]).Rows.Cast<DataRow>().Select(r => r["nume"]).ToArray();
+            };
+
+            Assert.Equal(new object[] { 3m }, page(2, 5));
+            Assert.Empty(page(5, 2));
         }
 
         [Fact]

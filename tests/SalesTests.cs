@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -353,6 +354,10 @@ namespace Tests
             Assert.Equal(38m, sale.totals.sum);
             Assert.Equal(1.9m, sale.totals.discount);
             Assert.Equal(new[] { 36.1m, 6.43m, 1.48m, 44.01m }, new[] { sale.totals.basis, sale.totals.tax, sale.totals.surcharge, sale.totals.total });
+
+            // A sale computed again, as a read sale is when it is saved back, keeps its totals.
+            sale.ComputePartialsAndTotals(false);
+            Assert.Equal(new[] { 36.1m, 44.01m }, new[] { sale.totals.basis, sale.totals.total });
         }
 
         [Fact]
@@ -399,6 +404,9 @@ namespace Tests
                 Assert.Equal(new[] { 18.99m, 3m }, new[] { purchase.totals.basis, purchase.totals.tax });
                 Assert.Equal(2.85m, purchase.totals.retention);
                 Assert.Equal(19.14m, purchase.totals.total);
+
+                purchase.ComputePartialsAndTotals(false);
+                Assert.Equal(new[] { 18.99m, 19.14m }, new[] { purchase.totals.basis, purchase.totals.total });
             }
             finally
             {
@@ -438,6 +446,35 @@ namespace Tests
             Assert.Equal(1L, (long)sales.Get("db/notes/" + note + "/")["number"]);
             Assert.Equal("After Restart", (string)sales.Get("db/clients/" + after + "/")["name"]);
             Assert.Equal("972 000 222", (string)sales.Get("server/enterprise/")["phone"]);
+        }
+
+        [Fact]
+        public void UpgradesAnOlderDatabaseAndConfigAtStart()
+        {
+            server.Restart(() =>
+            {
+                // articles_sold before article_sold_id and tax100, an ordinary index, and no
+                // secondary folder.
+                using (SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(server.Folder, "db", "server.db")))
+                {
+                    db.Open();
+                    new SQLiteCommand(@"PRAGMA foreign_keys = 0;
+                        ALTER TABLE articles_sold RENAME COLUMN article_sold_id TO id;
+                        ALTER TABLE articles_sold DROP COLUMN tax100;
+                        INSERT INTO articles_sold (id, client_id, article_id, code, name, price, count) VALUES (900, 1, 1, 'OLD', 'Old line', 3, 2);
+                        CREATE INDEX clients_city ON clients (city);", db).ExecuteNonQuery();
+                }
+                string config = Path.Combine(server.Folder, "config", "config.json");
+                JObject json = JObject.Parse(File.ReadAllText(config));
+                json["Server"]["DatabaseSecondaryFolder"] = null;
+                File.WriteAllText(config, json.ToString());
+            });
+
+            SalesTests sales = new SalesTests(server);
+            JToken line = sales.Get("db/articles_sold/900/");
+            Assert.Equal("Old line", (string)line["name"]);
+            Assert.Equal(21m, (decimal)line["tax100"]);
+            Assert.Null(sales.Get("db/schema/clients/")["columns"]["city"]["unique"]);
         }
     }
 }

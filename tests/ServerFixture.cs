@@ -103,12 +103,14 @@ namespace Tests
 
         /// <summary>
         /// Stops the server, closes the client's connections to it, which leaves them in TIME_WAIT
-        /// on the server's port, and starts it again at once on the same files and port.
+        /// on the server's port, and starts it again at once on the same files and port, after
+        /// whileStopped has run.
         /// </summary>
-        public void Restart()
+        public void Restart(Action whileStopped = null)
         {
             Dispose();
             Admin.Dispose();
+            whileStopped?.Invoke();
             Start();
         }
 

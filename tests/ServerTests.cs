@@ -138,11 +138,28 @@ namespace Tests
             Assert.Equal(8092, (long)JObject.Parse(server.Admin.GetStringAsync("db/weighing_servers/" + id + "/").Result)["port"]);
             Post(server.Admin, "db/weighing_servers/where/?filters=" + Filter("name", "Scale 1"), "{\"port\":8093}");
             Assert.Equal(8093, (long)JObject.Parse(server.Admin.GetStringAsync("db/weighing_servers/" + id + "/").Result)["port"]);
+            // A body without an id updates the row the route names.
+            Post(server.Admin, "db/weighing_servers/" + id + "/", "{\"port\":8094}");
+            Assert.Equal(8094, (long)JObject.Parse(server.Admin.GetStringAsync("db/weighing_servers/" + id + "/").Result)["port"]);
 
             Assert.Equal("1", server.Admin.DeleteAsync("db/weighing_servers/" + id).Result.Content.ReadAsStringAsync().Result);
             Assert.Equal(HttpStatusCode.NotFound, server.Admin.GetAsync("db/weighing_servers/" + id + "/").Result.StatusCode);
             Post(server.Admin, "db/weighing_servers/", "{\"name\":\"Scale 2\",\"server\":\"localhost\",\"port\":8091}");
             Assert.Equal("1", server.Admin.DeleteAsync("db/weighing_servers/where/?filters=" + Filter("name", "Scale 2")).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void RefusesWritesToTheReadOnlyViews()
+        {
+            long article = (long)Post(server.Admin, "db/articles/", "{\"code\":\"VIEW\",\"name\":\"View\",\"cost_price\":1,\"tax_id\":1}")["id"];
+            HttpResponseMessage[] writes =
+            {
+                server.Admin.PostAsync("db/articles_extended/", ServerFixture.Json("{\"name\":\"View\"}")).Result,
+                server.Admin.PostAsync("db/articles_extended/" + article + "/", ServerFixture.Json("{\"name\":\"View\"}")).Result,
+                server.Admin.PostAsync("db/articles_extended/where/?filters=" + Filter("name", "View"), ServerFixture.Json("{\"name\":\"View\"}")).Result,
+                server.Admin.DeleteAsync("db/articles_extended/1").Result,
+            };
+            Assert.All(writes, w => Assert.Contains("Can not", w.Content.ReadAsStringAsync().Result));
         }
 
         [Fact]

@@ -352,12 +352,14 @@ namespace POSSvr
             //
             // Query data needs to be added from db schema (store id for example)
             //
+            queryData.columnsValues.Clear();
             if (table.extraColums!=null) {
                 foreach (var column in table.extraColums) {
                     var value = "";
                     var nancyMod = Server.GetNancyModule();
                     if (column.paramType == "cookie" && nancyMod?.Request != null && nancyMod.Request.Cookies.ContainsKey(column.param)) {
-                        value = nancyMod.Request.Cookies[column.param];
+                        value = "?";
+                        queryData.columnsValues.Add(nancyMod.Request.Cookies[column.param]);
                     } else {
                         value = (string)column.defaultValue;
                     }
@@ -758,6 +760,7 @@ namespace POSSvr
                 SetDefaultOrder(table, queryData);
 
                 cmd = this.Command("SELECT " + (table.distinct ? " DISTINCT " : "") + queryData.columnsExpanded + " FROM " + table.source.getTable());
+                AddColumnsValues(cmd, queryData);
                 ConstructWhere(cmd, table, queryData);
 
                 ConstructGroupBy(cmd, table, queryData);
@@ -780,6 +783,15 @@ namespace POSSvr
                 CloseConnection();
             }
             return new DbItems(total, queryData.offset, queryData.limit, results);
+        }
+
+        /// <summary>
+        /// Binds the cookie values of the select list's extra columns, which come before the where.
+        /// </summary>
+        private void AddColumnsValues(DbCommand cmd, SearchOptions queryData) {
+            foreach (var value in queryData.columnsValues) {
+                cmd.Parameters.Add(UntypedParameter("column", value, cmd.Parameters));
+            }
         }
 
         private void ConstructGroupBy(DbCommand cmd, DbTableSchema table, SearchOptions queryData) {
@@ -820,6 +832,7 @@ namespace POSSvr
                 }
 
                 cmd = this.Command("select " +  queryData.columnsExpanded + " from " + table.source.getTable());
+                AddColumnsValues(cmd, queryData);
                 ConstructWhere(cmd, table, queryData, id);
 
                 Server.Debug.WriteLine("DbBase: GetId: query: " + PosServerUtils.GetCommandText(cmd) + " id: " + id);
@@ -873,7 +886,7 @@ namespace POSSvr
             return result;
         }
         public virtual long DeleteId(DbTableSchema table, object id, DbItem options = null) {
-            if (!table.canDelete && options?["allowDelete"] != null) {
+            if (!table.canDelete && !(bool)(options?["allowDelete"] ?? false)) {
                 throw new Exception("POS SERVER: Can not delete rows in table " + table.name);
             }
             //
@@ -916,7 +929,7 @@ namespace POSSvr
             return result;
         }
         public virtual object Insert(DbTableSchema table, DbItem itemData, DbItem options = null) {
-            if (!table.canInsert && options?["allowInsert"]!=null) {
+            if (!table.canInsert && !(bool)(options?["allowInsert"] ?? false)) {
                 throw new Exception("Schema.json: Can not insert rows in table " + table.name);
             }
             //
@@ -995,7 +1008,7 @@ namespace POSSvr
         }
 
         public virtual long Update(DbTableSchema table, SearchOptions queryData, DbItem itemData, DbItem options = null) {
-            if (!table.canUpdate && options?["allowUpdate"] != null) {
+            if (!table.canUpdate && !(bool)(options?["allowUpdate"] ?? false)) {
                 throw new Exception("Schema.json: Can not update rows in table " + table.name);
             }
             //
@@ -1056,7 +1069,7 @@ namespace POSSvr
             return result;
         }
         public virtual long UpdateId(DbTableSchema table, object id, DbItem itemData, DbItem options = null) {
-            if (!table.canUpdate && options?["allowUpdate"] != null) {
+            if (!table.canUpdate && !(bool)(options?["allowUpdate"] ?? false)) {
                 throw new Exception("Schema.json: Can not update rows in table " + table.name);
             }
             //

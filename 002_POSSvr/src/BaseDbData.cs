@@ -34,6 +34,7 @@ namespace POSSvr
             {
                 POSLib.ServiceUtils.ShowMessage(Translator.Translate("error_loading_primary_db") + Server.Config.Server.DatabaseFolder + Translator.Translate("error_loading_primary_db_2") + exc.Message + ")", Translator.Translate("POS Server"));
                 Server.Debug.WriteException("DbData: load: Can not load dBase data from path '" + Server.Config.Server.DatabaseFolder + "'.", exc);
+                throw new Exception(exc.Message, exc);
             }
             if (Server.Config.databaseType == "dbase")
             {
@@ -72,11 +73,13 @@ namespace POSSvr
             try
             {
                 db2.OpenConnection(false);
-                DbCommand cmd = db2.Command(selectQuery);
-                DbDataAdapter adapter = db2.DataAdapter(cmd);                
-                dat0 = new DataTable();
-                adapter.Fill(dat0);
-                this.dat0 = dat0.Rows[0];
+                using (DbCommand cmd = db2.Command(selectQuery))
+                using (DbDataAdapter adapter = db2.DataAdapter(cmd))
+                {
+                    dat0 = new DataTable();
+                    adapter.Fill(dat0);
+                    this.dat0 = dat0.Rows[0];
+                }
             }
             catch (Exception exc)
             {

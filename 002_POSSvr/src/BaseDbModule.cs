@@ -74,19 +74,21 @@ namespace POSSvr
 
         public void Commit()
         {
-            // Each commit is tried separately, so db2 still commits if db fails. Errors are
-            // discarded.
+            // Each commit is tried separately, so db2 still commits if db fails. The first error
+            // is thrown once both were tried.
+            Exception error = null;
             try
             {
                 dbData.db.Commit();
             }
-            catch { }
+            catch (Exception e) { error = e; }
 
             try
             {
                 dbData.db2?.Commit();
             }
-            catch { }
+            catch (Exception e) { error = error ?? e; }
+            if (error != null) RethrowException(error);
         }
 
         public void Rollback()

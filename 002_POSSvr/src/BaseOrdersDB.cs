@@ -144,7 +144,7 @@ namespace POSSvr
 
         /// <summary>
         /// Adds served quantity to an ordered line and returns what remains, computed as ordered -
-        /// previously served + this served.
+        /// previously served - this served.
         /// </summary>
         private decimal UpdateArticleOrder(long order_id, DbItem itemData, DbItem article, Nancy.NancyContext ctx, Nancy.Request request)
         {
@@ -160,7 +160,7 @@ namespace POSSvr
                     "served", (decimal) articleDB[ "served" ] + (decimal) itemData[ "served" ]
                 }
             } );
-            return ( (decimal) articleDB[ "ordered" ] - (decimal) articleDB[ "served" ] + (decimal) itemData[ "served" ] );
+            return ( (decimal) articleDB[ "ordered" ] - (decimal) articleDB[ "served" ] - (decimal) itemData[ "served" ] );
         }
 
         /// <summary>

@@ -106,6 +106,7 @@ namespace POSSvr
 
             document2.Save(paths.serverPath);
             document2.Close();
+            form.Dispose();
 
             // The file is deleted only after document2 has been saved. An exception thrown earlier
             // leaves the ".toCrop" file on disk.
@@ -624,8 +625,8 @@ namespace POSSvr
             {
                 // Reads logoDoc.png from disk on every page. A missing file throws and stops the
                 // document.
-                XImage logo = XImage.FromFile(Server.Config.Server.ImagesFolder + "logoDoc.png");
-                gfx.DrawImage(logo, XUnit.FromMillimeter(5), XUnit.FromMillimeter(5), XUnit.FromMillimeter(25), XUnit.FromMillimeter(25));
+                using (XImage logo = XImage.FromFile(Server.Config.Server.ImagesFolder + "logoDoc.png"))
+                    gfx.DrawImage(logo, XUnit.FromMillimeter(5), XUnit.FromMillimeter(5), XUnit.FromMillimeter(25), XUnit.FromMillimeter(25));
 
                 if (enterprise["trade_mark"] != null && enterprise["trade_mark"].ToString() != "")
                 {
@@ -668,7 +669,7 @@ namespace POSSvr
                 gfx.DrawString(provider["fiscal_id"].ToString(), fontText, XBrushes.Black, mm(baseX), mm(baseY));
                 gfx.DrawString(provider["address"].ToString(), fontText, XBrushes.Black, mm(baseX), mm(baseY += 5));
                 gfx.DrawString((provider["postal_code"].ToString() + " " + provider["city"]).ToString(), fontText, XBrushes.Black, mm(baseX), mm(baseY += 5));
-                gfx.DrawString(provider["city"].ToString(), fontText, XBrushes.Black, mm(baseX), mm(baseY += 5));
+                gfx.DrawString(provider["state"].ToString(), fontText, XBrushes.Black, mm(baseX), mm(baseY += 5));
                 gfx.DrawString(provider["phone1"].ToString(), fontText, XBrushes.Black, mm(baseX), mm(baseY += 5));
                 gfx.DrawString(provider["email"].ToString(), fontText, XBrushes.Black, mm(baseX), mm(baseY += 5));
             }

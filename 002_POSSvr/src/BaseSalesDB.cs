@@ -226,7 +226,7 @@ namespace POSSvr
         {
             foreach (DbItem article in sale.articles.items)
             {
-                if (article["order_id"].ToString() != "")
+                if (!DbItem.IsEmpty(article["order_id"]))
                 {
                     //if order get code
                     try
@@ -251,7 +251,8 @@ namespace POSSvr
         {
             foreach (DbItem article in articles.items)
             {
-                if (article["order_id"] != null)
+                // An order id of -1 marks an article with no order, as in the booking pass.
+                if (article["order_id"] != null && (decimal)article["order_id"] != -1)
                 {
                     UpdateArticleOrdered(noteId, invoice_id, userId, article, true);
                 }

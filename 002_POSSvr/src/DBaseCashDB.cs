@@ -21,7 +21,7 @@ namespace POSSvr
         queryData.columns = "numero as invoice_id";
         queryData.AddFilter("tipo", "=", "9");
       }
-      ti = base.GetInternal(queryData);
+      ti = base.GetInternal(queryData, options);
       return ti;
     }
   }

@@ -17,12 +17,12 @@ namespace POSSvr
         {
             //BEGIN for O2O
             itemData["reca"] = "N";
-            // Both flags must be present, since ToString on a missing value throws.
-            if (itemData["surcharge"].ToString().ToLower() == "true")
+            // A missing or null flag counts as false.
+            if (DbItem.IsTrue(itemData["surcharge"]))
             {
                 itemData["reca"] = "S";
             }
-            if (itemData["intracom_client"].ToString().ToLower() == "true")
+            if (DbItem.IsTrue(itemData["intracom_client"]))
             {
                 itemData["reca"] = "E";
             }

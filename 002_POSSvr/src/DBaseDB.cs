@@ -198,14 +198,9 @@ namespace POSSvr
                     dataTable.Rows.CopyTo(rows, 0);
                 }
 
-                if (intLimit != -1 && count > intLimit)
-                {
-                    dataTable = rows.Skip(intOffset).Take(intLimit).CopyToDataTable();
-                }
-                else
-                {
-                    dataTable = rows.CopyToDataTable();
-                }
+                // The page starts at the offset in every case; past the last row it is empty.
+                rows = rows.Skip(intOffset).Take(intLimit == -1 ? rows.Length : intLimit).ToArray();
+                dataTable = rows.Length > 0 ? rows.CopyToDataTable() : dataTable.Clone();
             }
         }
 

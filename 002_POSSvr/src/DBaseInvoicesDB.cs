@@ -181,7 +181,7 @@ namespace POSSvr
             else
             {
 
-                docPaths = this.GenerateDocPaths(sale.document_type.ToLower() == "refund" ? "ab" : "f", sale.id, false);
+                docPaths = this.GenerateDocPaths(sale.operation_type == "refund" ? "ab" : "f", sale.id, false);
                 BasePdf.GenerateInvoice(docPaths, Server.enterprise, sale);
                 result["document_url"] = docPaths.webPath;
             }

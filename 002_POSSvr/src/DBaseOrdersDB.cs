@@ -92,7 +92,7 @@ namespace POSSvr
 
 		/// <summary>
 		/// The next number is the higher of max(nume) in pedi.DBF and max(number) for the series,
-		/// plus one; e.g. 41 and 57 give 58. If either max cannot be parsed, both stay 1.
+		/// plus one; e.g. 41 and 57 give 58. A max that cannot be parsed counts as 0.
 		/// </summary>
 		protected override decimal GetNumOrder(Sale sale)
 		{
@@ -100,6 +100,7 @@ namespace POSSvr
 			string query = "select max(nume) from pedi.DBF";
 			DbCommand cmd = dbData.db2.Command(query);
 			object numSales = cmd.ExecuteScalar();
+			cmd.Dispose();
 			decimal count = 1;
 			decimal count2 = 1;
 
@@ -108,10 +109,15 @@ namespace POSSvr
 			query = "select max(number) from orders where serie_id = " + Convert.ToInt64(sale.serie_id);
 			cmd = dbData.db.Command(query);
 			object numDocuments = cmd.ExecuteScalar();
+			cmd.Dispose();
 
 			try
 			{
 				count = decimal.Parse(numSales.ToString()) +1;
+			}
+			catch { }
+			try
+			{
 				count2 = decimal.Parse(numDocuments.ToString()) +1;
 			}
 			catch { }
@@ -130,6 +136,7 @@ namespace POSSvr
 			{
 				DbCommand cmd = dbData.db2.Command(query);
 				object num = cmd.ExecuteScalar();
+				cmd.Dispose();
 
 				decimal count2 = -1;
 				if (decimal.TryParse(num.ToString(), out count2))

@@ -125,6 +125,7 @@ namespace POSSvr
     protected override DbItem SetInternal(ref object id, DbItem data, DbItem options = null)
     {
       DbItem mainResult = null;
+      bool inserting = id == null;
 
       try
       {
@@ -195,11 +196,11 @@ namespace POSSvr
       }
       catch (Exception e)
       {
-        // On failure the partial invoice is deleted on a best-effort basis; cleanup errors are
-        // swallowed so that the original exception is rethrown.
+        // On a failed insert the partial invoice is deleted on a best-effort basis; cleanup errors
+        // are swallowed so that the original exception is rethrown.
         try
         {
-          DeleteIdInternal(id);
+          if (inserting) DeleteIdInternal(id);
         }
         catch (Exception) { }
         RethrowException(e);

@@ -10,7 +10,7 @@ namespace POSSvr
     {
       DbItem row = base.GetIdInternal(id, columns, options);
       // Rows without a date are returned unchanged, so no time is merged.
-      if (row["date"] != null)
+      if (!DbItem.IsEmpty(row["date"]))
       {
         row["date"] = DBaseUtils.FullfillDate((DateTime)row["date"], Convert.ToInt32(row["time"]).ToString());
       }
@@ -22,7 +22,8 @@ namespace POSSvr
       DbItems notes = base.GetInternal(queryData, options);
       foreach (DbItem note in notes.items)
       {
-        note["date"] = DBaseUtils.FullfillDate((DateTime)note["date"], Convert.ToInt32(note["time"]).ToString());
+        if (!DbItem.IsEmpty(note["date"]))
+          note["date"] = DBaseUtils.FullfillDate((DateTime)note["date"], Convert.ToInt32(note["time"]).ToString());
       }
       return notes;
     }

@@ -86,12 +86,11 @@ namespace POSSvr
 
         DbItems data = Server.db["purchase_invoices"].Get(opt);
         res.Merge(data.items[0], true, false);
-        // Null sums, which happen when no rows match, count as zero, but the retention cast below
-        // is not null-guarded.
+        // Null sums, which happen when no rows match, count as zero.
         res["total_base"] = (decimal)(res["base4"] ?? 0.0M) + (decimal)(res["base10"] ?? 0.0M) + (decimal)(res["base21"] ?? 0.0M) + (decimal)(res["base0"] ?? 0.0M);
         res["total_tax"] = (decimal)(res["tax4"] ?? 0.0M) + (decimal)(res["tax10"] ?? 0.0M) + (decimal)(res["tax21"] ?? 0.0M) + (decimal)(res["tax0"] ?? 0.0M);
         res["total_surcharge"] = (decimal)(res["surcharge4"] ?? 0.0M) + (decimal)(res["surcharge10"] ?? 0.0M) + (decimal)(res["surcharge21"] ?? 0.0M) + (decimal)(res["surcharge0"] ?? 0.0M);
-        res["total"] = (decimal)res["total_base"] + (decimal)res["total_tax"] + (decimal)res["total_surcharge"] - (decimal)res["retention"];
+        res["total"] = (decimal)res["total_base"] + (decimal)res["total_tax"] + (decimal)res["total_surcharge"] - (decimal)(res["retention"] ?? 0.0M);
         // The same filters are reused, with only the columns changed, to count the invoices and
         // then list their ids.
         opt.columns = "count(*) as num_sales";

@@ -30,7 +30,7 @@ namespace POSSvr
         {
             // Save data
             DbItem retData = null;
-            retData = dbData.db.Set(Server.schema.tables["rates"], ref id, rateData, null);
+            retData = dbData.db.Set(Server.schema.tables["rates"], ref id, rateData, options);
 
             // Update prices.db with new article prices.
             DbItems articles = dbData.db2.Get(Server.schema.tables["articles"]);

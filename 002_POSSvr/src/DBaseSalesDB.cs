@@ -76,12 +76,13 @@ namespace POSSvr
                 throw new Exception("can_not_update_generated_invoice");
             }
 
-            // A failing delete is only logged, and the insert below still runs.
+            // A failing delete is logged and stops the update before the insert below.
             try {
                 DeleteInternal(new SearchOptions(deleteSearch));
             }
             catch (Exception ex) {
                 Server.Debug.WriteException("BaseSalesDB: Update: DeleteInternal exception.", ex);
+                throw new Exception(ex.Message, ex);
             }
             
             res = InsertInternal(itemData, options);
@@ -355,7 +356,7 @@ namespace POSSvr
                 moviData["refeph"] = stockData["refeph"];
 
                 // Let's start filling null fields if no reference exists null columns
-                moviData["marc"] = (invoiceId ? 0 : 1);                          // Has a invoice
+                moviData["marc"] = (invoiceId ? 1 : 0);                          // Has a invoice
                 moviData["ftranspor"] = moviData["fcof"] = new DateTime(1899, 12, 30); // Date invalid
 
                 InsertArticle(moviData);
@@ -826,7 +827,7 @@ namespace POSSvr
             data["id"] = invoiceId; // Code
             data["date"] = sale.date;     // Fecha
             data["time"] = (sale.date != null? sale.date.Value.Hour.ToString("00") : null) + (sale.date != null? sale.date.Value.Minute.ToString("00") : null);  // hora
-            data["semana"] = (sale.date != null? sale.date.Value.ToString("yy") : null) + PosUtils.GetIso8601WeekOfYear(sale.date.Value);// Semana de la factura
+            data["semana"] = (sale.date != null? sale.date.Value.ToString("yy") + PosUtils.GetIso8601WeekOfYear(sale.date.Value) : null);// Semana de la factura
             data["client_id"] = client["invoicing_client_id"];  // código cliente
             data["user_id"] = sale.user_id;    // código vendedor
             data["refe"] = client["id"];    // código cliente
@@ -883,11 +884,11 @@ namespace POSSvr
                 {
                     var basis = pair.Value;
                     // Amounts with the same tax id are added into one column. The suma column
-                    // accumulates the basis.
+                    // accumulates the sum before the document discount, as on direct invoices.
                     data["base" + basis.tax_id] = (data["base" + basis.tax_id] == null ? 0M : (decimal)data["base" + basis.tax_id]) + basis.basis;
                     data["iva" + basis.tax_id] = (data["iva" + basis.tax_id] == null? 0M : (decimal)data["iva" + basis.tax_id]) + basis.tax;
                     data["rec" + basis.tax_id] = (data["rec" + basis.tax_id] == null? 0M : (decimal)data["rec" + basis.tax_id]) + basis.surcharge;
-                    data["suma" + basis.tax_id] = (data["suma" + basis.tax_id] == null ? 0M : (decimal)data["suma" + basis.tax_id]) + basis.basis;
+                    data["suma" + basis.tax_id] = (data["suma" + basis.tax_id] == null ? 0M : (decimal)data["suma" + basis.tax_id]) + basis.sum;
                 }
 
                 // Fill totals filed
@@ -1018,7 +1019,7 @@ namespace POSSvr
                     new DbItem { ["nufa"] = itemData.searchObject["invoice_id"] }), options);
                 // Delete payment
                 rdo = dbData.db2.Delete(Server.schema.tables["cash"], new SearchOptions(
-                    new DbItem { ["sale_id"] = itemData.searchObject["invoice_id"], ["tipo"] = 9, ["subtipo"] = 1 }), options);
+                    new DbItem { ["sale_id"] = itemData.searchObject["invoice_id"], ["tipo"] = 9 }), options);
 
 
                 // Delete invoice and note

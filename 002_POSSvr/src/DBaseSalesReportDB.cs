@@ -37,7 +37,7 @@ namespace POSSvr
             {
                 DbCommand cmd = null;
                 cmd = Server.dbData.db2.Command("select distinct refe from facfin.dbf");
-                DbDataReader reader = cmd.ExecuteReader();
+                using (DbDataReader reader = cmd.ExecuteReader())
                 while (reader.Read())
                 {
                     DbItem client = GetClient(queryData, reader["refe"].ToString());
@@ -46,6 +46,7 @@ namespace POSSvr
                         retData.items.Add(client);
                     }
                 }
+                cmd.Dispose();
             }
             else
             {

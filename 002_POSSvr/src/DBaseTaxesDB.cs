@@ -72,13 +72,14 @@ namespace POSSvr
         protected override DbItem UpdateIdInternal(object id, DbItem itemData, DbItem options = null)
         {
             long taxIndex = Convert.ToInt64(id);
-            // The id picks the columns: id 3 writes tax to tiva3 and surcharge to trec3.
+            // The id picks the columns: id 3 writes tax to tiva3 and surcharge to trec3, on the one
+            // dat0 row, record 1.
             itemData["tiva" + taxIndex] = itemData["tax"];
             itemData["trec" + taxIndex] = itemData["surcharge"];
             DbItem saveData = new DbItem
             {
                 ["id"] = id,
-                ["updated"] = dbData.db2.UpdateId(Server.schema.tables["dat0"], id, itemData)
+                ["updated"] = dbData.db2.UpdateId(Server.schema.tables["dat0"], 1, itemData)
             };
             return saveData;
         }

@@ -223,21 +223,21 @@ namespace POSSvr
 				}
 				try
 				{
-					IBaseDbModule module = Server.db[tableName];
-					DbItem data = module.CreateItem(this);
-					DbItem result = new DbItem();
 					if (!Server.schema.tables.ContainsKey(tableName))
 					{
 						r = "Table Not Found";
 						r.StatusCode = HttpStatusCode.NotFound;
 						return r;
 					}
+					IBaseDbModule module = Server.db[tableName];
+					DbItem data = module.CreateItem(this);
+					DbItem result = new DbItem();
 					object id = null;
-					// The route id wins when it differs from the id in the body; when they match,
-					// the body's own value is kept. Without a route id, id stays null.
+					// The route id wins when it differs from the id in the body, or the body has none;
+					// when they match, the body's own value is kept. Without a route id, id stays null.
 					if (p.id.HasValue)
 					{
-						string postId = data["id"].ToString();
+						string postId = data["id"]?.ToString();
 						if (postId != (string)p.id.ToString())
 							id = p.id.Value;
 						else

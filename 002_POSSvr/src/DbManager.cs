@@ -107,10 +107,10 @@ namespace POSSvr
                 {
                     ObjectHandle objectHandle = Activator.CreateInstanceFrom(assembly, name_space + "." + module_name);
                     IBaseDbModule dbModule = (IBaseDbModule)objectHandle.Unwrap();
-                    // The module is cached before Init runs; if Init throws, later calls return
-                    // the uninitialised instance.
-                    modules[module_name] = dbModule;
+                    // The module is cached only once Init has run; if Init throws, a later call
+                    // creates it again.
                     ((BaseDbModule)dbModule).Init(Server.dbData, Server.schema.tables[tableName]);
+                    modules[module_name] = dbModule;
                     return dbModule;
                 }
         }

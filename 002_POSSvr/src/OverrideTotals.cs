@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using POSLib;
 using Nancy;
 using Nancy.Extensions;
@@ -90,7 +91,7 @@ namespace POSSvr
     /// </summary>
     public class TaxesCache
     {
-        public static Dictionary<object, DbItem> taxes = new Dictionary<object, DbItem>();
+        public static ConcurrentDictionary<object, DbItem> taxes = new ConcurrentDictionary<object, DbItem>();
 
         public static DbItem GetTax(object taxId)
         {
@@ -192,13 +193,13 @@ namespace POSSvr
 
             if (articles == null) return;
             decimal retention100;
+            basis.Clear();
 
             foreach (DbItem dbItem in articles?.items)
             {
                 string key = dbItem["tax_id"].ToString();
                 SaleBasis basis = null;
-                // Per-tax basis entries are reused between calls and not cleared here, so a second
-                // call adds onto the earlier sums.
+                // Per-tax basis entries start empty on each call, so the sums are never added twice.
                 if (this.basis[key] != null)
                 {
                     basis = this.basis[key];

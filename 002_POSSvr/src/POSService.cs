@@ -58,18 +58,23 @@ namespace POSSvr
 				host.Stop();
 				host.Dispose();
 			}
+			backgroundWorker.CancelAsync();
 	        Server.Unload();
+			// Stopped once, the service has nothing left for the finalizer to stop.
+			GC.SuppressFinalize(this);
         }
 
         /// <summary>
-        /// Only active TCP connections are checked, so this reports whether any current connection
-        /// other than one in TIME_WAIT, which holds no listener, uses the port as its local end.
+        /// The port is taken while a listener holds it, so that it cannot be bound, or while any
+        /// current connection other than one in TIME_WAIT, which holds no listener, uses it as its
+        /// local end.
         /// </summary>
         private bool CheckPortAvailable(int port)
         {
 	        bool isAvailable = true;
 	        IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
 	        TcpConnectionInformation[] tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections();
+	        if (!NetUtils.CheckPortAvailable(port)) isAvailable = false;
 
 	        foreach (TcpConnectionInformation tcpInformation in tcpConnInfoArray) {
 		        if (tcpInformation.LocalEndPoint.Port == port && tcpInformation.State != TcpState.TimeWait) {

@@ -42,6 +42,7 @@ namespace POSSvr
             }
             else
                 totals = new OperationTotals();
+            basis.Clear();
             foreach (DbItem item in this.articles.items)
             {
                 string tax_str = item["tax_id"].ToString();
@@ -61,7 +62,7 @@ namespace POSSvr
                     item["discount100"] = (decimal)0;
                 // The line discount is applied and rounded to cents. Example: gross 30 with 10%
                 // gives 27.00.
-                item["basis"] = Math.Round((decimal)item["gross"] * (100 - (decimal)item["discount100"]) / 100, 2);
+                item["basis"] = Math.Round((decimal)item["gross"] * (100 - (decimal)item["discount100"]) / 100, 2, MidpointRounding.AwayFromZero);
                 item["total"] = (decimal)item["basis"] * ((100 + tax.tax100) / 100);
                 // The document-level discount100 is taken again from each line basis, and the tax
                 // buckets use basis minus that discount.

@@ -65,9 +65,9 @@ namespace POSSvr
         {
             base.PostGet(queryData, tableSchema, options, ref dataTable, ref count);
 
-            // Without a limit the rows fetched are the whole result, so their count is the total
-            // and no second query is needed.
-            if (queryData.limit == -1)
+            // Without a limit or an offset the rows fetched are the whole result, so their count is
+            // the total and no second query is needed.
+            if (queryData.limit == -1 && queryData.offset == 0)
             {
                 count = dataTable.Rows.Count;
                 return;

@@ -92,6 +92,8 @@ namespace POSSvr
 			long countOrders = 0;
 			
 			var note = Server.db["notes"].GetId(id, "*", options);
+			// A note that is not there has nothing to delete.
+			if (note == null) return 0;
 			// An invoiced note cannot be deleted; the check runs before any stock or order is
 			// touched.
 			if (!DbItem.IsEmpty(note["invoice_id"]))

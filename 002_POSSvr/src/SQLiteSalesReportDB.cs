@@ -43,7 +43,7 @@ namespace POSSvr
                 cmd.Parameters.Add(dbData.db.Parameter("begin_date", Server.schema.tables["invoices"].columns["date"], queryData.searchObject["begin_date"], cmd.Parameters));
                 cmd.Parameters.Add(dbData.db.Parameter("end_date", Server.schema.tables["invoices"].columns["date"], queryData.searchObject["end_date"], cmd.Parameters));
 
-                DbDataReader reader = cmd.ExecuteReader();
+                using (DbDataReader reader = cmd.ExecuteReader())
                 while (reader.Read())
                 {
                     // A fresh row per client, so a client whose queries fail still adds a partial
@@ -83,6 +83,7 @@ namespace POSSvr
                             salesData["tax" + tax100] = Convert.ToDecimal(reader2["tax"]);
                             salesData["surcharge" + tax100] = Convert.ToDecimal(reader2["surcharge"]);
                         }
+                        reader2.Close();
                         // Totals start at zero so a client with no invoiced lines still reports 0
                         // instead of a missing value.
                         salesData["total_base"] = salesData["total_tax"] = salesData["total_surcharge"] = salesData["total"] = decimal.Zero;
@@ -109,7 +110,7 @@ namespace POSSvr
                         cmd4.Parameters.Add(dbData.db.Parameter("begin_date", Server.schema.tables["invoices"].columns["date"], queryData.searchObject["begin_date"], cmd4.Parameters));
                         cmd4.Parameters.Add(dbData.db.Parameter("end_date", Server.schema.tables["invoices"].columns["date"], queryData.searchObject["end_date"], cmd4.Parameters));
 
-                        DbDataReader reader4 = cmd4.ExecuteReader();
+                        using (DbDataReader reader4 = cmd4.ExecuteReader())
                         while (reader4.Read()) {
                             salesData["num_sales"] = reader4["num_sales"];
                             salesData["invoices"] = reader4["invoices"];

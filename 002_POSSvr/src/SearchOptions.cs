@@ -23,6 +23,10 @@ namespace POSSvr
         public string columns { get; set; } = "*";
         public string columnsExpanded="";
         /// <summary>
+        /// Values bound to the "?" that columnsExpanded holds for request values, in order.
+        /// </summary>
+        internal System.Collections.Generic.List<object> columnsValues = new System.Collections.Generic.List<object>();
+        /// <summary>
         /// -1 means no row limit; offset counts rows skipped before the first returned.
         /// </summary>
         public long limit { get; set; } = -1;

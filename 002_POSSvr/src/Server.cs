@@ -14,6 +14,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Globalization;
+using System.Collections.Concurrent;
 using System.Windows.Forms;
 using Trace = System.Diagnostics.Trace;
 
@@ -40,8 +41,8 @@ namespace POSSvr
 
         public static DbManager db;
 
-        private static Dictionary<int, INancyModule> nancyModules = new Dictionary<int, INancyModule>();
-        private static  Dictionary<int, CancellationToken> cancellationTokens = new  Dictionary<int, CancellationToken>();
+        private static ConcurrentDictionary<int, INancyModule> nancyModules = new ConcurrentDictionary<int, INancyModule>();
+        private static  ConcurrentDictionary<int, CancellationToken> cancellationTokens = new  ConcurrentDictionary<int, CancellationToken>();
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         private static extern int MsiGetProductInfo(string product, string property, [Out] StringBuilder valueBuf, ref int len);
@@ -103,9 +104,8 @@ namespace POSSvr
                 Config.Server.DatabaseFolder = Config.Server.ServerFolder + "db\\";
             }
 
-            // This runs without a null check, so a config that omits DatabaseSecondaryFolder makes
-            // Init throw here.
-            if (Config.Server.DatabaseSecondaryFolder != "" && Config.Server.DatabaseSecondaryFolder[Config.Server.DatabaseSecondaryFolder.Length - 1] != '\\')
+            // A null DatabaseSecondaryFolder, as a config that sets it to null gives, counts as unset.
+            if (!string.IsNullOrEmpty(Config.Server.DatabaseSecondaryFolder) && Config.Server.DatabaseSecondaryFolder[Config.Server.DatabaseSecondaryFolder.Length - 1] != '\\')
             {
                 Config.Server.DatabaseSecondaryFolder += "\\";
             }
@@ -274,9 +274,8 @@ namespace POSSvr
         /// </summary>
         public static void TreatAndSave(bool force = false)
         {
-            // The short-circuit means TreatSqliteDb runs only when TreatImagesUrl reported no
-            // change. When images changed, a relative database folder is not rooted on this call.
-            if (!TreatImagesUrl() && !TreatSqliteDb() && !force)
+            // The non-short-circuit | runs both treat steps on every call.
+            if (!(TreatImagesUrl() | TreatSqliteDb()) && !force)
             {
                 return;
             }
@@ -811,7 +810,7 @@ namespace POSSvr
 												name              TEXT    NOT NULL,
 												storeroom_id      INTEGER NOT NULL,
 												default_client_id INTEGER,
-												weighing_id       INTEGER REFERENCES points_of_sales(id) ON DELETE SET NULL
+												weighing_id       INTEGER REFERENCES weighing_servers(id) ON DELETE SET NULL
 				
 																	  ON UPDATE CASCADE
 											);
@@ -974,7 +973,18 @@ namespace POSSvr
                                             IBAN      TEXT    NOT NULL
                                         );");
 
-            if (!dbFieldExists(dbData.db, "articles_purchased", "article_purchased_id"))
+            // Rows that predate tax100 get 21 as their rate.
+            if (!dbFieldExists(dbData.db, "articles_sold", "tax100"))
+            {
+                ExecuteCommand(dbData.db, "ALTER TABLE articles_sold ADD COLUMN tax100 DECIMAL NOT NULL DEFAULT(21)");
+            }
+
+            if (!dbFieldExists(dbData.db, "articles_purchased", "tax100"))
+            {
+                ExecuteCommand(dbData.db, "ALTER TABLE articles_purchased ADD COLUMN tax100 DECIMAL NOT NULL DEFAULT(21)");
+            }
+
+            if (!dbFieldExists(dbData.db, "articles_sold", "article_sold_id"))
             {
                 ExecuteCommand(dbData.db, @"
                     PRAGMA foreign_keys = 0;
@@ -1538,17 +1548,6 @@ namespace POSSvr
                 ExecuteCommand(dbData.db, "ALTER TABLE providers ADD COLUMN retention100 DECIMAL DEFAULT (0); ");
             }
 
-            // Rows that predate tax100 get 21 as their rate.
-            if (!dbFieldExists(dbData.db, "articles_sold", "tax100"))
-            {
-                ExecuteCommand(dbData.db, "ALTER TABLE articles_sold ADD COLUMN tax100 DECIMAL NOT NULL DEFAULT(21)");
-            }
-
-            if (!dbFieldExists(dbData.db, "articles_purchased", "tax100"))
-            {
-                ExecuteCommand(dbData.db, "ALTER TABLE articles_purchased ADD COLUMN tax100 DECIMAL NOT NULL DEFAULT(21)");
-            }
-
             if (!dbTableExists(dbData.db, "enterprises"))
             {
                 ExecuteCommand(dbData.db, @"CREATE TABLE enterprises (
@@ -1658,9 +1657,11 @@ namespace POSSvr
                 try
                 {
                     db.OpenConnection(false);
-                    DbCommand cmd = db.Command("select " + fieldName + " from " + tableName);
-                    DbDataReader reader = cmd.ExecuteReader();
-                    reader.Close();
+                    using (DbCommand cmd = db.Command("select " + fieldName + " from " + tableName))
+                    {
+                        DbDataReader reader = cmd.ExecuteReader();
+                        reader.Close();
+                    }
                 } catch (Exception)
                 {
                     found = false;
@@ -1682,9 +1683,11 @@ namespace POSSvr
             try
             {
                 db.OpenConnection(false);
-                DbCommand cmd = db.Command("select * from " + tableName);
-                DbDataReader reader = cmd.ExecuteReader();
-                reader.Close();
+                using (DbCommand cmd = db.Command("select * from " + tableName))
+                {
+                    DbDataReader reader = cmd.ExecuteReader();
+                    reader.Close();
+                }
             }
             catch
             {
@@ -1835,7 +1838,10 @@ namespace POSSvr
                             db["user_privileges"].Insert(row);
                         }
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        Debug.WriteException("Install: granting the privileges to admin", e);
+                    }
 
                     if (Config.databaseType == "dbase")
                     {
@@ -2206,7 +2212,7 @@ namespace POSSvr
         public static void Unload()
         {
             
-            dbLog.CloseConnection(false);
+            dbLog?.CloseConnection(false);
                         
             Debug.WriteLine("PosServer: Unload done!");
         }

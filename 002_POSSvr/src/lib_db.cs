@@ -54,8 +54,9 @@ namespace POSSvr
             i.canUpdate = canUpdate;
             i.canDelete = canDelete;
             i.hasDocument = hasDocument;
-            i.sorts = sorts;
-            i.searches = searches;
+            // The clone gets its own sorts and searches, whose fields are renamed below.
+            i.sorts = sorts?.Select(s => new DbSort(s.field, s.direction)).ToArray();
+            i.searches = searches?.Select(s => new DbSearch(s.field, s.op, s.pattern)).ToArray();
             i.source = source;
             string mapTo = "";
             string key = "";
@@ -226,6 +227,8 @@ namespace POSSvr
             int j = 1000;
             foreach (System.Data.DataRow i in schema.Rows) {
                 string k = (string)i["ColumnName"];
+                // A schema column matches its DBF field whatever the case, as in the check above.
+                k = columns.Keys.FirstOrDefault(c => c.ToLower() == k.ToLower()) ?? k;
                 string t = i["DataType"].ToString();
                 DbColumn col;
                 col = null;
@@ -344,7 +347,7 @@ namespace POSSvr
                 System.Data.DataTable schemaCols = new System.Data.DataTable();
                 da.Fill(schemaCols);
                 string k = (string)schemaCols.Rows[0]["name"];
-                columns[k].Unique = true;
+                if (Convert.ToBoolean(i["unique"])) columns[k].Unique = true;
             }
 
             SQLiteCommand cmd = new SQLiteCommand("SELECT count(*) FROM sqlite_master WHERE type = 'view' and name LIKE @name", (SQLiteConnection)con);
@@ -479,11 +482,11 @@ namespace POSSvr
                             Server.Debug.WriteException("DbSchema: Load: exception loading table " + t.source.getTable()+" trying to NOT validate", e);
 
                             // lets try to summarize without validation to fix unknown fields and update DBF
-                            SearchOptions so = new SearchOptions();
+                            SearchOptions so = new SearchOptions(new DbItem());
                             so.searchObject[t.id] = -1; 
-                            db.Insert(t, so.searchObject, new DbItem() { ["insertAllFields"] = false, ["noValidate"] = true });
-                            db.Delete(t, so, null);
-                            LoadDbf(db, t);
+                            dbf.Insert(t, so.searchObject, new DbItem() { ["insertAllFields"] = false, ["noValidate"] = true });
+                            dbf.Delete(t, so, null);
+                            LoadDbf(dbf, t);
                         } finally
                         {
                             dbf.CloseConnection(false);
@@ -638,10 +641,12 @@ namespace POSSvr
             try
             {
                 string cmdText = "select * from "+ table.source.getTable();  
-                System.Data.Common.DbCommand command = dbf.Command(cmdText);
-                System.Data.Common.DbDataReader reader = command.ExecuteReader();
-                System.Data.DataTable schemaTable = reader.GetSchemaTable();
-                table.FillDbfSchema(schemaTable);
+                using (System.Data.Common.DbCommand command = dbf.Command(cmdText))
+                using (System.Data.Common.DbDataReader reader = command.ExecuteReader())
+                {
+                    System.Data.DataTable schemaTable = reader.GetSchemaTable();
+                    table.FillDbfSchema(schemaTable);
+                }
             }
             catch (Exception e)
             {

@@ -29,7 +29,7 @@ namespace Tests
         /// <summary>
         /// The server's files as they ship, in the source tree.
         /// </summary>
-        public static readonly string Source = Path.Combine(PosUtils.GetInstallDir().TrimEnd('\\'), "..", "..", "..", "002_POSSvr");
+        public static readonly string Source = Path.Combine(PosUtils.GetInstallDir().TrimEnd('\\'), "..", "..", "..", "POSSvr");
 
         /// <summary>
         /// The server refuses a port that still holds connections of an earlier run, so the first

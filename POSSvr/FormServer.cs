@@ -47,15 +47,15 @@ namespace POSSvr
             else this.Text += " (" + Translator.Translate("Unlicensed") + ")";
 
             ComboItem selectedItem = null;
-            ComboItem iit;
-            ComboItem iet;
-            ComboItem ict;
-            iet = new ComboItem(Translator.Translate("English"), "en");
-            ict = new ComboItem(Translator.Translate("Spanish"), "es");
-            iit = new ComboItem(Translator.Translate("Catalan"), "ca");
-            comboBoxLanguage.Items.Add(iet);
-            comboBoxLanguage.Items.Add(ict);
-            comboBoxLanguage.Items.Add(iit);
+            ComboItem catalanItem;
+            ComboItem englishItem;
+            ComboItem spanishItem;
+            englishItem = new ComboItem(Translator.Translate("English"), "en");
+            spanishItem = new ComboItem(Translator.Translate("Spanish"), "es");
+            catalanItem = new ComboItem(Translator.Translate("Catalan"), "ca");
+            comboBoxLanguage.Items.Add(englishItem);
+            comboBoxLanguage.Items.Add(spanishItem);
+            comboBoxLanguage.Items.Add(catalanItem);
             foreach (var item in comboBoxLanguage.Items)
             {
                 // Matches on the language code. If no item matches, the combo is left with no

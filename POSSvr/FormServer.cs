@@ -462,9 +462,9 @@ namespace POSSvr
                 // if admin user does not exist, then create it
                 user["name"] = "admin";
                 user["email"] = "admin@shop.example";
-                var newId2 = dataFinder.db.Insert(Server.schema.tables["users"], user, null);
+                var newId = dataFinder.db.Insert(Server.schema.tables["users"], user, null);
                 // An id of "0" from Insert means no row was created.
-                if (newId2.ToString() != "0") MessageBox.Show(Translator.Translate("admin_pwd_reseted") + " id:" + newId2, "", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                if (newId.ToString() != "0") MessageBox.Show(Translator.Translate("admin_pwd_reseted") + " id:" + newId, "", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else MessageBox.Show(Translator.Translate("failed_to_reset_admin"), "", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             else

@@ -374,11 +374,11 @@ namespace POSSvr
             // holds. ImagesUrl is expected to end in '/', which TreatImagesUrl enforces.
             String imageUrl = Config.Server.ImagesUrl + uploadImageData["subfolder"] + '/' + uploadImageData["fileName"];
             Directory.CreateDirectory(dirpath);
-            String[] b = { ";base64," };
+            String[] base64Marker = { ";base64," };
             // The payload is expected to be a data URL. Everything after the first ";base64,"
             // marker is decoded. Input without the marker throws IndexOutOfRange here, before
             // anything is written.
-            string imageDataRaw = ((string)uploadImageData["imageData"]).Split(b, StringSplitOptions.None)[1];
+            string imageDataRaw = ((string)uploadImageData["imageData"]).Split(base64Marker, StringSplitOptions.None)[1];
             Byte[] imageData = Convert.FromBase64String(imageDataRaw);
             File.WriteAllBytes(filepath, imageData);
             // The served URL is dropped from the static-content cache so the next request returns
@@ -1855,12 +1855,12 @@ namespace POSSvr
 
                             while (reader.Read())
                             {
-                                string char14 = reader["nomb"].ToString().Trim();
+                                string vendorName = reader["nomb"].ToString().Trim();
                                 DbItem user = new DbItem();
-                                user["name"] = char14;
-                                user["email"] = char14 + "@shopserver.example";
+                                user["name"] = vendorName;
+                                user["email"] = vendorName + "@shopserver.example";
                                 user["role"] = "user";
-                                user["pwd"] = SecurePasswordHasher.Hash(char14);
+                                user["pwd"] = SecurePasswordHasher.Hash(vendorName);
                                 dbData.db.Insert(schema.tables["users"], user);
                             }
                         }
@@ -2013,10 +2013,10 @@ namespace POSSvr
                     count = (decimal)db["families"].Count();
                     if (count == decimal.Zero)
                     {
-                        DbItem pointOfSale = new DbItem();
-                        pointOfSale["id"] = "1";
-                        pointOfSale["name"] = "Family 0";
-                        long family_id = Convert.ToInt32(db["families"].Insert(pointOfSale)["id"]);
+                        DbItem family = new DbItem();
+                        family["id"] = "1";
+                        family["name"] = "Family 0";
+                        long family_id = Convert.ToInt32(db["families"].Insert(family)["id"]);
                         Debug.WriteLine("Install: Default Family id: " + family_id);
                     }
                 }
@@ -2190,7 +2190,7 @@ namespace POSSvr
             // for every CSV row.
             int idPos = table.FindIdPos();
 
-            using (TextFieldParser csvParser = new TextFieldParser(@file))
+            using (TextFieldParser csvParser = new TextFieldParser(file))
             {
                 List<string[]> rows = new List<string[]>();
                 csvParser.TextFieldType = FieldType.Delimited;

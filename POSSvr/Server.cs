@@ -1772,8 +1772,7 @@ namespace POSSvr
             try
             {
                 SearchOptions searches = new SearchOptions(new DbItem() { ["id"] = privilege_id, ["name"] = name });
-                long count = 0;
-                if ((count = dbData.db.Count(schema.tables["privileges"], searches, null)) == 0)
+                if (dbData.db.Count(schema.tables["privileges"], searches, null) == 0)
                 {
                     db["privileges"].Insert(searches.searchObject);
                     DbItems admins = db["users"].Get(new SearchOptions(new DbItem() { ["role"] = "admin"}));
@@ -1817,8 +1816,8 @@ namespace POSSvr
 
                 // The admin account, with password "admin", and its full grant of privileges are
                 // created only when there are no users at all.
-                decimal count = (decimal)db["users"].Count();
-                if (count == decimal.Zero)
+                long count = db["users"].Count();
+                if (count == 0)
                 {
                     DbItem root = new DbItem();
 
@@ -1881,8 +1880,8 @@ namespace POSSvr
                 long serieId = 0;
                 try
                 {
-                    count = (decimal)db["series"].Count();
-                    if (count == decimal.Zero)
+                    count = db["series"].Count();
+                    if (count == 0)
                     {
                         DbItem serie = new DbItem();
                         serie["name"] = Translator.Translate("Default Serie");
@@ -1907,8 +1906,8 @@ namespace POSSvr
                 try
                 {
                     IBaseDbModule storeroom = db["storerooms"];
-                    count = (decimal)storeroom.Count();
-                    if (count == decimal.Zero)
+                    count = storeroom.Count();
+                    if (count == 0)
                     {
                         DbItem storeroomObj = new DbItem();
                         storeroomObj["id"] = "1";
@@ -1931,8 +1930,8 @@ namespace POSSvr
                 long rateId = 0;
                 try
                 {
-                    count = (decimal)db["rates"].Count();
-                    if (count == decimal.Zero)
+                    count = db["rates"].Count();
+                    if (count == 0)
                     {
                         DbItem rate = new DbItem();
                         rate["name"] = Translator.Translate("Default Rate");
@@ -1956,8 +1955,8 @@ namespace POSSvr
                 try
                 {
                     IBaseDbModule client = db["clients"];
-                    count = (decimal)client.Count();
-                    if (count == decimal.Zero)
+                    count = client.Count();
+                    if (count == 0)
                     {
                         DbItem clientObj = new DbItem();
                         clientObj["id"] = "1";
@@ -1990,8 +1989,8 @@ namespace POSSvr
 
                 try
                 {
-                    count = (decimal)db["points_of_sales"].Count();
-                    if (count == decimal.Zero)
+                    count = db["points_of_sales"].Count();
+                    if (count == 0)
                     {
                         DbItem pointOfSale = new DbItem();
                         pointOfSale["id"] = "1";
@@ -2010,8 +2009,8 @@ namespace POSSvr
 
                 try
                 {
-                    count = (decimal)db["families"].Count();
-                    if (count == decimal.Zero)
+                    count = db["families"].Count();
+                    if (count == 0)
                     {
                         DbItem family = new DbItem();
                         family["id"] = "1";

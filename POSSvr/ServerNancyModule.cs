@@ -21,12 +21,12 @@ namespace POSSvr {
   public class ServerNancyModule : NancyModule {
     public ServerNancyModule() {
       var keyProvider = new JwtKeyProvider();
-      Get["/"] = parameters => ((Response)GetResponseFile());
-      Get["/app2/(.*)"] = parameters => ((Response)GetResponseFile());
+      Get["/"] = parameters => GetResponseFile();
+      Get["/app2/(.*)"] = parameters => GetResponseFile();
       // select
-      Get["/app2/(.*)/(.*)"] = parameters => ((Response)GetResponseFile());
+      Get["/app2/(.*)/(.*)"] = parameters => GetResponseFile();
       // insert/update
-      Get["/app2/(.*)/(.*)/(.*)"] = parameters => ((Response)GetResponseFile());
+      Get["/app2/(.*)/(.*)/(.*)"] = parameters => GetResponseFile();
 
       // returns config
       Get["/server/config/"] = parameters => {
@@ -80,8 +80,7 @@ namespace POSSvr {
             }
           }
           
-          DbItem account = null;
-          account = this.CheckCredentials(user, pwd);
+          DbItem account = this.CheckCredentials(user, pwd);
           if (account == null) {
             Response r = (Response)"unknown_user";
             r.StatusCode = Nancy.HttpStatusCode.Forbidden;
@@ -90,10 +89,10 @@ namespace POSSvr {
           string newKey = Guid.NewGuid().ToString();
 
           var jwt = new Jwt() {
-            tout = (double)(Server.Config.Server.SessionTimeout * 60),
-            exp = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds + (double)(Server.Config.Server.SessionTimeout * 60),
+            tout = Server.Config.Server.SessionTimeout * 60,
+            exp = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds + Server.Config.Server.SessionTimeout * 60,
             uname = (string)account["name"],
-            uid = (string)(account["id"].ToString()),
+            uid = account["id"].ToString(),
             urole = (string)account["role"],
             privileges =(string[]) account["privileges"]
           };
@@ -127,10 +126,10 @@ namespace POSSvr {
 
         // buscar clave como token
         if (keyRequest != null && Server.sessions.ContainsKey((string)keyRequest)) {
-          PosSession ps = Server.sessions[((object)Request.Session["Key"]).ToString()];
+          PosSession ps = Server.sessions[Request.Session["Key"].ToString()];
           // renovamos la sesión nueva expiración
           ps.expiration = DateTime.Now.AddMinutes(Server.Config.Server.SessionTimeout);
-          ps.jwt.exp = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds + (double)(Server.Config.Server.SessionTimeout * 60);
+          ps.jwt.exp = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds + Server.Config.Server.SessionTimeout * 60;
           string newToken = JsonWebToken.Encode(ps.jwt, keyProvider.Key, JwtHashAlgorithm.HS512);
           Server.Debug.WriteLine("PosModule: refresh: new token. Exit -> " + newToken + " expires: " + ps.expiration.ToString() + " now: " + DateTime.Now.ToString());
           return (Response)newToken;
@@ -192,8 +191,8 @@ namespace POSSvr {
             return r;
           }
         } catch (Exception ex) {
-          string r  = Server.Debug.WriteException("PosModule: uploadImage: Exception", ex);
-          Response resp = (Response)r;
+          string msg = Server.Debug.WriteException("PosModule: uploadImage: Exception", ex);
+          Response resp = (Response)msg;
           resp.StatusCode = HttpStatusCode.InternalServerError;
           return resp;
         }
@@ -336,12 +335,12 @@ namespace POSSvr {
         IBaseDbModule docModule = Server.db.GetModule("purchase_invoices_documents");
         DbItem firstNote = ((DbItem[])billingInfo["notes"])[0];
         Purchase purchase = new Purchase();
-        purchase.provider_id =((object) firstNote["provider_id"]).ToString();
+        purchase.provider_id = firstNote["provider_id"].ToString();
         purchase["notes"] = notes;
         purchase.operation_type = "invoice";
         purchase.user_id = billingInfo["user_id"];
         purchase.pos_id = billingInfo["pos_id"];
-        purchase.code = ((object)billingInfo["invoice_code"]).ToString();
+        purchase.code = billingInfo["invoice_code"].ToString();
         purchase.date = (System.DateTime?) billingInfo["date"];
         billingResp["notes"] = notes;
         object invoiceId = null;
@@ -445,7 +444,7 @@ namespace POSSvr {
         if (Program.debug && pwd == "" || SecurePasswordHasher.Verify(pwd, (string)response.items[0]["pwd"])) {
           response.items[0].Remove("pwd");
           // load privileges of the user -> array of ids
-          searchOptions = DBUtil.CreateFilter("user_id", "=", ((object)response.items[0]["id"]).ToString());
+          searchOptions = DBUtil.CreateFilter("user_id", "=", response.items[0]["id"].ToString());
           searchOptions.columns = "privilege_id, name";
           
           DbItems up = Server.dbData.db.Get(Server.schema.tables["user_privileges_extended"], searchOptions, null);
@@ -455,7 +454,7 @@ namespace POSSvr {
           privileges = new string[length ];
           int c = 0;
           foreach(var p in up.items) {
-            privileges[c] = (string) p["privilege_id"].ToString();
+            privileges[c] = p["privilege_id"].ToString();
             c++;
           }
           if (response.items[0]["role"].ToString() == "admin") {

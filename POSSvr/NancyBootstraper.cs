@@ -75,13 +75,13 @@ namespace POSSvr
             //en concreto acceder a las rutas de los artículos
             if (Server.Config.Server.ImagesFolder != "")
             {
-                string adf = Server.Config.Server.ImagesFolder;
-                if (adf[adf.Length - 1] == '\\')               
-                   adf = adf.Substring(0,adf.Length-1);
+                string imagesFolder = Server.Config.Server.ImagesFolder;
+                if (imagesFolder[imagesFolder.Length - 1] == '\\')               
+                   imagesFolder = imagesFolder.Substring(0,imagesFolder.Length-1);
 
-                nancyConventions.StaticContentsConventions.AddDirectory("img", adf);
-                GenericFileResponse.SafePaths.Add(adf);
-                Trace.WriteLine("ConfigureConventions: img: " + adf);
+                nancyConventions.StaticContentsConventions.AddDirectory("img", imagesFolder);
+                GenericFileResponse.SafePaths.Add(imagesFolder);
+                Trace.WriteLine("ConfigureConventions: img: " + imagesFolder);
             }
         }
 

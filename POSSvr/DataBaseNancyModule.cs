@@ -77,8 +77,7 @@ namespace POSSvr
 					// as well.
 					if (Server.schema.tables.ContainsKey(tableName) && Server.schema.tables[tableName].source != null)
 					{
-						long value = -1;
-						value = Server.db[tableName].Count(search);
+						long value = Server.db[tableName].Count(search);
                         // The body is built by hand, e.g. a count of 5 gives {"count":5}.
                         r = $"{{\"count\":{value}}}";
                     }

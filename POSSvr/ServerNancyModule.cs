@@ -51,9 +51,8 @@ namespace POSSvr {
       Get["/server/login/"] = parameters => {
         Response resp = null;
         try {
-          dynamic user, pwd;
-          user = Request.Query["user"];
-          pwd = Request.Query["pwd"];
+          dynamic user = Request.Query["user"];
+          dynamic pwd = Request.Query["pwd"];
 
           // remove expired
           KeyValuePair<string,PosSession>[] expired = Server.sessions.Where(s=>s.Value.expiration < DateTime.Now ).ToArray();

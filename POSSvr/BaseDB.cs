@@ -957,7 +957,7 @@ namespace POSSvr
                         continue;
                     }
 
-                    DbColumn col = (DbColumn)table.columns[dbColumn];
+                    DbColumn col = table.columns[dbColumn];
                     try {
                         if (col.Insert && itemData[modelColumn] != null) {
                             cmd.Parameters.Add(Parameter(dbColumn, col, itemData[modelColumn], cmd.Parameters));
@@ -1036,7 +1036,7 @@ namespace POSSvr
                         continue;
                     }
                     if (table.columns != null && table.columns.ContainsKey(dbColumn)) {
-                        DbColumn col = (DbColumn)table.columns[dbColumn];
+                        DbColumn col = table.columns[dbColumn];
                         cmd.Parameters.Add(Parameter(dbColumn, col, itemData[modelColumn], cmd.Parameters));
                         if (dbColumn == "desc") dbColumn = "`desc`";
                         fields += dbColumn;

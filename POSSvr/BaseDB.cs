@@ -90,7 +90,7 @@ namespace POSSvr
             }
         }
 
-        private DbParameter UntypedParameter(string field, object obj, DbParameterCollection parameters) {
+        private DbParameter UntypedParameter(string field, object value, DbParameterCollection parameters) {
             var parameter = this.provider.CreateParameter();
             parameter.Direction = ParameterDirection.Input;
             var name = field;
@@ -100,9 +100,9 @@ namespace POSSvr
                 tries++;
             }
             parameter.ParameterName = name;
-            if (obj is Newtonsoft.Json.Linq.JValue) obj = ((Newtonsoft.Json.Linq.JValue)obj).Value;
-            if (obj is string) obj = ((string)obj).Trim(new char[] { '\'' });
-            parameter.Value = obj ?? DBNull.Value;
+            if (value is Newtonsoft.Json.Linq.JValue) value = ((Newtonsoft.Json.Linq.JValue)value).Value;
+            if (value is string) value = ((string)value).Trim(new char[] { '\'' });
+            parameter.Value = value ?? DBNull.Value;
             return parameter;
         }
 
@@ -150,7 +150,7 @@ namespace POSSvr
             dataAdapter.SelectCommand = cmd;
             return dataAdapter;
         }
-        public DbParameter Parameter(string field, DbColumn dbCol, object obj, DbParameterCollection parameters) {
+        public DbParameter Parameter(string field, DbColumn dbCol, object value, DbParameterCollection parameters) {
             Server.Debug.Assert(parameters != null, "null parameters while creating Parameter");
             var parameter = this.provider.CreateParameter();
             parameter.DbType = GetDBType(dbCol.type);
@@ -167,40 +167,40 @@ namespace POSSvr
             }
             
             parameter.ParameterName = field;
-            if (obj is Newtonsoft.Json.Linq.JValue) obj = ((Newtonsoft.Json.Linq.JValue)obj).Value;
-            if (obj != null && obj is string) {
-                if ((string)obj == "" || (string)obj == "(empty)") {
+            if (value is Newtonsoft.Json.Linq.JValue) value = ((Newtonsoft.Json.Linq.JValue)value).Value;
+            if (value != null && value is string) {
+                if ((string)value == "" || (string)value == "(empty)") {
                     if (sourceType == "dbase") { //dbase empty strings assigned as space = ' '
                         switch (dbCol.type) {
-                            case "string": obj = ""; break;
-                            case "number": obj = 0; break;
-                            case "datetime": obj = null; break;
-                            case "bool": obj = false; break;
+                            case "string": value = ""; break;
+                            case "number": value = 0; break;
+                            case "datetime": value = null; break;
+                            case "bool": value = false; break;
                         }
                     } else {
-                        obj = null;
+                        value = null;
                     }
                 } else {
-                    if (dbCol.type == "number" && !((string)obj).Contains("[[")) {
-                        if ((string)obj == "*") {
+                    if (dbCol.type == "number" && !((string)value).Contains("[[")) {
+                        if ((string)value == "*") {
                             parameter.DbType = DbType.String;
                         } else {
-                            obj = ((string)obj).Replace(".", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
-                            obj = ((string)obj).Replace(",", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+                            value = ((string)value).Replace(".", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+                            value = ((string)value).Replace(",", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                             try {
-                                decimal.Parse((string)obj);
+                                decimal.Parse((string)value);
                             } catch {
-                                throw new Exception("BaseDB: Parameter: Failed to parse number parameter '" + field + "': '" + (string)obj + "'");
+                                throw new Exception("BaseDB: Parameter: Failed to parse number parameter '" + field + "': '" + (string)value + "'");
                             }
                         }
                     } else if (dbCol.type == "datetime") {
-                        obj = ((string)obj).ToDateTime();
+                        value = ((string)value).ToDateTime();
                     } else if (dbCol.type == "string") {
-                        obj = ((string)obj).Trim(new char[] { '\'' });
+                        value = ((string)value).Trim(new char[] { '\'' });
                     }
                 }
             }
-            parameter.Value = dbCol.GetValue(obj);
+            parameter.Value = dbCol.GetValue(value);
 
             return parameter;
         }

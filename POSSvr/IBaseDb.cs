@@ -17,7 +17,7 @@ namespace POSSvr
         DbConnection Connection();
         DbCommand Command(string command);
         DbDataAdapter DataAdapter(DbCommand cmd);
-        DbParameter Parameter(string field, DbColumn dbCol, object obj, DbParameterCollection parameters);
+        DbParameter Parameter(string field, DbColumn dbCol, object value, DbParameterCollection parameters);
         /// <summary>
         /// Pass true to start a transaction, which must then end with Commit or Rollback.
         /// </summary>

@@ -16,12 +16,12 @@ namespace POSSvr
         public virtual DbItem CreateItem(INancyModule module)
         {
             DbItem item = null;
-            string sr = module.Request.Body.AsString();
+            string body = module.Request.Body.AsString();
             // A non-empty body wins over the query string; an empty body with no query yields
             // null.
-            if (sr != "")
+            if (body != "")
             {
-                item = CreateItem(sr);
+                item = CreateItem(body);
             }
             else if (module.Request.Query != null)
             {
@@ -35,16 +35,14 @@ namespace POSSvr
             // Decimal keeps money values exact instead of rounding through double.
             settings.FloatParseHandling = Newtonsoft.Json.FloatParseHandling.Decimal;
             settings.NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore;
-            DbItem item = Newtonsoft.Json.JsonConvert.DeserializeObject<DbItem>(data, settings);
-            return item;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<DbItem>(data, settings);
         }
         public static object CreateObject(string data)
         {
             Newtonsoft.Json.JsonSerializerSettings settings = new Newtonsoft.Json.JsonSerializerSettings();
             settings.FloatParseHandling = Newtonsoft.Json.FloatParseHandling.Decimal;
             settings.NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore;
-            object r = Newtonsoft.Json.JsonConvert.DeserializeObject(data, settings);
-            return r;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject(data, settings);
         }
 
         public virtual void RethrowException(Exception exc)

@@ -11,9 +11,8 @@ namespace POSSvr
 		/// </summary>
 		public static Dictionary<string, object> Clone(this Dictionary<string, object> dict)
 		{
-			var ret = dict.ToDictionary(entry => entry.Key,
+			return dict.ToDictionary(entry => entry.Key,
 					   entry => entry.Value);
-			return ret;
 		}
 
 		/// <summary>

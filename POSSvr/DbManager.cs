@@ -59,8 +59,8 @@ namespace POSSvr
                         break;
                     case "dbModule":
                         DbSource src = table.source;
-                        var res1 = GetModule(tableName);
-                        tables[tableName] = res1;
+                        var module = GetModule(tableName);
+                        tables[tableName] = module;
                         break;
                     default:
                         throw new ManagerDBException("ManagerDB: Can not find table type: '" + table.source.getBaseType() + "'");

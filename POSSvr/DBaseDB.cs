@@ -109,27 +109,27 @@ namespace POSSvr
         protected override void ExpandSearchesInternal(DbTableSchema table, SearchOptions searchOptions, string searchField, string searchOperation, string searchPattern, string searchValue)
         {
             searchField = searchField.Trim();
-            var sf = table.GetExternalColumn(searchField);
-            if (table.columns.ContainsKey(sf))
+            var dbField = table.GetExternalColumn(searchField);
+            if (table.columns.ContainsKey(dbField))
             {
                 if (searchPattern != null)
                 {
-                    if (table.columns[sf].type == "string")
+                    if (table.columns[dbField].type == "string")
                     {
                         searchOptions.AddSearch(new DbCondition {
-                            field = "UPPER(" + sf + ")",
+                            field = "UPPER(" + dbField + ")",
                             op = searchOperation != null && searchOperation != "=" ? searchOperation : " like ",
                             value = "UPPER(" + ToStringLiteral(searchPattern.Replace("?", searchValue)) + ")"
                         });
                     }
-                    else if (table.columns[sf].type == "number")
+                    else if (table.columns[dbField].type == "number")
                     {
                         Decimal decVal;
                         if (Decimal.TryParse(searchValue, out decVal))
                         {
                             searchOptions.AddSearch(new DbCondition
                             {
-                                field = sf,
+                                field = dbField,
                                 op = (searchOperation == null ? "=" : searchOperation),
                                 value = searchPattern.Replace("?", searchValue)
                             });
@@ -139,7 +139,7 @@ namespace POSSvr
                 else
                 {
                     searchOptions.AddSearch(new DbCondition {
-                        field = sf,
+                        field = dbField,
                         op = searchOperation == null ? "=" : searchOperation,
                         value = searchValue
                     });
@@ -328,48 +328,47 @@ namespace POSSvr
 
         public object DeleteIndex(OleDbConnection con, string tableName, string tag, ref string query, OleDbTransaction tr = null)
         {
-            OleDbCommand ccc = new OleDbCommand();
+            OleDbCommand command = new OleDbCommand();
 
             if (con != null)
             {
-                ccc.Connection = con;
+                command.Connection = con;
             } else
             {
-                ccc.Connection = new OleDbConnection(this.con.ConnectionString);
-                ccc.Connection.Open();
+                command.Connection = new OleDbConnection(this.con.ConnectionString);
+                command.Connection.Open();
             }
-            ccc.Transaction = tr;
-            ccc.CommandType = CommandType.StoredProcedure;
-            ccc.CommandText = "ExecScript";
+            command.Transaction = tr;
+            command.CommandType = CommandType.StoredProcedure;
+            command.CommandText = "ExecScript";
             query = string.Format(
             @"SET EXCLUSIVE ON
                                     USE {0} 
                                     DELETE TAG {1}", tableName, tag) ;
-            ccc.Parameters.AddWithValue("code", query);
-            var v = ccc.ExecuteScalar();
+            command.Parameters.AddWithValue("code", query);
+            var result = command.ExecuteScalar();
 
             if (con == null)
             {
-                ccc.Connection.Close();
+                command.Connection.Close();
             }
 
-            return v;
+            return result;
         }
 
         public object CreateIndex(OleDbConnection con, string tableName, string tag, string index, ref string query)
         {
-            OleDbCommand ccc = new OleDbCommand();
-            ccc.Connection = con;
-            ccc.CommandType = CommandType.StoredProcedure;
-            ccc.CommandText = "ExecScript";
+            OleDbCommand command = new OleDbCommand();
+            command.Connection = con;
+            command.CommandType = CommandType.StoredProcedure;
+            command.CommandText = "ExecScript";
 
             query = string.Format(
             @"SET EXCLUSIVE ON
                             USE {0} 
                             INDEX ON {1} TAG {2}", tableName, index, tag);
-            ccc.Parameters.AddWithValue("code", query);
-            var v = ccc.ExecuteScalar();
-            return v;
+            command.Parameters.AddWithValue("code", query);
+            return command.ExecuteScalar();
         }
 
         public string GetIndex(string index)
@@ -427,12 +426,12 @@ namespace POSSvr
         //cuando encontramos un index deteriorado mientras insertamos un registro
         private void RebuildIndexes(string message, string tableName)
         {
-            string tabl = "";
+            string shortTableName = "";
             string index = "";
             string indexExpr = "";
             try
             {
-                tabl = tableName.Split('.')[0].ToLower();
+                shortTableName = tableName.Split('.')[0].ToLower();
             }
             catch
             { }
@@ -447,7 +446,7 @@ namespace POSSvr
                 throw new Exception(exc.Message, exc);
             }
 
-            OutputIndexs(tabl);
+            OutputIndexs(shortTableName);
             indexExpr = GetIndex(index);
 
             //vamos a deshacer la conexión en curso
@@ -463,7 +462,7 @@ namespace POSSvr
             {
                 var res = DeleteIndex((OleDbConnection)con, tableName, 
                                             index.ToUpper(), ref query);
-                OutputIndexs(tabl);
+                OutputIndexs(shortTableName);
 
             }
             catch (Exception exc)
@@ -476,7 +475,7 @@ namespace POSSvr
             try
             {
                 var res = CreateIndex((OleDbConnection)con, tableName, index, indexExpr, ref query);
-                OutputIndexs(tabl);
+                OutputIndexs(shortTableName);
 
             } catch (Exception exc)
             {

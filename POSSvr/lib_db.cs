@@ -200,17 +200,17 @@ namespace POSSvr
             {
                 string k = kv.Key;
                 if (k == "RECNO()") continue;  // DBF speficic column to allow edit and search
-                bool b = false;
+                bool found = false;
                 k = k.Split("___")[0]; // case conflicting columns with different REFERENCE tbales
                 foreach (System.Data.DataRow i in schema.Rows)
                 {
                     if (((string)i["ColumnName"]).ToLower() == k.ToLower())
                     {
-                        b = true;
+                        found = true;
                         break;
                     }
                 }
-                if (!b)  // column on schema NOT FOUND on DB table!!!!
+                if (!found)  // column on schema NOT FOUND on DB table!!!!
                 {
                     columns.Remove(kv.Key);
                     if (kv.Value.Required)
@@ -560,11 +560,11 @@ namespace POSSvr
                         t.source.source = tables[t.source.main].source;
                         foreach (KeyValuePair<string, DbColumn> c in t.columns)
                         {
-                            string mm = tables[t.source.main].GetExternalColumn(c.Value.name);
+                            string mainColumn = tables[t.source.main].GetExternalColumn(c.Value.name);
 
-                            if (tables[t.source.main].columns.ContainsKey(mm))
+                            if (tables[t.source.main].columns.ContainsKey(mainColumn))
                             {
-                                t.columns[c.Key].Inherit(tables[t.source.main].columns[mm]);
+                                t.columns[c.Key].Inherit(tables[t.source.main].columns[mainColumn]);
                             }
                         }
                     }

@@ -80,11 +80,11 @@ namespace POSSvr
             DbItems r = new DbItems();
             reader.Read();
             string name = reader.Value as string;
-            int num;
+            int index;
 
             // Only the first property name is tested, so a mixed object is read entirely in the
             // first shape.
-            if (int.TryParse(name, out num))
+            if (int.TryParse(name, out index))
             {
                 while (reader.TokenType == JsonToken.PropertyName)
                 {

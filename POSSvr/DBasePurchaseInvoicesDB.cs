@@ -261,17 +261,17 @@ namespace POSSvr
 
     protected override DocPaths GenerateDocPaths(string prefix, object id, bool isPurchase = false)
     {
-      string s1 = BasePdf.GeneratePdfFolder();
+      string folder = BasePdf.GeneratePdfFolder();
       // Purchase PDFs go under a "prchs" subfolder, and the web path mirrors the server path with
       // forward slashes.
-      string sp = Server.Config.Server.ServerFolder + "pdf\\" + (isPurchase ? "prchs\\" : "") + s1;
-      string s4 = prefix + "_" + id + ".pdf";
-      s4 = PosUtils.CleanFileName(s4);
-      string s5 = sp + s4;
-      string wp = "/pdf/" + (isPurchase ? "prchs/" : "") + s1.Replace('\\', '/') + s4;
+      string folderPath = Server.Config.Server.ServerFolder + "pdf\\" + (isPurchase ? "prchs\\" : "") + folder;
+      string fileName = prefix + "_" + id + ".pdf";
+      fileName = PosUtils.CleanFileName(fileName);
+      string filePath = folderPath + fileName;
+      string webPath = "/pdf/" + (isPurchase ? "prchs/" : "") + folder.Replace('\\', '/') + fileName;
       // The folder is created before the PDF is written; an existing folder is not an error.
-      System.IO.Directory.CreateDirectory(sp);
-      DocPaths docPaths = new DocPaths() { serverPath = s5, webPath = wp };
+      System.IO.Directory.CreateDirectory(folderPath);
+      DocPaths docPaths = new DocPaths() { serverPath = filePath, webPath = webPath };
       return docPaths;
     }
 

@@ -76,14 +76,14 @@ namespace POSSvr
 
     protected override DocPaths GenerateDocPaths(string prefix, object id, bool isPurchase = false)
     {
-      string s1 = BasePdf.GeneratePdfFolder();
-      string sp = Server.Config.Server.ServerFolder + "pdf\\" + (isPurchase?"prchs\\":"") + s1;
-      string s4 = prefix + "_" + id + ".pdf";
-      s4 = PosUtils.CleanFileName(s4);
-      string s5 = sp + s4;
-      string wp = "/pdf/" + (isPurchase ? "prchs/" : "") + s1.Replace('\\', '/') + s4;
-      System.IO.Directory.CreateDirectory(sp);
-      DocPaths docPaths = new DocPaths() { serverPath = s5, webPath = wp };
+      string folder = BasePdf.GeneratePdfFolder();
+      string folderPath = Server.Config.Server.ServerFolder + "pdf\\" + (isPurchase?"prchs\\":"") + folder;
+      string fileName = prefix + "_" + id + ".pdf";
+      fileName = PosUtils.CleanFileName(fileName);
+      string filePath = folderPath + fileName;
+      string webPath = "/pdf/" + (isPurchase ? "prchs/" : "") + folder.Replace('\\', '/') + fileName;
+      System.IO.Directory.CreateDirectory(folderPath);
+      DocPaths docPaths = new DocPaths() { serverPath = filePath, webPath = webPath };
       return docPaths;
     }
 

@@ -236,10 +236,10 @@ namespace POSSvr
             // ---------- Set sale data ----------
             rowJson["id"] = rowJson["code"] = rowJson["note_id"] = sale.note_id;
             // A null invoice number or "0" means the sale is a plain note.
-            bool invoiceId = sale.invoice_id != null && sale.invoice_id.ToString() != "0";
+            bool isInvoice = sale.invoice_id != null && sale.invoice_id.ToString() != "0";
             // The discount percent and the comment go to the invoice row for invoices and to the
             // note row otherwise. For an invoiced note, marc is set to 1.
-            if (invoiceId) { // If its an invoice
+            if (isInvoice) { // If its an invoice
                 dataNota["marc"] = 1;
                 rowJson["id"] = rowJson["code"] = rowJson["invoice_id"] = sale.invoice_id;
                 dataFact["des100"] = sale.discount100;
@@ -356,7 +356,7 @@ namespace POSSvr
                 moviData["refeph"] = stockData["refeph"];
 
                 // Let's start filling null fields if no reference exists null columns
-                moviData["marc"] = (invoiceId ? 1 : 0);                          // Has a invoice
+                moviData["marc"] = (isInvoice ? 1 : 0);                          // Has a invoice
                 moviData["ftranspor"] = moviData["fcof"] = new DateTime(1899, 12, 30); // Date invalid
 
                 InsertArticle(moviData);
@@ -372,7 +372,7 @@ namespace POSSvr
                 
                 // These values are overwritten on every article. After the loop, a note keeps the
                 // last article's discount in dto, and an invoice has dto and des100 set to 0.
-                if (invoiceId)
+                if (isInvoice)
                 {
                     dataNota["dto"] = 0;
                     dataNota["des100"] = 0;
@@ -397,7 +397,7 @@ namespace POSSvr
                 dataNota["base"+t] = sb.basis;  // Base 1
                 dataNota["iva"+t] = sb.tax;     // Taxes 1
                 dataNota["rec"+t] = sb.surcharge;    // Surcharge 1
-                if (invoiceId) {
+                if (isInvoice) {
                     dataFact["base"+t] = sb.basis;
                     dataFact["suma"+t] = sb.sum;
                     dataFact["iva"+t] = sb.tax;
@@ -460,7 +460,7 @@ namespace POSSvr
                 dbData.db2.Insert(Server.schema.tables["cash"], cashData, new DbItem { ["insertAllFields"] = true });
             }
 
-            if (invoiceId)
+            if (isInvoice)
             {
                 // valores para la factura
                 dataFact["nufa"] = dataNota["nufa"];   // numero de nota
@@ -514,7 +514,7 @@ namespace POSSvr
             string code = sale.operation_type == "note" ? sale.note_id.ToString() : sale.invoice_id.ToString();
             rowJson["id"] = rowJson["code"] = code;
 
-            Server.Debug.WriteLine("DBaseSalesDB: InsertInternal: exit invoice: " + invoiceId.ToString() + " id:" + (invoiceId ? sale.invoice_id : sale.note_id));
+            Server.Debug.WriteLine("DBaseSalesDB: InsertInternal: exit invoice: " + isInvoice.ToString() + " id:" + (isInvoice ? sale.invoice_id : sale.note_id));
 
             return rowJson;
         }

@@ -192,7 +192,7 @@ namespace POSSvr
             // for tax id 3.
             foreach (string key in sale.basis.Keys)
             {
-                SaleBasis sb = ((SaleBasis)sale.basis[key]);
+                SaleBasis sb = sale.basis[key];
                 invoice["base" + key] = sb.basis;
                 invoice["iva" + key] = sb.tax;
                 invoice["rec" + key] = sb.surcharge;

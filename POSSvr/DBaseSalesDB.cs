@@ -216,7 +216,7 @@ namespace POSSvr
             // and add this properties in json
             // ex: storerooms id and desc (desalm.dbf)
 
-            DbItem pos = (DbItem)dbData.db.GetId(Server.schema.tables["points_of_sales"], sale.pos_id, "*");
+            DbItem pos = dbData.db.GetId(Server.schema.tables["points_of_sales"], sale.pos_id, "*");
             DbItem dataNota = new DbItem();
             DbItem dataFact = new DbItem();
 
@@ -840,7 +840,7 @@ namespace POSSvr
 
             foreach (string id in notesId)
             {
-                DbItem rowNote = (DbItem)dbData.db2.GetId(Server.schema.tables["notes"], id, "**");
+                DbItem rowNote = dbData.db2.GetId(Server.schema.tables["notes"], id, "**");
                 rowNote["marc"] = 1;
                 rowNote["invoice_id"] = invoiceId;
 

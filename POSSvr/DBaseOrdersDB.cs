@@ -135,15 +135,15 @@ namespace POSSvr
 			try
 			{
 				DbCommand cmd = dbData.db2.Command(query);
-				object num = cmd.ExecuteScalar();
+				object maxKey = cmd.ExecuteScalar();
 				cmd.Dispose();
 
-				decimal count2 = -1;
-				if (decimal.TryParse(num.ToString(), out count2))
+				decimal lastKey = -1;
+				if (decimal.TryParse(maxKey.ToString(), out lastKey))
 				{
-					if (count2 + 1 > count)
+					if (lastKey + 1 > count)
 					{
-						return count2 + 1;
+						return lastKey + 1;
 					}
 				}
 			}
@@ -156,11 +156,11 @@ namespace POSSvr
 			// numc es el código de la venta
 			// numa es el código del artículo
 
-			string datetime, datetime2;
+			string deliveryTime, saleTime;
 			// Times are stored as HHmm text, e.g. 9:05 becomes "0905"; a null date gives an empty
 			// string.
-			datetime = sale.delivery_date?.Hour.ToString().PadLeft(2, '0') + sale.delivery_date?.Minute.ToString().PadLeft(2, '0');
-			datetime2 = sale.date?.Hour.ToString().PadLeft(2, '0') + sale.date?.Minute.ToString().PadLeft(2, '0');
+			deliveryTime = sale.delivery_date?.Hour.ToString().PadLeft(2, '0') + sale.delivery_date?.Minute.ToString().PadLeft(2, '0');
+			saleTime = sale.date?.Hour.ToString().PadLeft(2, '0') + sale.date?.Minute.ToString().PadLeft(2, '0');
 
 			DbItem itemTax = TaxesCache.GetTax(article["tax_id"]);
 
@@ -178,7 +178,7 @@ namespace POSSvr
 			article["discount100"] = article["discount100"] != null ? (decimal) article["discount100"] : 0.0M;
 			article["tax100"] = itemTax["tax100"];
 			article["arras"] = sale.payment["payed_amount"];
-			article["horaentre"] = datetime;
+			article["horaentre"] = deliveryTime;
 			article["fech"] = sale.delivery_date;
 			// Week is two-digit year plus ISO week, e.g. 2 Jan 2025 gives "25" + "1" = "251"; the
 			// week is not padded.
@@ -187,7 +187,7 @@ namespace POSSvr
 			article["pos_id"] = sale.pos_id;
 
 			article["vencom"] = "V";
-			article["hora"] = datetime2;
+			article["hora"] = saleTime;
 			article["fecha"] = sale.date;
 			article["semanaa"] = sale.date?.ToString("yy") + (sale.date ?? DateTime.Now).GetIso8601WeekOfYear();
 

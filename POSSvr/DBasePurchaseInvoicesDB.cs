@@ -168,9 +168,9 @@ namespace POSSvr
             DbItem note = purchase.ExtractItemOfType("purchase_notes", purchase.IsInserting());
             note["invoice_id"] = invoice["id"];
             note["code"] = null;
-            DBasePurchaseNotesDB db0 = new DBasePurchaseNotesDB();
-            db0.Init(dbData);
-            db0.SetAdditionalNoteFields(purchase, note);
+            DBasePurchaseNotesDB notesDb = new DBasePurchaseNotesDB();
+            notesDb.Init(dbData);
+            notesDb.SetAdditionalNoteFields(purchase, note);
             // A direct invoice gets a new note id here, so later article rows can point to a note.
             if (purchase.note_id == null)
             {
@@ -224,10 +224,10 @@ namespace POSSvr
       result.Merge(Server.db["purchase_invoices"].Insert(result), true, false);
       // The invoice is reread after insert so its totals come from the joined notes' articles,
       // then it is updated and its PDF is generated.
-      DbItem produpd = GetId(purchase.invoice_id);
-      if (produpd != null)
+      DbItem billedInvoice = GetId(purchase.invoice_id);
+      if (billedInvoice != null)
       {
-        purchase = (Purchase)produpd;
+        purchase = (Purchase)billedInvoice;
         result = purchase.ExtractItemOfType("purchase_invoices", purchase.IsInserting());
         SetAdditionalInvoiceFields(purchase, result);
         DbItem r2 = Server.db["purchase_invoices"].UpdateId(purchase.invoice_id, result);

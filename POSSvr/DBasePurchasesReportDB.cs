@@ -34,12 +34,12 @@ namespace POSSvr
         {
           // With "(all)", one row is built for each distinct provider that has invoices in the
           // range.
-          SearchOptions optt = new SearchOptions() { columns = "distinct provider_id" };
-          optt.AddFilter("date", ">=", queryData.searchObject["begin_date"]);
-          optt.AddFilter("date", "<=", queryData.searchObject["end_date"]);
+          SearchOptions providerSearch = new SearchOptions() { columns = "distinct provider_id" };
+          providerSearch.AddFilter("date", ">=", queryData.searchObject["begin_date"]);
+          providerSearch.AddFilter("date", "<=", queryData.searchObject["end_date"]);
 
-          DbItems itt = Server.db["purchase_invoices"].Get(optt);
-          foreach (DbItem it in itt.items) 
+          DbItems providerRows = Server.db["purchase_invoices"].Get(providerSearch);
+          foreach (DbItem it in providerRows.items) 
           {
             DbItem provider = GetProvider(queryData, it["provider_id"].ToString());
             items.items.Add(provider);
@@ -95,8 +95,8 @@ namespace POSSvr
         // then list their ids.
         opt.columns = "count(*) as num_sales";
 
-        DbItems move0 = Server.db["purchase_invoices"].Get(opt);
-        res["num_sales"] = move0.items[0]["num_sales"];
+        DbItems countData = Server.db["purchase_invoices"].Get(opt);
+        res["num_sales"] = countData.items[0]["num_sales"];
         opt.columns = "id";
         DbItems invoices = Server.db["purchase_invoices"].Get(opt);
         string ids = "";

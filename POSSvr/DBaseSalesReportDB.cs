@@ -126,11 +126,11 @@ namespace POSSvr
                 saleSearchOptions.columns = "id";
                 // Reuses the same client and date filters, asking only for ids, so the invoice
                 // list matches the sums above.
-                DbItems asamples = Server.dbData.db2.Get(Server.schema.tables["invoices"], saleSearchOptions);
+                DbItems invoiceRows = Server.dbData.db2.Get(Server.schema.tables["invoices"], saleSearchOptions);
                 string invoices = "";
-                foreach (var asample in asamples.items)
+                foreach (var invoiceRow in invoiceRows.items)
                 {
-                    invoices += asample["id"] + ", ";
+                    invoices += invoiceRow["id"] + ", ";
                 }
                 retData["invoices"] = invoices.TrimEnd(", ");
             }

@@ -87,12 +87,12 @@ namespace POSSvr
             // The time is stored as an HHMM integer, so 14:05 becomes 1405.
             itemData["modtarh"] =  now.Hour * 100 + now.Minute;
 
-            DbItem saveDate = new DbItem
+            DbItem saveData = new DbItem
             {
                 ["id"] = id,
                 ["updated"] = dbData.db2.UpdateId(Server.schema.tables["articles"], id, itemData)
             };
-            return saveDate;
+            return saveData;
         }
 
     }

@@ -74,12 +74,12 @@ namespace POSSvr
         {
             // The storeroom picks the column: storeroom_id 4 writes the stock into exist4.
             itemData["exist" + itemData["storeroom_id"]] = itemData["stock"];
-            DbItem saveDate = new DbItem
+            DbItem saveData = new DbItem
             {
                 ["id"] = id,
                 ["updated"] = dbData.db2.UpdateId(Server.schema.tables["articles"], id, itemData)
             };
-            return saveDate;
+            return saveData;
         }
     }
 

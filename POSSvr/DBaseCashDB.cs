@@ -13,7 +13,6 @@ namespace POSSvr
 
     protected override DbItems GetInternal(SearchOptions queryData, DbItem options = null)
     {
-      DbItems ti = new DbItems();
       // Asking only for "invoice_id" maps it to the "numero" column and limits the rows to entries
       // whose "tipo" is 9.
       if (queryData.columns == "invoice_id")
@@ -21,8 +20,7 @@ namespace POSSvr
         queryData.columns = "numero as invoice_id";
         queryData.AddFilter("tipo", "=", "9");
       }
-      ti = base.GetInternal(queryData, options);
-      return ti;
+      return base.GetInternal(queryData, options);
     }
   }
 }

@@ -230,7 +230,7 @@ namespace POSSvr
         purchase = (Purchase)billedInvoice;
         result = purchase.ExtractItemOfType("purchase_invoices", purchase.IsInserting());
         SetAdditionalInvoiceFields(purchase, result);
-        DbItem r2 = Server.db["purchase_invoices"].UpdateId(purchase.invoice_id, result);
+        Server.db["purchase_invoices"].UpdateId(purchase.invoice_id, result);
         GetDocumentInternal(purchase);
       }
       else

@@ -29,8 +29,7 @@ namespace POSSvr
         protected override DbItem SetInternal(ref object id, DbItem rateData, DbItem options = null)
         {
             // Save data
-            DbItem retData = null;
-            retData = dbData.db.Set(Server.schema.tables["rates"], ref id, rateData, options);
+            DbItem retData = dbData.db.Set(Server.schema.tables["rates"], ref id, rateData, options);
 
             // Update prices.db with new article prices.
             DbItems articles = dbData.db2.Get(Server.schema.tables["articles"]);

@@ -35,8 +35,7 @@ namespace POSSvr
             // sales in the range, or with no client record, are left out.
             if (queryData.searchObject["client_id"].ToString() == "(all)")
             {
-                DbCommand cmd = null;
-                cmd = Server.dbData.db2.Command("select distinct refe from facfin.dbf");
+                DbCommand cmd = Server.dbData.db2.Command("select distinct refe from facfin.dbf");
                 using (DbDataReader reader = cmd.ExecuteReader())
                 while (reader.Read())
                 {

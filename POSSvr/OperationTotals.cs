@@ -35,16 +35,16 @@ namespace POSSvr
         /// <summary>
         /// Copies all eight totals field by field.
         /// </summary>
-        public OperationTotals(OperationTotals sale)
+        public OperationTotals(OperationTotals totals)
         {
-            this.gross = sale.gross;
-            this.sum = sale.sum;
-            this.discount = sale.discount;
-            this.basis = sale.basis;
-            this.tax = sale.tax;
-            this.surcharge = sale.surcharge;
-            this.retention = sale.retention;
-            this.total = sale.total;
+            this.gross = totals.gross;
+            this.sum = totals.sum;
+            this.discount = totals.discount;
+            this.basis = totals.basis;
+            this.tax = totals.tax;
+            this.surcharge = totals.surcharge;
+            this.retention = totals.retention;
+            this.total = totals.total;
         }
 
         /// <summary>

@@ -179,11 +179,11 @@ namespace POSSvr
         /// </summary>
         public override void ComputePartialsAndTotals(bool check = true)
         {
-            OperationTotals tragets = null;
+            OperationTotals oldTotals = null;
             // The non-short-circuit & still yields true only when both conditions hold.
             if (totals != null & check)
             {
-                tragets = totals;
+                oldTotals = totals;
                 totals = new OperationTotals();
             }
             else
@@ -272,9 +272,9 @@ namespace POSSvr
                 totals.total -= totals.retention;
             }
 
-            if (check && tragets != null)
+            if (check && oldTotals != null)
             {
-                CheckTotal(tragets);
+                CheckTotal(oldTotals);
             }
         }
     }

@@ -122,17 +122,17 @@ namespace POSSvr
         /// </summary>
         public static Purchase CreatePurchase(INancyModule module)
         {
-            string request = module.Request.Body.AsString();
-            var aux = new JsonSerializerSettings();
-            aux.ContractResolver = new OperationResolver(); 
-            aux.FloatParseHandling = FloatParseHandling.Decimal;
-            aux.NullValueHandling = NullValueHandling.Ignore;
-            aux.DateTimeZoneHandling = DateTimeZoneHandling.Local;
-            Purchase sale = JsonConvert.DeserializeObject<Purchase>(request, aux);
+            string body = module.Request.Body.AsString();
+            var settings = new JsonSerializerSettings();
+            settings.ContractResolver = new OperationResolver(); 
+            settings.FloatParseHandling = FloatParseHandling.Decimal;
+            settings.NullValueHandling = NullValueHandling.Ignore;
+            settings.DateTimeZoneHandling = DateTimeZoneHandling.Local;
+            Purchase purchase = JsonConvert.DeserializeObject<Purchase>(body, settings);
             // The second pass copies every JSON key into the item, including ones not mapped as
             // DataMembers.
-            sale.Merge(JsonConvert.DeserializeObject<DbItem>(request), false, false);
-            return sale;
+            purchase.Merge(JsonConvert.DeserializeObject<DbItem>(body), false, false);
+            return purchase;
         }
     }
 }

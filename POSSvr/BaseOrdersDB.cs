@@ -218,7 +218,7 @@ namespace POSSvr
         /// </summary>
         protected override DbItem GetDocumentInternal(DbItem item)
         {
-            DbItem item2 = new DbItem();
+            DbItem response = new DbItem();
             Sale order = (Sale)item;
             var paths = GenerateDocPaths(Translator.Translate(order.operation_type) + "_" + Translator.Translate(order.document_type), order.code);
             if (order.document_type == "order_ticket" || order.document_type == "ticket_doc")
@@ -229,9 +229,9 @@ namespace POSSvr
             {
                 BasePdf.GenerateOrder(paths, Server.enterprise, order);
             }
-            item2["document_url"] = paths.webPath;
+            response["document_url"] = paths.webPath;
             Server.db["orders"].UpdateId(order.id, new DbItem() { { "document_url", paths.webPath }, { "server_path", paths.serverPath }, { "document_type", order.document_type } });
-            return item2;
+            return response;
         }
 
         public override DbItem CreateItem(Nancy.INancyModule module)

@@ -150,7 +150,7 @@ namespace POSSvr
         /// </summary>
         protected override DbItem GetDocumentInternal(DbItem item)
         {
-            DbItem item2 = new DbItem();
+            DbItem response = new DbItem();
             Purchase invoice = (Purchase)item;
             DocPaths paths = GenerateDocPaths(Translator.Translate(invoice.operation_type).Replace(' ','_') + "_" + Translator.Translate(invoice.document_type), invoice.code, true);
 
@@ -162,7 +162,7 @@ namespace POSSvr
             {
                 BasePdf.GenerateInvoice( paths, Server.enterprise, invoice );
             }
-            item2["document_url"] = paths.webPath;
+            response["document_url"] = paths.webPath;
             DbItem result = new DbItem()
             {
                 {
@@ -182,7 +182,7 @@ namespace POSSvr
             result[ "total" ] = invoice.totals.total;
             result[ "retention" ] = invoice.totals.retention;
             Server.db["purchase_invoices"].UpdateId(invoice.id, result);
-            return item2;
+            return response;
         }
 
         public override DbItem CreateItem(Nancy.INancyModule module)
@@ -206,7 +206,7 @@ namespace POSSvr
         protected override long DeleteIdInternal(object id, DbItem options = null)
         {
             DbItem invoice = this.mainDb.GetId(this.table, id, "*");
-            DbItems aux = Server.db[ "articles_purchased" ].Get( new SearchOptions()
+            DbItems articles = Server.db[ "articles_purchased" ].Get( new SearchOptions()
             {
                 filters = new DbCondition[] {
                     new DbCondition()
@@ -218,7 +218,7 @@ namespace POSSvr
                 }
             } );
             var pos = Server.db["points_of_sales"].GetId(invoice["pos_id"], "*");
-            foreach (DbItem item in aux.items )
+            foreach (DbItem item in articles.items )
             {
                 AdjustArticleStock(item["article_id"], pos["storeroom_id"], -(decimal)item["count"]);
             }

@@ -66,7 +66,7 @@ namespace POSSvr
         /// </summary>
         protected override DbItem GetDocumentInternal(DbItem item)
         {
-            DbItem item2 = new DbItem();
+            DbItem response = new DbItem();
             Purchase note = (Purchase)item;
             DocPaths paths = GenerateDocPaths(Translator.Translate(note.operation_type).Replace( ' ', '_' ) + "_" + Translator.Translate(note.document_type), note.code, true);
 
@@ -78,7 +78,7 @@ namespace POSSvr
             {
                 BasePdf.GenerateNote( paths, Server.enterprise, note );
             }
-            item2["document_url"] = paths.webPath;
+            response["document_url"] = paths.webPath;
             DbItem result = new DbItem()
             {
                 {
@@ -98,7 +98,7 @@ namespace POSSvr
             result[ "total" ] = note.totals.total;
             result[ "retention" ] = note.totals.retention;
             mainDb.UpdateId(table, note.id, result);
-            return item2;
+            return response;
         }
 
         public override DbItem CreateItem(Nancy.INancyModule module)
@@ -122,7 +122,7 @@ namespace POSSvr
         protected override long DeleteIdInternal(object id, DbItem options = null)
         {
             DbItem note = this.GetId(id, "*");
-            DbItems aux = Server.db["articles_purchased"].Get( new SearchOptions()
+            DbItems articles = Server.db["articles_purchased"].Get( new SearchOptions()
             {
                 filters = new DbCondition[] {
                     new DbCondition()
@@ -133,7 +133,7 @@ namespace POSSvr
                     }
                 }
             } );
-            foreach (DbItem item in aux.items )
+            foreach (DbItem item in articles.items )
             {
                 AdjustArticleStock(item["article_id"], note["storeroom_id"], -(decimal)item["count"]);
             }

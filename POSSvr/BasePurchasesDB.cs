@@ -19,7 +19,7 @@ namespace POSSvr
         /// <summary>
         /// Hook for subclasses to add fields to the invoice row before it is saved.
         /// </summary>
-        public virtual void SetAdditionalInvoiceFields(Purchase purchase, DbItem note)
+        public virtual void SetAdditionalInvoiceFields(Purchase purchase, DbItem invoice)
         {
         }
 
@@ -60,14 +60,13 @@ namespace POSSvr
                 
                 var article_purchased_id = item["article_purchased_id"];
                 Server.db["articles_purchased"].Set(ref article_purchased_id, item);
-                decimal adjust_ammount = ammount;
                 // The point of sale storeroom wins, and the purchase's own storeroom_id is used
                 // only if it is null.
                 var storeroom_id = purchase.pos[ "storeroom_id" ];
                 if ( storeroom_id == null )
                     storeroom_id = purchase[ "storeroom_id" ];
 
-                AdjustArticleStock(item["article_id"], storeroom_id, adjust_ammount);
+                AdjustArticleStock(item["article_id"], storeroom_id, ammount);
                 // Every saved line pushes its cost_price to the article, which may reprice all
                 // rates.
                 UpdateArticleCostPriceAndRates(item["article_id"], (decimal)item["cost_price"]);

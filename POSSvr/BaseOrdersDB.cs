@@ -88,8 +88,7 @@ namespace POSSvr
 
         protected override DbItems GetInternal(SearchOptions queryData, DbItem options = null)
         {
-            DbItems orders = Server.db["orders"].Get(queryData, options);
-            return orders;
+            return Server.db["orders"].Get(queryData, options);
         }
 
 
@@ -98,9 +97,7 @@ namespace POSSvr
         /// </summary>
         protected virtual decimal GetNumOrder(Sale sale)
         {
-            decimal num = GetNextId(table, "number", sale.client["serie_id"]);
-
-            return num;
+            return GetNextId(table, "number", sale.client["serie_id"]);
         }
 
         /// <summary>

@@ -20,14 +20,12 @@ namespace POSSvr
         /// </summary>
         protected long GetNumInvoice(object serie)
         {
-            var num = GetNextId(Server.schema.tables["invoices"], "number", serie);
-            return num;
+            return GetNextId(Server.schema.tables["invoices"], "number", serie);
         }
 
         protected long GetNumNote(object serie)
         {
-            var num = GetNextId(Server.schema.tables["notes"], "number", serie);
-            return num;
+            return GetNextId(Server.schema.tables["notes"], "number", serie);
         }
 
         public virtual void InsertPayment(object order_id, object note_id, object invoice_id, Sale sale)
@@ -148,11 +146,11 @@ namespace POSSvr
             if (served.count > 0 && !DbItem.IsEmpty(served.items[0]["servedCount"])) documentDelivered = Convert.ToDecimal(served.items[0]["servedCount"]);
 
             //compute current delivery amount
-            decimal amouontRequested = (decimal)article["count"];
+            decimal amountRequested = (decimal)article["count"];
             // Only the difference from what this document already served counts. Sold 5 after 3
             // already served on the same note serves 2 more; a lower count gives a negative amount
             // that returns stock to the order.
-            decimal countToServe = amouontRequested - documentDelivered;
+            decimal countToServe = amountRequested - documentDelivered;
             decimal countPending = (decimal)orderedArticle["count"] - (decimal)orderedArticle["served"];
 
             // Ordered 10 with 8 served leaves 2 pending, so asking to serve 3 throws.
@@ -215,12 +213,11 @@ namespace POSSvr
         {
             if (orderId == null) return -1;
             long pending = GetArticlesPending(orderId);
-            var r = dbData.db.UpdateId(Server.schema.tables["orders"], orderId, new DbItem()
+            return dbData.db.UpdateId(Server.schema.tables["orders"], orderId, new DbItem()
             {
                 ["articles_pending"] = pending,
                 ["served"] = pending == 0 ? 1 : 0
             });
-            return r;
         }
         protected void GetOrderCodesForArticles(Sale sale)
         {

@@ -55,11 +55,11 @@ namespace POSSvr
             DbItems data1 = Server.db["articles_purchased"].Get(opt);
             // The rates found are tracked so the totals add only the keys that were actually set,
             // for example "base21".
-            Dictionary<decimal, decimal> taxb = new Dictionary<decimal, decimal>();
+            Dictionary<decimal, decimal> taxes = new Dictionary<decimal, decimal>();
             foreach (DbItem it1 in data1.items)
             {
               decimal tax = Convert.ToDecimal(it1["tax100"]);
-              taxb[tax] = tax;
+              taxes[tax] = tax;
               res["base" + tax] = Convert.ToDecimal(it1["base"]);
               res["tax" + tax] = Convert.ToDecimal(it1["tax"]);
               res["surcharge" + tax] = Convert.ToDecimal(it1["surcharge"]);
@@ -67,7 +67,7 @@ namespace POSSvr
             // Totals start at zero, so a provider with no invoiced articles reports zeros instead
             // of nulls.
             res["total_base"] = res["total_tax"] = res["total"] = res["total_surcharge"] = Decimal.Zero;
-            foreach (decimal tax in taxb.Keys) // add infoticket to response
+            foreach (decimal tax in taxes.Keys) // add infoticket to response
             {
               res["total_base"] = (decimal)res["total_base"] + (decimal)res["base" + tax];
               res["total_tax"] = (decimal)res["total_tax"] + (decimal)res["tax" + tax];

@@ -35,22 +35,22 @@ namespace POSSvr
         /// </summary>
         public virtual void UpdatePrice(object article_id, object rate_id, decimal price)
         {
-            var pp = Server.db["prices"].Get(new SearchOptions
+            var prices = Server.db["prices"].Get(new SearchOptions
             {
                 filters = new DbCondition[]{
                     new DbCondition{field="article_id",op="=",value= article_id},
                     new DbCondition{field="rate_id",op="=",value= rate_id}
                 }
             }, null);
-            if (pp.count == 1)
+            if (prices.count == 1)
             {
-                Server.db["prices"].UpdateId(pp.items[0]["id"], new DbItem
+                Server.db["prices"].UpdateId(prices.items[0]["id"], new DbItem
                 {
                     ["article_id"] = article_id,
                     ["rate_id"] = rate_id,
                     ["price"] = price
                 }, null);
-            } else if (pp.count == 0)
+            } else if (prices.count == 0)
             {
                 Server.db["prices"].Insert(new DbItem
                 {
@@ -63,7 +63,7 @@ namespace POSSvr
             {
                 // Two or more rows for the same pair are treated as corrupt data and nothing is
                 // written.
-                throw new Exception("UpdatePrice: UpdatePrice: invalid number of recovered prices for article id: " + article_id + " rate id: " + rate_id + " -> "+ pp.count);
+                throw new Exception("UpdatePrice: UpdatePrice: invalid number of recovered prices for article id: " + article_id + " rate id: " + rate_id + " -> "+ prices.count);
             }
         }
     }

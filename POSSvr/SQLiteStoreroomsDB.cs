@@ -15,11 +15,11 @@ namespace POSSvr
         /// <summary>
         /// The storeroom is inserted first because its new id is needed for the stock rows.
         /// </summary>
-        protected override DbItem InsertInternal(DbItem rateData, DbItem options = null)
+        protected override DbItem InsertInternal(DbItem storeroomData, DbItem options = null)
         {
             DbItem item = null;
             // crear almacen
-            item = new DbItem() { { "id", dbData.db.Insert(Server.schema.tables["storerooms"], rateData) } };
+            item = new DbItem() { { "id", dbData.db.Insert(Server.schema.tables["storerooms"], storeroomData) } };
 
             // crear en stock de articulos
             DbItems articles = dbData.db.Get(Server.schema.tables["articles"]);
@@ -41,13 +41,13 @@ namespace POSSvr
         /// Besides updating the storeroom, this adds a stock row for any article that has none in
         /// it.
         /// </summary>
-        protected override DbItem UpdateIdInternal(Object id, DbItem rateData, DbItem options = null)
+        protected override DbItem UpdateIdInternal(Object id, DbItem storeroomData, DbItem options = null)
         {
             DbItem item = null;
             DbItem itemArticle = null;
 
             // actualizar almacen
-            item = new DbItem() { { "id", id }, { "updated", dbData.db.UpdateId(Server.schema.tables["storerooms"], id, rateData) } };
+            item = new DbItem() { { "id", id }, { "updated", dbData.db.UpdateId(Server.schema.tables["storerooms"], id, storeroomData) } };
             // actualizar stock
             DbItems articles = dbData.db.Get(Server.schema.tables["articles"]);
             foreach (DbItem itm in articles.items)

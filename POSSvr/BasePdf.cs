@@ -236,7 +236,7 @@ namespace POSSvr
         private static void GenerateOrderInternal(DbItem enterprise, Sale order, PdfDocument document, ref int numPages)
         {
             long numArticles = order.articles.count;
-            int page;
+            int y;
             int numPage = 0, articleNumber = 0;
 
             do
@@ -248,7 +248,7 @@ namespace POSSvr
                 XGraphics gfx = XGraphics.FromPdfPage(pageInfo);
 
                 // Print the header
-                page = PrintOperationHeader(gfx, order, enterprise, (numPage + 1), numPages);
+                y = PrintOperationHeader(gfx, order, enterprise, (numPage + 1), numPages);
 
 
                 // Print the footer
@@ -256,17 +256,17 @@ namespace POSSvr
 
 
                 // Leaves a 10 mm gap below the header row of the table before the first article.
-                page += 10;
+                y += 10;
                 // Print article lines
-                while (page < 205 && articleNumber < numArticles)
+                while (y < 205 && articleNumber < numArticles)
                 {
-                    page = PrintArticleLine(gfx, order.operation_type, order.articles.items[articleNumber], page, hasDiscount(order));
+                    y = PrintArticleLine(gfx, order.operation_type, order.articles.items[articleNumber], y, hasDiscount(order));
                     articleNumber++;
                 }
 
                 // "(...)" marks that the articles continue on the next page.
                 if (numArticles != articleNumber)
-                    gfx.DrawString("(...)", fontText, XBrushes.Black, mm(7.5), mm(page));
+                    gfx.DrawString("(...)", fontText, XBrushes.Black, mm(7.5), mm(y));
 
                 numPage++;
             }
@@ -470,7 +470,7 @@ namespace POSSvr
         private static void GenerateInvoiceInternal(DbItem enterprise, Operation invoice, PdfDocument document, ref int numPages)
         {
             long numArticles = invoice.articles.count;
-            int page;
+            int y;
             int numPage = 0, articleNumber = 0;
             DbItem lastArticle = null, article = null;
             bool hasNotes = invoice.note_ids?.Keys.Count > 0;
@@ -491,7 +491,7 @@ namespace POSSvr
                     // caller afterwards.
                     invoice.operation_type = "invoice";
                 }
-                page = PrintOperationHeader(gfx, invoice, enterprise, (numPage + 1), numPages);
+                y = PrintOperationHeader(gfx, invoice, enterprise, (numPage + 1), numPages);
 
 
                 // Print the footer
@@ -500,10 +500,10 @@ namespace POSSvr
                 // Every article's note_id must be a key in this dictionary. A missing key throws
                 // KeyNotFoundException.
                 Dictionary<string, string> notes = (Dictionary<string, string>)invoice["note_ids"];
-                page += 10;
+                y += 10;
 
                 // Print article lines
-                while (page < 205 && articleNumber < numArticles)
+                while (y < 205 && articleNumber < numArticles)
                 {
                     article = invoice.articles.items[articleNumber];
 
@@ -511,16 +511,16 @@ namespace POSSvr
                     // the next page does not repeat its note line.
                     if (hasNotes && (lastArticle == null || (lastArticle["note_id"].ToString() != article["note_id"].ToString())))
                     {
-                        page = PrintNoteLine(gfx, notes[article["note_id"].ToString()], page);
+                        y = PrintNoteLine(gfx, notes[article["note_id"].ToString()], y);
                     }
 
-                    page = PrintArticleLine(gfx, invoice.operation_type, article, page, hasDiscount(invoice));
+                    y = PrintArticleLine(gfx, invoice.operation_type, article, y, hasDiscount(invoice));
                     lastArticle = article;
                     articleNumber++;
                 }
 
                 if (articleNumber != numArticles)
-                    gfx.DrawString("(...)", fontText, XBrushes.Black, mm(7.5), mm(page));
+                    gfx.DrawString("(...)", fontText, XBrushes.Black, mm(7.5), mm(y));
 
                 numPage++;
             }
@@ -992,7 +992,7 @@ namespace POSSvr
         private static void GenerateNoteInternal(DbItem enterprise, Operation note, PdfDocument document, ref int numPages)
         {
             long numArticles = note.articles.count;
-            int page;
+            int y;
             int numPage = 0, articleNumber = 0;
 
             do
@@ -1004,23 +1004,23 @@ namespace POSSvr
                 XGraphics gfx = XGraphics.FromPdfPage(pageInfo);
 
                 // Print the header
-                page = PrintOperationHeader(gfx, note, enterprise, (numPage + 1), numPages);
+                y = PrintOperationHeader(gfx, note, enterprise, (numPage + 1), numPages);
 
 
                 // Print the footer
                 PrintOrderNoteFooter(gfx, note, (numPage + 1));
 
 
-                page += 10;
+                y += 10;
                 // Print article lines
-                while (page < 205 && articleNumber < numArticles)
+                while (y < 205 && articleNumber < numArticles)
                 {
-                    page = PrintArticleLine(gfx, note.operation_type, note.articles.items[articleNumber], page, hasDiscount(note));
+                    y = PrintArticleLine(gfx, note.operation_type, note.articles.items[articleNumber], y, hasDiscount(note));
                     articleNumber++;
                 }
 
                 if (numArticles != articleNumber)
-                    gfx.DrawString("(...)", fontText, XBrushes.Black, mm(7.5), mm(page));
+                    gfx.DrawString("(...)", fontText, XBrushes.Black, mm(7.5), mm(y));
 
 
                 numPage++;

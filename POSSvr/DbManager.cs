@@ -58,7 +58,6 @@ namespace POSSvr
                         }
                         break;
                     case "dbModule":
-                        DbSource src = table.source;
                         var module = GetModule(tableName);
                         tables[tableName] = module;
                         break;

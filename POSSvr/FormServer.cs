@@ -548,7 +548,6 @@ namespace POSSvr
                 BaseDbData dbd = new BaseDbData(false);
                 opts = new SearchOptions { limit = -1, columns = "distinct note_id" };
                 opts.AddFilter("date", "<=", new DateTime(1900, 1, 1));
-                items = null;
                 items = Server.db["articles_purchased"].Get(opts);
                 frm.progressBar.Value = 0;
                 frm.progressBar.Maximum = (int)items.count;

@@ -230,8 +230,7 @@ namespace POSSvr
                 // A schema column matches its DBF field whatever the case, as in the check above.
                 k = columns.Keys.FirstOrDefault(c => c.ToLower() == k.ToLower()) ?? k;
                 string t = i["DataType"].ToString();
-                DbColumn col;
-                col = null;
+                DbColumn col = null;
                 if (columns.ContainsKey(k)) col = columns[k];
                 if (col != null)  // override from Table Schema
                 {
